@@ -1,0 +1,390 @@
+using System;
+using System.Xml;
+using System.Collections.Generic;
+using System.Threading;
+using System.IO;
+using System.Diagnostics;
+using System.Security.Principal;
+
+using IXVEVO.ActiveCheckLocalMode.Ccl;
+using IXVEVO.ActiveCheckLocalMode.ServiceFacade;
+using IXVEVO.ActiveCheckLocalMode.SharedObjects;
+
+
+namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
+{
+    public class DetectManager:IXVEVO.ActiveCheckLocalMode.ServiceFacade.IDetect
+    {
+        public event EventHandler<ACLMProgressChangedEventArgs> DetectProgressChanged;
+        public event EventHandler<ACLMCompletedEventArgs> DetectCompleted;
+        internal void OnDetectCompleted(ACLMCompletedEventArgs eventArgs)
+        {
+            if (DetectCompleted != null)
+            {
+                this.DetectCompleted(this, eventArgs);
+            }
+        }
+        internal void OnDetectProgressChanged(ACLMProgressChangedEventArgs eventArgs)
+        {
+            if (DetectProgressChanged != null)
+            {
+                this.DetectProgressChanged(this, eventArgs);
+            }
+        }
+        public void Detect()
+        {
+            try
+            {
+                // Only one run is allowed at a time; a second caller logs and returns without
+                // raising DetectCompleted.
+                if (SemHelper.Lock(ACLMConstants.ACLMRunningSemFileConstant))
+                {
+                    DetectThread dt = new DetectThread(this);
+                    dt.ThreadProc();
+                }
+                else
+                {
+                    LogHelper.LogErr("[   Aborted] as one IXVEVO Active Check Local Mode job already running.");
+                }
+            }
+            finally
+            {
+                // The unlock runs even when this call did not get the lock, so a rejected second
+                // caller also releases the running flag.
+                SemHelper.UnLock(ACLMConstants.ACLMRunningSemFileConstant);
+            }
+        }
+    }
+    internal class DetectThread
+    {
+        private string masterConfig = "Master.config";
+        private bool _cancelled = false;
+        private DetectManager detectManager;
+        
+        // backup file special path
+        private static readonly string DetectBackupFilePath = Path.GetTempPath();
+        private List<string> HPDObjResultFileBackupList = new List<string>();
+        private Dictionary<string, string> RestoreFileList = new Dictionary<string, string>();
+        /// <summary>
+        /// Once cancellation has been seen it stays set and the registry is no longer read. The
+        /// first time the flag is found, the scan and issue detection processes are killed so a
+        /// running job stops at once.
+        /// </summary>
+        internal bool Cancelled
+        {
+            get
+            {
+                bool result = _cancelled;
+                lock (this)
+                {
+                    if (!_cancelled)
+                    {
+                        // The value matches "true" in any letter case; a missing or different
+                        // value means not cancelled.
+                        result = string.Compare("true", RegistryHelper.ReadReg(@"MellaDor\CPSS8\ActiveCheck", "Cancel"), true) == 0;
+                        _cancelled = result;
+                        if (result)
+                        {
+                            ProcessHelper.FindAndKillProcess("hpasset");
+                            ProcessHelper.FindAndKillProcess("hpdobject");
+                        }
+                    }
+                }
+                return result;
+            }
+        }
+        internal DetectThread(DetectManager dm)
+        {
+            if (dm == null)
+            {
+                throw new ArgumentNullException(System.Reflection.MethodBase.GetCurrentMethod().GetParameters()[0].Name);
+            }
+            detectManager = dm;
+        }
+        internal void ThreadProc()
+        {
+            Exception exception = null;
+            // A run cancelled before it starts still raises DetectCompleted, with a null error and
+            // the cancelled flag set.
+            if (!Cancelled)
+            {
+                Detect(ref exception);
+            }
+            ReportCompleted(ref exception);
+        }
+        private void Detect(ref Exception error)
+        {
+            try
+            {
+                MergeExclusionList();
+                ActiveCheckDetection masterConfiguration = ActiveCheckParser.ParseMasterConfiguration(IXVEVO.ActiveCheckLocalMode.ServiceFacade.PathHelper.Combine(ACLMConstants.ACLMHomeConstant, masterConfig));
+                int count = 0;
+                ReportProgressChanged("[10] - [Collecting standard inventory] - Start detecting...", 0);
+                // The asset library is initialised before any cycle runs and always released in
+                // the finally block, even when parsing or a cycle throws.
+                HPAsset.HPAssetInit();
+                string step = RegistryHelper.ReadReg(@"HKEY_LOCAL_MACHINE\SOFTWARE\MellaDor\HPActiveSupport\HPSF\Progress\AnalysisStep");
+                // Only analysis steps 5, 10, 15 and 20 keep the product line inventory cycle; any
+                // other value, including a missing one, removes it from the run. If no cycle has
+                // that name, Find returns null and Remove removes nothing.
+                if (!(step == "5" || step == "10" || step == "15" || step == "20"))
+                {
+                    ActiveCheckCycle cycle = masterConfiguration.ActiveCheckCycleCollection.Find(o => o.Name == "Collecting standard inventory - ProductLine");
+                    masterConfiguration.ActiveCheckCycleCollection.Remove(cycle);
+                }
+                // Cancelled is checked before each cycle and each scan, so a cancel stops work
+                // between steps, not midway through a step.
+                for (int i = 0; i < masterConfiguration.ActiveCheckCycleCollection.Count && !Cancelled; i++)
+                {
+                    ActiveCheckCycle cycle = masterConfiguration.ActiveCheckCycleCollection[i];
+                    LogHelper.LogMsg(string.Format("[ Watching] Detect - ActiveCheckCycle Name: {0}.", cycle.Name));
+                    // Progress uses completed cycles over the total, so with 4 cycles the start of
+                    // the third cycle reports 2 * 100 / 4 = 50. Integer division rounds down.
+                    int progressPercentage = (count) * 100 / masterConfiguration.ActiveCheckCycleCollection.Count;
+                    ReportProgressChanged(GetHPSAScriptPhase(cycle.Name) + string.Format("Start Detecting - activeCheckCycle name: {0}.", cycle.Name), progressPercentage);
+                    for (int j = 0; j < cycle.HPAssetRunCollection.Count && !Cancelled; j++)
+                    {
+                        HPAssetRun hpAssetRun = cycle.HPAssetRunCollection[j];
+                        string hpassetInputIniFullPath=string.Empty;
+                        string hpassetResultFullPath=string.Empty;
+                        if (hpAssetRun.Type == HPAssetRunTypes.Passive)
+                        {
+                            hpassetInputIniFullPath = PathHelper.Combine( hpAssetRun.InputINIFile);
+                            if (!string.IsNullOrEmpty(hpAssetRun.ResultFile))
+                            {
+                                hpassetResultFullPath = PathHelper.Combine(hpAssetRun.ResultFile);
+                            }
+                        }
+                        else if (hpAssetRun.Type == HPAssetRunTypes.Inventory) 
+                        {
+                            hpassetInputIniFullPath = PathHelper.Combine(hpAssetRun.InputINIFile);
+                            if (!string.IsNullOrEmpty(hpAssetRun.ResultFile))
+                            {
+                                hpassetResultFullPath = PathHelper.Combine(hpAssetRun.ResultFile);
+                            }
+                        }
+                        // Run types other than Passive and Inventory leave the input path empty
+                        // and are skipped.
+                        if (!string.IsNullOrEmpty(hpassetInputIniFullPath))
+                        {
+                            LogHelper.LogMsg(string.Format("[ Watching]\t\t Run HPAsset with  /silent /newcycle:\"{0}\", /xmloutlite:\"{1}\".", hpassetInputIniFullPath, hpassetResultFullPath));
+                            HPAsset.HPAssetInventory(hpassetInputIniFullPath, hpassetResultFullPath);
+                        }
+                    }
+                    if (!Cancelled)
+                    {
+                        if (cycle.HPDObjectRun != null)
+                        {
+                            // Issue detection waits, polling once a second, until no more than one
+                            // asset scan process is running, so it does not read inventory output
+                            // that is still being written. There is no timeout.
+                            while (ProcessHelper.HasMultiHPAssetRunning())
+                            {
+                                Thread.Sleep(1000);
+                            }
+                            //check when other hpasset progress is completely stopped
+                            string xmlIn = PathHelper.Combine(cycle.HPDObjectRun.InputIssueListFile);
+                            string xmlOut = PathHelper.Combine(cycle.HPDObjectRun.ResultIssueResultFile);
+                            // The result file is moved to the temp folder only the first time a
+                            // path is seen, so a later cycle appending to the same file keeps the
+                            // earlier cycle's output.
+                            BackupResultIssueResultFile(cycle.HPDObjectRun.ResultIssueResultFile);
+                            LogHelper.LogMsg(string.Format("[ Watching]\t\t Run HPDobject with  /xmlin:\"{0}\" /xmlout:\"{1}\" {2}",
+                                xmlIn, xmlOut, cycle.HPDObjectRun.Append ? "/append" : ""));
+                            HPDObject.HPDObjectRun(xmlIn, xmlOut, cycle.HPDObjectRun.Append);
+                        }
+                    }
+                    else
+                    {
+                        // Once cancellation is seen, backed up files are copied back over their
+                        // originals, so a cancelled run leaves the earlier results in place.
+                        RestoreDetectionFiles();
+                    }
+                    count++; //Done for one Cycle
+                    // Progress is not reported after a cancel, so listeners never see 100 for a
+                    // run that was stopped.
+                    if (!Cancelled)
+                    {
+                        progressPercentage = (count) * 100 / masterConfiguration.ActiveCheckCycleCollection.Count;
+                        ReportProgressChanged(GetHPSAScriptPhase(cycle.Name) + string.Format("End Detecting - activeCheckCycle name: {0}.", cycle.Name), progressPercentage);
+                    }
+                }
+                MetricsHelper.SendMetricsRequest();
+                LogHelper.LogMsg(string.Format("[Completed] Detect with masterConfig = {0}.", masterConfig));
+            }
+            catch (Exception e)
+            {
+                LogHelper.LogMsg(string.Format("[    Fatal] Detect - failed to run detect. Reason is {0}, stack trace is {1}", e.Message, e.StackTrace));
+                error = e;
+            }
+            finally
+            {
+                HPAsset.HPAssetRelease();
+                // Backup copies are removed only after any restore in the loop has already used
+                // them.
+                DeleteTempDetectionFiles();
+            }
+        }
+
+        private void ReportProgressChanged(string details, int progressPercentage)
+        {
+            ACLMProgressChangedEventArgs progressChanged = new ACLMProgressChangedEventArgs(details, progressPercentage, null);
+            detectManager.OnDetectProgressChanged(progressChanged);
+            // When progress reaches 100, a second end of process message follows the normal one.
+            if (progressPercentage >= 100)
+            {
+                details = "[20] - [End of the process] - All steps completed";
+                ACLMProgressChangedEventArgs e = new ACLMProgressChangedEventArgs(details, progressPercentage, null);
+                detectManager.OnDetectProgressChanged(e);
+            }
+        }
+        private void ReportCompleted(ref Exception error)
+        {
+            // Cancelled is read again here, so a cancel set while the last cycle finished is still
+            // reported.
+            ACLMCompletedEventArgs completed = new ACLMCompletedEventArgs(error, Cancelled, null);
+            detectManager.OnDetectCompleted(completed);
+        }
+        /// <summary>
+        /// Builds the exclusion data from the filtered objects file and the exclusion list. With
+        /// only one file present that file is copied as is; with neither, the old result is left
+        /// untouched. Any failure is ignored so a bad file does not stop detection.
+        /// </summary>
+        private void MergeExclusionList()
+        {
+            string fileA = PathHelper.Combine(ACLMConstants.ACLMHomeConstant, @"FilteredObjects.xml");
+            string fileB = PathHelper.Combine(ACLMConstants.ACLMHomeConstant, @"ExclusionList.xml");
+            string fileResult = PathHelper.Combine(ACLMConstants.ACLMHomeConstant, @"ExclusionData.xml");
+            bool modified = true;
+            try
+            {
+                // The existing result is backed up first so a cancelled run can restore it.
+                BackupFileToTempDir(fileResult);
+                XmlDocument doc1 = new XmlDocument();
+                doc1.XmlResolver = null;
+                if ((!File.Exists(fileA)) && (!File.Exists(fileB)))
+                {
+                    modified = false;
+                }
+                else if (!File.Exists(fileB))
+                {
+                    doc1.Load(fileA);
+                }
+                else if (!File.Exists(fileA))
+                {
+                    doc1.Load(fileB);
+                }
+                else
+                {
+                    doc1.Load(fileA);
+                    XmlDocument doc2 = new XmlDocument();
+                    doc2.XmlResolver = null;
+                    doc2.Load(fileB);
+                    XmlElement root1 = doc1.DocumentElement;
+                    XmlNodeList nodelist = doc2.SelectNodes("/EXCLUSIONLIST/*");
+                    for (int i = 0; i < nodelist.Count; i++)
+                    {
+                        // Appending a node from another document moves it; the nodes are not
+                        // imported into the first document.
+                        root1.AppendChild(nodelist[i]);
+                    }
+                }
+                if (modified)
+                {
+                    doc1.Save(fileResult);
+                }
+
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+        /// <summary>
+        /// Maps a cycle name to the phase prefix used in progress text, matching in any letter
+        /// case. Other names get no prefix.
+        /// </summary>
+        private string GetHPSAScriptPhase(string activeCheckCycleName)
+        {
+            string phase = "";
+            if (!String.IsNullOrEmpty(activeCheckCycleName))
+            {
+                if (activeCheckCycleName.ToLower().Contains("collecting standard inventory"))
+                {
+                    phase = "[10] - [Collecting standard inventory] - ";
+                }
+                else if (activeCheckCycleName.ToLower().Contains("detecting sysid"))
+                {
+                    phase = "[15] - [Detecting SysID objects] - ";
+                }
+            }
+
+            return phase;
+        }
+        /// <summary>
+        /// Backups go into the temp folder under the file name alone, so two sources with the same
+        /// name share one backup file. Copy errors are ignored and nothing is recorded for the
+        /// file.
+        /// </summary>
+        private void BackupFileToTempDir(string srcFullFileName)
+        {
+            if (File.Exists(srcFullFileName))
+            {
+                string fileName = System.IO.Path.GetFileName(srcFullFileName);
+                string destFile = PathHelper.Combine(DetectBackupFilePath, fileName);
+                try
+                {
+                    File.Copy(srcFullFileName, destFile, true);
+                    // Add throws on a source already in the list; the catch ignores that and the
+                    // first entry is kept.
+                    RestoreFileList.Add(srcFullFileName, destFile);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+        }
+
+
+        private void BackupResultIssueResultFile(string resultFileName)
+        {
+            try
+            {
+                if (!HPDObjResultFileBackupList.Contains(resultFileName) && File.Exists(resultFileName))
+                {
+                    BackupFileToTempDir(resultFileName);
+                    // The result is deleted after the backup so issue detection starts with an
+                    // empty output file.
+                    File.Delete(resultFileName);
+                    HPDObjResultFileBackupList.Add(resultFileName);
+                }
+            }
+            catch
+            {
+            }
+        }
+        private void RestoreDetectionFiles()
+        {
+            try
+            {
+                foreach (KeyValuePair<string, string> file in RestoreFileList)
+                {
+                    File.Copy(file.Value, file.Key, true);
+                }
+            }
+            catch { }
+        }
+        private void DeleteTempDetectionFiles()
+        {
+            try
+            {
+                foreach (string tmpFile in RestoreFileList.Values)
+                {
+                    File.Delete(tmpFile);
+                }
+            }
+            catch { }
+        }
+    }
+}

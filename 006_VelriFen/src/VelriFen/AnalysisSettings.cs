@@ -1,0 +1,40 @@
+using Microsoft.Win32;
+
+namespace VelriFen
+{
+    class AnalysisSettings
+    {
+        public string AnalysisFrequency
+        {
+            get
+            {
+                // OpenSubKey returns null when the key is missing, and then GetValue throws.
+                var rk = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() +"MellaDor\\HPActiveSupport\\HPHC");
+                // A missing value defaults to "Daily", and an empty one is replaced with "Daily"
+                // as well.
+                string AnalysisFrequency = (string)rk.GetValue("Frequency", "Daily");
+                if (string.IsNullOrEmpty(AnalysisFrequency))
+                {
+                    AnalysisFrequency = "Daily";
+                }
+                return AnalysisFrequency;
+            }
+        }
+
+        public string AnalysisRunTime
+        {
+            get
+            {
+                var rk = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPHC");
+                // The run time defaults to "1" when the value is missing or empty.
+                string AnalysisRunTime = (string)rk.GetValue("RunTime", "1");
+                if (string.IsNullOrEmpty(AnalysisRunTime))
+                {
+                    AnalysisRunTime = "1";
+                }
+                return AnalysisRunTime;
+
+            }
+        }
+    }
+}
