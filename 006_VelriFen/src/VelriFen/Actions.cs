@@ -10,8 +10,6 @@ using Microsoft.Win32;
 
 using IXVEVO.SupportFramework.Common.Utilities;
 using IXVEVO.SupportFramework.Common.Security;
-using IXVEVO.SupportFramework.Common.Diagnostics;
-using IXVEVO.SupportFramework.Common.Serialization;
 using IXVEVO.SupportFramework.ServiceManager.Utilities;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -144,6 +142,7 @@ namespace VelriFen
                 // Asks the COM object for this CLSID whether the machine is online. A missing
                 // class, a failed creation or a failed call all fall through to false.
                 ieConnection = Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"));
+                if (Type.GetType("Mono.Runtime") != null) return false; // no COM under Mono: creating the object would abort the process
                 Object ieObject = Activator.CreateInstance(ieConnection);
                 return (bool)ieConnection.InvokeMember("IsConnectedToInternet", System.Reflection.BindingFlags.GetProperty, null, ieObject, null);
             }

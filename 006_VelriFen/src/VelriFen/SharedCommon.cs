@@ -754,7 +754,7 @@ namespace VelriFen
         {
             get
             {
-                return System.IO.File.Exists(System.IO.Path.GetPathRoot(Environment.SystemDirectory) + "\\windows\\syswow64\\notepad.exe");
+                return System.IO.File.Exists(System.IO.Path.GetPathRoot(Environment.SystemDirectory + "\\") + "\\windows\\syswow64\\notepad.exe");
             }
         }
         public static string FrameworkPath
@@ -926,7 +926,7 @@ namespace VelriFen
                 {
 
                     var proc = new System.Diagnostics.ProcessStartInfo();
-                    proc.FileName = path;
+                    proc.FileName = path.Replace('\\', System.IO.Path.DirectorySeparatorChar);
                     proc.Arguments = args;
                     proc.UseShellExecute = useShellExecute;
                     if (hideWindow)
@@ -1114,7 +1114,9 @@ namespace VelriFen
             System.IO.FileInfo file = new System.IO.FileInfo(fileFullName);
 
             System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null);
-            System.Security.AccessControl.FileSecurity fileSec = file.GetAccessControl();
+            System.Security.AccessControl.FileSecurity fileSec;
+            try { fileSec = file.GetAccessControl(); }
+            catch (PlatformNotSupportedException) { return; } // no access control lists on this system
             fileSec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
             file.SetAccessControl(fileSec);
         }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using IXVEVO.SupportFramework.Types;
 using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
 using Microsoft.Win32.TaskScheduler.V2Interop;

@@ -229,7 +229,7 @@ namespace VelriFen
                     MD5ServiceUtil MD5Util = new MD5ServiceUtil();
 // The ob number that is currently specified in the server.
                     string value = "ob-146222-1";
-                    Boolean bSuccess = MD5Util.GetCheckSum(md5ServiceURL, value, out baseURL);
+                    Boolean bSuccess = MD5Util.GetCheckSum(md5ServiceURL, value, out baseURL) != null;
                 }
 
                 string baseAddr = string.Empty;

@@ -6,7 +6,6 @@ using IXVEVO.SupportFramework.Common;
 using IXVEVO.SupportFramework.Common.Security;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using IXVEVO.SupportFramework.Common.BIOSManager;
 using IXVEVO.SupportFramework.Common.Utilities;
 using IXVEVO.SupportFramework.ServiceManager.Utilities;
 

@@ -290,7 +290,7 @@ namespace VelriFen.HPResources
                                         localXmlDoc.Save(localXMLFile);
 
                                         //execute Post filter
-                                        if (ProcessPost(serverPost, unzipFolder, false) == StatusCodeEnum.TimeoutPostAction)
+                                        if (ProcessPost(serverPost, unzipFolder, false) == (int)StatusCodeEnum.TimeoutPostAction)
                                         {
                                             allResourcesSuccessful = StatusCodeEnum.TimeoutPostAction;
                                         }

@@ -182,7 +182,7 @@ namespace VelriFen.HPResources
                                 if (WebUtil.UnzipFile(resourceFilePath, unzipFolder))
                                 {
                                     //execute Post filter
-                                    if (ProcessPost(serverPost, unzipFolder, false) == StatusCodeEnum.TimeoutPostAction)
+                                    if (ProcessPost(serverPost, unzipFolder, false) == (int)StatusCodeEnum.TimeoutPostAction)
                                     {
                                         allResourcesSuccessful = StatusCodeEnum.TimeoutPostAction;
                                     }

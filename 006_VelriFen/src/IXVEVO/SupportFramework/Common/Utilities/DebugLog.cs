@@ -190,7 +190,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
 
             if (m_DebugFlagRegKeyPath == string.Empty)
             {
-                m_DebugFlagRegKeyPath = "Software\\" + (File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + "windows\\syswow64\\notepad.exe") ? "Wow6432Node\\" : string.Empty) + "MellaDor\\HPSATest";
+                m_DebugFlagRegKeyPath = "Software\\" + (File.Exists(Path.GetPathRoot(Environment.SystemDirectory + "\\") + "windows\\syswow64\\notepad.exe") ? "Wow6432Node\\" : string.Empty) + "MellaDor\\HPSATest";
             }
             debugFlagRegKeyPath = m_DebugFlagRegKeyPath;
 
