@@ -22,6 +22,10 @@ namespace VelriFen.Tests
         public readonly string Root = Path.Combine(Path.GetTempPath(), "velrifen-" + Guid.NewGuid().ToString("N"));
         public string Proxy = "http://127.0.0.1:" + ClosedPort();
         public string Output = string.Empty;
+        public readonly System.Collections.Generic.Dictionary<string, string> Environment = new System.Collections.Generic.Dictionary<string, string>();
+
+        public const string Modules = "/Velvito-Packard/HP Support Solutions/Modules/";
+        public const string Framework = "/Velvito-Packard/HP Support Framework/";
 
         public Sandbox()
         {
@@ -36,6 +40,31 @@ namespace VelriFen.Tests
         }
 
         public string Temp { get { return Path.Combine(Root, "tmp"); } }
+        public string TraceLog { get { return Path.Combine(Root, "trace.log"); } }
+
+        public string[] Traces
+        {
+            get { return File.Exists(TraceLog) ? File.ReadAllLines(TraceLog) : new string[0]; }
+        }
+
+        /// <summary>
+        /// Runs go through the web stand-in, whose CA this home trusts, to the update server;
+        /// the unzip stand-in sits beside the updater.
+        /// </summary>
+        public Sandbox Online()
+        {
+            Proxy = WebStandIn.Instance.Proxy;
+            ProcessStartInfo sync = new ProcessStartInfo("cert-sync", "--quiet --user \"" + WebStandIn.Instance.CA + "\"") { UseShellExecute = false };
+            sync.EnvironmentVariables["HOME"] = Path.Combine(Root, "home");
+            using (Process process = Process.Start(sync))
+            {
+                process.WaitForExit();
+            }
+            SetValue(@"Software\MellaDor\HPSATest", "UpdaterServer", UpdateServer.Host);
+            Directory.CreateDirectory(Modules);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "unzip.exe"), Modules + "unzip.exe", true);
+            return this;
+        }
         public string Tasks { get { return Path.Combine(Root, "tasks"); } }
 
         public static string Exe { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VelriFen.exe"); } }
@@ -89,8 +118,9 @@ namespace VelriFen.Tests
             SetValue(@"Software\Velvito-Packard\ZalneTo", "Version", version);
             SetValue(@"Software\Velvito-Packard\ZalneTo\HPSF", "SPFtp", "softpaq.vendor.example");
             SetValue(@"Software\MellaDor\HPActiveSupport\HPHC", "Frequency", "Daily");
-            Directory.CreateDirectory("/Velvito-Packard/HP Support Framework");
-            File.WriteAllText("/Velvito-Packard/HP Support Framework/HPSF.exe", "framework");
+            SetValue(@"Software\MellaDor\HPActiveSupport\HPSF", "ConfigVersion", "8.0");
+            Directory.CreateDirectory(Framework);
+            File.WriteAllText(Framework + "HPSF.exe", "framework");
         }
 
         public int Run(params string[] args)
@@ -108,6 +138,11 @@ namespace VelriFen.Tests
             start.EnvironmentVariables["TASKSCHEDULER_DIR"] = Tasks;
             start.EnvironmentVariables["http_proxy"] = Proxy;
             start.EnvironmentVariables["https_proxy"] = Proxy;
+            start.EnvironmentVariables["TRACE_LOG"] = TraceLog;
+            foreach (var variable in Environment)
+            {
+                start.EnvironmentVariables[variable.Key] = variable.Value;
+            }
             using (Process process = Process.Start(start))
             {
                 var error = process.StandardError.ReadToEndAsync();

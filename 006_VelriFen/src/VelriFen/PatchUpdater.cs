@@ -270,8 +270,8 @@ namespace VelriFen
                 {
                     try
                     {
-                        string folder = Path.GetDirectoryName(setupFile);
-                        if (folder.EndsWith(@"\Temp") || folder.EndsWith(@"\Temp\"))
+                        string folder = Path.GetDirectoryName(setupFile.Replace('\\', Path.DirectorySeparatorChar));
+                        if (folder.EndsWith(@"\Temp") || folder.EndsWith(@"\Temp\") || folder == Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar))
                         {
                             SharedCommon.DeleteFile(setupFile, true);
                         }

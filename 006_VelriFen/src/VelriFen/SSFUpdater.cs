@@ -388,8 +388,8 @@ namespace VelriFen
                 {
                     try
                     {
-                        string dir = Path.GetDirectoryName(file);
-                        if (dir.EndsWith(@"\Temp") || dir.EndsWith(@"\Temp\"))
+                        string dir = Path.GetDirectoryName(file.Replace('\\', Path.DirectorySeparatorChar));
+                        if (dir.EndsWith(@"\Temp") || dir.EndsWith(@"\Temp\") || dir == Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar))
                             SharedCommon.DeleteFile(file, true);
                         else
                             SharedCommon.DeleteFolder(dir);

@@ -381,6 +381,7 @@ namespace VelriFen
                     DebugLog.LogDebugMessage("Webclient Download URL = " + url);
                 Uri address = new Uri(url);
 
+                Directory.CreateDirectory(Path.GetDirectoryName(LocalfilePath));
                 webclient = new WebClient();
                 webclient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(OnFileDownloadProgressChanged);
                 webclient.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(OnFileDownloadComplete);

@@ -289,13 +289,9 @@ namespace VelriFen
             {
                 string unzipPath = SharedCommon.UpdaterPath + "unzip.exe";
                 string parameter = "-qq \"" + zipPath + "\" -d \"" + destinationPath;
-                // The closing quote is added only when the path does not end in a backslash. A
-                // trailing backslash before a quote would be read as an escaped quote on the
-                // command line, so such paths are left unquoted at the end.
-                if (!destinationPath.EndsWith("\\"))
-                {
-                    parameter += "\"";
-                }
+                // The closing quote is always added. A trailing backslash before it is doubled,
+                // since a single one would be read as escaping the quote on the command line.
+                parameter += destinationPath.EndsWith("\\") ? "\\\"" : "\"";
                 // The archive is unpacked only after its signature verifies; an unsigned file
                 // returns false with FileNotSigned, and the finally block still deletes it.
                 if (WinTrust.VerifyHPSignature(zipPath))
@@ -386,7 +382,8 @@ namespace VelriFen
 
         /// <summary>
         /// Makes a HEAD request so the TLS handshake runs under ServerCertificateValidationScope
-        /// without downloading the body. Any exception, not only a trust failure, returns false, so
+        /// without downloading the body. An HTTP error status means the certificate was accepted,
+        /// so it returns true and the download reports it; any other exception returns false, so
         /// an unreachable host is reported as SSLCertificateError by the caller.
         /// </summary>
         internal static bool CheckCertificate(string remoteFileUrl)
@@ -419,7 +416,7 @@ namespace VelriFen
                     {
                         DebugLog.LogDebugMessage("ssl certificate validation failed: " + wex.Message);
                     }
-                    return false;
+                    return wex.Status == WebExceptionStatus.ProtocolError;
                 }
                 catch (Exception ex)
                 {

@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Resources;
+using System.Text;
+
+namespace VelriFen.Tests
+{
+    /// <summary>
+    /// Content of the update server on the web stand-in: the signed catalog package
+    /// HPSSFConfig.cab (IXVEVO.SSF.Config.dll holding each catalog raw as a manifest resource) and
+    /// the .cab packages, which are zip files.
+    /// </summary>
+    internal sealed class UpdateServer
+    {
+        public const string Host = "updates.vendor.example";
+        public const string BaseUrl = "https://" + Host + "/HPApps/OnlineDiag/ActiveCheck/HPSFCommon/8.0/HPSF";
+
+        private readonly Dictionary<string, string> _catalogs = new Dictionary<string, string>();
+
+        public UpdateServer()
+        {
+            WebStandIn.Instance.Clear();
+        }
+
+        public static string TraceProgram
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TraceProgram.exe"); }
+        }
+
+        /// <summary>
+        /// Sets a catalog, e.g. Catalog("HPSSF_Modules", "&lt;HPSSF_Modules&gt;...").
+        /// </summary>
+        public UpdateServer Catalog(string name, string xml)
+        {
+            _catalogs[name] = xml;
+            return this;
+        }
+
+        /// <summary>
+        /// Builds IXVEVO.SSF.Config.dll from the catalogs and serves it zipped as HPSSFConfig.cab.
+        /// </summary>
+        public UpdateServer Publish()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ssfconfig-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            AssemblyBuilder assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("IXVEVO.SSF.Config"), AssemblyBuilderAccess.Save, dir);
+            ModuleBuilder module = assembly.DefineDynamicModule("IXVEVO.SSF.Config", "IXVEVO.SSF.Config.dll");
+            foreach (KeyValuePair<string, string> catalog in _catalogs)
+            {
+                string name = "IXVEVO.SupportAssistant." + catalog.Key;
+                MemoryStream resources = new MemoryStream();
+                ResourceWriter writer = new ResourceWriter(resources);
+                writer.AddResourceData(name, "text/xml", Encoding.UTF8.GetBytes(catalog.Value));
+                writer.Generate();
+                module.DefineManifestResource(name, new MemoryStream(resources.ToArray()), ResourceAttributes.Public);
+            }
+            assembly.Save("IXVEVO.SSF.Config.dll");
+            Package("HPSSFConfig", "IXVEVO.SSF.Config.dll", File.ReadAllBytes(Path.Combine(dir, "IXVEVO.SSF.Config.dll")));
+            Directory.Delete(dir, true);
+            return this;
+        }
+
+        /// <summary>
+        /// Serves &lt;name&gt;.cab, a zip of the given entries: pairs of entry name and content.
+        /// </summary>
+        public UpdateServer Package(string name, params object[] entries)
+        {
+            WebStandIn.Instance.Serve(BaseUrl + "/" + name + ".cab", Zip(entries));
+            return this;
+        }
+
+        public static byte[] Zip(params object[] entries)
+        {
+            MemoryStream zip = new MemoryStream();
+            using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            {
+                for (int i = 0; i < entries.Length; i += 2)
+                {
+                    using (Stream entry = archive.CreateEntry((string)entries[i]).Open())
+                    {
+                        byte[] content = (byte[])entries[i + 1];
+                        entry.Write(content, 0, content.Length);
+                    }
+                }
+            }
+            return zip.ToArray();
+        }
+
+        /// <summary>
+        /// The trace program, packed as a package's Post/Run program.
+        /// </summary>
+        public static byte[] Installer
+        {
+            get { return File.ReadAllBytes(TraceProgram); }
+        }
+    }
+}
