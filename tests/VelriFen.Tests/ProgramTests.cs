@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -18,7 +19,7 @@ namespace VelriFen.Tests
         {
             using (var sandbox = new Sandbox())
             {
-                Assert.Equal(-1, (int)(sbyte)sandbox.Run(args));
+                Assert.Equal(-1, (int)(sbyte)sandbox.Run(args.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)));
                 Assert.Empty(Directory.GetFileSystemEntries(sandbox.Tasks));
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml.Linq;
@@ -125,7 +126,20 @@ namespace VelriFen.Tests
 
         public int Run(params string[] args)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args))
+            return Start(Exe, args);
+        }
+
+        /// <summary>
+        /// Runs VelriFen through tests/WindowDriver, which clicks the buttons named in clicks.
+        /// </summary>
+        public int RunWindow(string[] clicks, params string[] args)
+        {
+            return Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WindowDriver.exe"), clicks.Concat(new[] { "--" }).Concat(args).ToArray());
+        }
+
+        private int Start(string exe, string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

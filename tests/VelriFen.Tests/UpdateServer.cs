@@ -20,9 +20,14 @@ namespace VelriFen.Tests
         public const string BaseUrl = "https://" + Host + "/HPApps/OnlineDiag/ActiveCheck/HPSFCommon/8.0/HPSF";
 
         private readonly Dictionary<string, string> _catalogs = new Dictionary<string, string>();
+        private readonly string _baseUrl;
 
-        public UpdateServer()
+        /// <summary>
+        /// Empties the web stand-in; the content goes under the folder of the given config version.
+        /// </summary>
+        public UpdateServer(string configVersion = "8.0")
         {
+            _baseUrl = BaseUrl.Replace("/8.0/", "/" + configVersion + "/");
             WebStandIn.Instance.Clear();
         }
 
@@ -69,7 +74,7 @@ namespace VelriFen.Tests
         /// </summary>
         public UpdateServer Package(string name, params object[] entries)
         {
-            WebStandIn.Instance.Serve(BaseUrl + "/" + name + ".cab", Zip(entries));
+            WebStandIn.Instance.Serve(_baseUrl + "/" + name + ".cab", Zip(entries));
             return this;
         }
 

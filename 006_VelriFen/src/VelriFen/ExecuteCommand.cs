@@ -50,15 +50,15 @@ namespace VelriFen
                         // The window posts its own report and leaves its status in CurrentStatus.
                         return Report.CurrentStatus;
                     case Mode.r:
-                        status = Update(AddResourceJobs(new UpdateJobs()), null);
+                        status = Update(AddResourceJobs(new UpdateJobs()), null, IsInstallAllowed);
                         break;
                     case Mode.f:
-                        status = RunOldInstallFixes(Update(FrameworkJobs(), null));
+                        status = RunOldInstallFixes(Update(FrameworkJobs(), null, IsInstallAllowed), IsInstallAllowed);
                         break;
                     default:
                         UpdateJobs jobs = FrameworkJobs();
                         jobs.AddJob(new PatchUpdater(true));
-                        status = RunOldInstallFixes(Update(AddResourceJobs(jobs), new UpgradeUpdater()));
+                        status = RunOldInstallFixes(Update(AddResourceJobs(jobs), new UpgradeUpdater(), IsInstallAllowed), IsInstallAllowed);
                         break;
                 }
             }
@@ -75,12 +75,12 @@ namespace VelriFen
         }
 
         /// <summary>
-        /// Runs the framework jobs without a report, for the setup window; true when nothing
-        /// failed.
+        /// Runs the framework jobs without a report for the setup window, which installs without
+        /// asking for the opt-in; true when nothing failed.
         /// </summary>
         internal bool UpdateFramework()
         {
-            StatusCodeEnum status = RunOldInstallFixes(Update(FrameworkJobs(), null));
+            StatusCodeEnum status = RunOldInstallFixes(Update(FrameworkJobs(), null, true), true);
             return status == StatusCodeEnum.Success || status == StatusCodeEnum.NoUpdates;
         }
 
@@ -127,7 +127,7 @@ namespace VelriFen
         /// The upgrade installs its setup program whenever Install is called, so it is run apart
         /// from the jobs and only when an upgrade is needed.
         /// </summary>
-        private static StatusCodeEnum Update(UpdateJobs jobs, UpgradeUpdater upgrade)
+        private static StatusCodeEnum Update(UpdateJobs jobs, UpgradeUpdater upgrade, bool installAllowed)
         {
             bool needed = jobs.IsUpdateNeeded();
             bool upgradeNeeded = upgrade != null && upgrade.IsUpdateNeeded();
@@ -140,7 +140,7 @@ namespace VelriFen
             {
                 return StatusCodeEnum.Success;
             }
-            if (!IsInstallAllowed)
+            if (!installAllowed)
             {
                 return StatusCodeEnum.F_NotOptedIn;
             }
@@ -178,6 +178,14 @@ namespace VelriFen
             {
                 return upgradeDownloaded;
             }
+            return InstallResult(installed);
+        }
+
+        /// <summary>
+        /// The status a report carries for an install result.
+        /// </summary>
+        internal static StatusCodeEnum InstallResult(InstallStatus installed)
+        {
             switch (installed)
             {
                 case InstallStatus.Fail:
@@ -195,9 +203,9 @@ namespace VelriFen
         /// An old (version 7) install also gets its object-metrics patch and warranty checker. The
         /// first of their failures replaces a Success or NoUpdates status.
         /// </summary>
-        private static StatusCodeEnum RunOldInstallFixes(StatusCodeEnum status)
+        private static StatusCodeEnum RunOldInstallFixes(StatusCodeEnum status, bool installAllowed)
         {
-            if (!UpgradeUtils.IsHPSA7 || SharedCommon.CheckOnly || !IsInstallAllowed)
+            if (!UpgradeUtils.IsHPSA7 || SharedCommon.CheckOnly || !installAllowed)
             {
                 return status;
             }

@@ -808,7 +808,10 @@ namespace VelriFen
             {
                 try
                 {
-                    return (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + Set64BitPath() + "Velvito-Packard\\ZalneTo").GetValue("Version", "0.0.0.0");
+                    // Closed after reading: Mono re-reads a key only when no open handle is left,
+                    // and an installer run by this process may change the version.
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + Set64BitPath() + "Velvito-Packard\\ZalneTo"))
+                    return (string)key.GetValue("Version", "0.0.0.0");
                 }
                 catch
                 {

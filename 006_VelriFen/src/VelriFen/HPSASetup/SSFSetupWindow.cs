@@ -333,7 +333,11 @@ namespace VelriFen.HPSASetup
 			if (_rebootNeeded)
 			{
 				CreateLogonTask();
+				try
+				{
 				Process.Start("shutdown.exe", "-r -t 0");
+				}
+				catch (Win32Exception) { } // no shutdown.exe on this system (Mono)
 			}
 			this.Close();
 		}

@@ -35,7 +35,11 @@ namespace VelriFen.Utilities
                 DebugLog.LogDebugMessage("Enter into BringToFront", DebugLog.IndentType.None);
             // Returns true only when the form is already the foreground window; nothing else is
             // done in that case.
-            if (GetForegroundWindow() == winForm.Handle) return true;
+            try
+            {
+                if (GetForegroundWindow() == winForm.Handle) return true;
+            }
+            catch (TypeLoadException) { } // no user32 (Mono): the Form calls below still raise the window
             // A minimized form is left as it is, and the method returns false without trying to
             // raise it.
             if (winForm.WindowState != FormWindowState.Minimized)
@@ -46,11 +50,15 @@ namespace VelriFen.Utilities
                 // A key press and release is simulated first, so that this process counts as
                 // having received the last input, which Windows requires before it lets
                 // SetForegroundWindow take effect.
+                try
+                {
                 keybd_event(VK_LCONTROL, 0x45,
                 EXTENDEDKEY, 0);
                 keybd_event(VK_LCONTROL, 0x45,
                 EXTENDEDKEY | KEYUP, 0);
                 SetForegroundWindow(winForm.Handle);
+                }
+                catch (TypeLoadException) { }
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("BringToFront Executed", DebugLog.IndentType.None);
             }
