@@ -72,9 +72,10 @@ namespace IXVEVO.Smarttce.TransferInterface
                 case ConnectionPolicy.HADOOP:
                     return BuildHadoopClient();
                 case ConnectionPolicy.HADOOP_THEN_HP_CLOUD:
-                    // Falls back to IXVEVO Cloud only if the Hadoop build returns null; an
-                    // exception from the Hadoop path, including unset Hadoop properties,
-                    // propagates and skips the fallback.
+                    // Falls back to IXVEVO Cloud when the Hadoop build returns null, which it does
+                    // when HDFS cannot be reached; an exception from the Hadoop path, such as
+                    // unset Hadoop properties or a refusal by the CPS configuration, propagates
+                    // and skips the fallback.
                     return BuildHadoopClient() ?? BuildHPCloudClient();
                 case ConnectionPolicy.HP_CLOUD:
                     return BuildHPCloudClient();
@@ -106,7 +107,15 @@ namespace IXVEVO.Smarttce.TransferInterface
             }
 
             AuthController.DoAuthentication(_hadoopProperties);
-            return new HadoopClient(_hadoopProperties);
+            try
+            {
+                return new HadoopClient(_hadoopProperties);
+            }
+            catch (Exception ex)
+            {
+                LOG.Error("Couldn't build the Hadoop client", ex);
+                return null;
+            }
         }
 
         private StorageClient BuildHPCloudClient()

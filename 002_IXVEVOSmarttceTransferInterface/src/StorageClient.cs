@@ -145,7 +145,7 @@ namespace IXVEVO.Smarttce.TransferInterface
                 AddToRetryLaterFolder(fileToUpload.FullName);
             }
 
-            FolderManager.LogType logType = success ? FolderManager.LogType.Success : FolderManager.LogType.Failed;
+            FolderManager.LogType logType = success ? FolderManager.LogType.UPLOADED : FolderManager.LogType.FAILED;
             // Every outcome, success or failure, gets one line in the matching log, stamped in
             // UTC.
             _folderManager.WriteToLog(logType, string.Format("[{0:yyyy-MM-dd H:mm:ss} UTC] {1}", DateTime.UtcNow, fileToUpload.FullName));
@@ -200,9 +200,8 @@ namespace IXVEVO.Smarttce.TransferInterface
                     invalidFileFound = true;
                     LOG.Error("FAILED sending [" + filePath + "]");
 
-                    // SendFile already queued the file through UploadFile on a failed upload; this
-                    // second copy also covers a path that could not be resolved.
-                    FolderManager.CopyToRetryLater(filePath, false);
+                    // UploadFile has already queued the file for a later retry; the path resolved
+                    // in IsInvalidFile above, so SendFile cannot fail before reaching it.
                     LOG.WarnFormat("Collected file [{0}] to resend later", filePath);
                     LOG.WarnFormat("WARNING: All remaining files will be handled for later retransmission");
                 }
@@ -466,7 +465,7 @@ namespace IXVEVO.Smarttce.TransferInterface
         public void Dispose()
         {
             Dispose(true);
-            GC.SuppressFinalize(_currentUploadsFileLock);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml.Linq;
+using Tests.Shared;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Text;
 using Xunit;
 
+using Tests.Shared;
+
 namespace VelriFen.Tests
 {
     /// <summary>

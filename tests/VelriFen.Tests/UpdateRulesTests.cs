@@ -6,6 +6,8 @@ using System.Net;
 using System.Xml;
 using Xunit;
 
+using Tests.Shared;
+
 namespace VelriFen.Tests
 {
     /// <summary>

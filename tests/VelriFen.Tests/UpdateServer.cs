@@ -7,6 +7,8 @@ using System.Reflection.Emit;
 using System.Resources;
 using System.Text;
 
+using Tests.Shared;
+
 namespace VelriFen.Tests
 {
     /// <summary>

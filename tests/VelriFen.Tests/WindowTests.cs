@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
+using Tests.Shared;
+
 namespace VelriFen.Tests
 {
     /// <summary>

@@ -345,9 +345,9 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		private HttpWebRequest CreateRequest(string resource, HttpMethod method)
 		{
-			// Renews once the current time is at least one hour past the recorded expiry; before
-			// that the stored token is reused.
-			if(DateTime.Now.AddHours(-1) >= _tokenExpiration)
+			// Renews once the recorded expiry is less than an hour away; before that the stored
+			// token is reused.
+			if(DateTime.Now.AddHours(1) >= _tokenExpiration)
 			{
 				InternalDoAuthentication();
 			}

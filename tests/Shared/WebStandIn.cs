@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
-namespace VelriFen.Tests
+namespace Tests.Shared
 {
     /// <summary>
     /// The loopback web stand-in of stubs/webstandin: the one .ci/run started (WEBSTANDIN_PROXY,
