@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using IXVEVO.SupportFramework.Common.Security;
 
 
 namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade

@@ -13,13 +13,14 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
     public class PathHelper
     {
         /// <summary>
-        /// Joins the given parts with "/", dropping empty parts and the slashes and backslashes inside them.
+        /// Joins the given parts with "/", dropping empty parts and the slashes and backslashes inside them;
+        /// a first part starting with "/" (an absolute Unix path) keeps that leading "/".
         /// </summary>
         /// <param name="list">The path parts.</param>
         /// <returns>The combined path.</returns>
         public static string Combine(params string[] list)
         {
-            string result = "";
+            string result = list != null && list.Length > 0 && list[0] != null && list[0].StartsWith("/") ? "/" : "";
             // The capturing groups make Regex.Split return the separators as items too, which is
             // why the loop filters out backslash and slash tokens as well as empty ones.
             string pattern = @"(\\)|(/)";

@@ -199,10 +199,11 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                 // Use the standard function to write the registry
                 try
                 {
-                    // The plain API is used only from a 32-bit process, where it already writes to
-                    // the 32-bit view, and CreateSubKey creates any missing keys; a 64-bit process
-                    // always takes the WOW64 branch below.
-                    if (IntPtr.Size == 4)
+                    // The plain API is used from a 32-bit process, where it already writes to the
+                    // 32-bit view, and on Unix, which has no advapi32 and no registry views;
+                    // CreateSubKey creates any missing keys. A 64-bit Windows process always takes
+                    // the WOW64 branch below.
+                    if (IntPtr.Size == 4 || Environment.OSVersion.Platform == PlatformID.Unix)
                     {
                         // The value name is upper-cased, so timestamp is stored as TIMESTAMP;
                         // registry value names are case-insensitive, so ReadReg still finds it.

@@ -33,11 +33,13 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
         }
         public void Detect()
         {
+            bool locked = false;
             try
             {
                 // Only one run is allowed at a time; a second caller logs and returns without
                 // raising DetectCompleted.
-                if (SemHelper.Lock(ACLMConstants.ACLMRunningSemFileConstant))
+                locked = SemHelper.Lock(ACLMConstants.ACLMRunningSemFileConstant);
+                if (locked)
                 {
                     DetectThread dt = new DetectThread(this);
                     dt.ThreadProc();
@@ -49,9 +51,12 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
             }
             finally
             {
-                // The unlock runs even when this call did not get the lock, so a rejected second
-                // caller also releases the running flag.
-                SemHelper.UnLock(ACLMConstants.ACLMRunningSemFileConstant);
+                // Only the caller that got the lock releases it, so a rejected second caller
+                // leaves the running job's lock in place.
+                if (locked)
+                {
+                    SemHelper.UnLock(ACLMConstants.ACLMRunningSemFileConstant);
+                }
             }
         }
     }
@@ -284,9 +289,8 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
                     XmlNodeList nodelist = doc2.SelectNodes("/EXCLUSIONLIST/*");
                     for (int i = 0; i < nodelist.Count; i++)
                     {
-                        // Appending a node from another document moves it; the nodes are not
-                        // imported into the first document.
-                        root1.AppendChild(nodelist[i]);
+                        // A node of another document must be imported before it can be appended.
+                        root1.AppendChild(doc1.ImportNode(nodelist[i], true));
                     }
                 }
                 if (modified)
@@ -351,12 +355,17 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
         {
             try
             {
-                if (!HPDObjResultFileBackupList.Contains(resultFileName) && File.Exists(resultFileName))
+                // A path counts as seen even when no file is there yet, so a later cycle appending
+                // to it keeps what an earlier cycle of this run wrote.
+                if (!HPDObjResultFileBackupList.Contains(resultFileName))
                 {
-                    BackupFileToTempDir(resultFileName);
-                    // The result is deleted after the backup so issue detection starts with an
-                    // empty output file.
-                    File.Delete(resultFileName);
+                    if (File.Exists(resultFileName))
+                    {
+                        BackupFileToTempDir(resultFileName);
+                        // The result is deleted after the backup so issue detection starts with an
+                        // empty output file.
+                        File.Delete(resultFileName);
+                    }
                     HPDObjResultFileBackupList.Add(resultFileName);
                 }
             }

@@ -1,0 +1,114 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using IXVEVO.ActiveCheckLocalMode.Ccl;
+using IXVEVO.ActiveCheckLocalMode.DetectEngine;
+using IXVEVO.ActiveCheckLocalMode.ServiceFacade;
+using Microsoft.Win32;
+using Xunit;
+
+namespace AclmEngine.Tests
+{
+    /// <summary>
+    /// DetectManager.Detect on the sample ACLM home with the stand-in hpasset and hpdobject.
+    /// </summary>
+    public class DetectTests
+    {
+        private readonly List<int> _progress = new List<int>();
+        private ACLMCompletedEventArgs _completed;
+
+        public DetectTests()
+        {
+            AclmHome.Reset();
+        }
+
+        private void Detect()
+        {
+            DetectManager manager = new DetectManager();
+            manager.DetectProgressChanged += (s, e) => _progress.Add(e.ProgressPercentage);
+            manager.DetectCompleted += (s, e) => _completed = e;
+            manager.Detect();
+        }
+
+        private static string[] Issues()
+        {
+            return XElement.Load(AclmHome.PathOf("IssueResult.xml")).Elements("ISSUE").Select(i => (string)i.Attribute("ID")).ToArray();
+        }
+
+        [Fact]
+        public void DetectRunsTheCyclesAndWritesIssueResult()
+        {
+            File.WriteAllText(AclmHome.PathOf("FilteredObjects.xml"), "<EXCLUSIONLIST><OBJECT ID=\"A\"/></EXCLUSIONLIST>");
+            File.WriteAllText(AclmHome.PathOf("ExclusionList.xml"), "<EXCLUSIONLIST><OBJECT ID=\"B\"/></EXCLUSIONLIST>");
+
+            Detect();
+
+            Assert.Equal(new[] { 0, 0, 50, 50, 100, 100 }, _progress);
+            Assert.Null(_completed.Error);
+            Assert.False(_completed.Cancelled);
+            // The second cycle appended to what the first wrote.
+            Assert.Equal(new[] { "ACLM-1001", "ACLM-1002", "ACLM-2001" }, Issues());
+            Assert.Equal("3", (string)XElement.Load(AclmHome.PathOf("IssueResult.xml")).Attribute("Detected"));
+            Assert.Equal("Velvito-Calmelix", XmlHelper.GetValue(AclmHome.PathOf("Inventory.xml"), "Win32_ComputerSystem", "Manufacturer"));
+            Assert.False(File.Exists(AclmHome.PathOf("ProductLine.xml")));
+            Assert.Equal(2, XElement.Load(AclmHome.PathOf("ExclusionData.xml")).Elements("OBJECT").Count());
+            using (RegistryKey metrics = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Velvito-Calmelix\CPSS8\ActiveCheck"))
+            {
+                Assert.Equal("896D", metrics.GetValue("SYSID"));
+                Assert.Equal("64-bit", metrics.GetValue("ARCHITECTURE"));
+            }
+
+            // Analysis step 10 keeps the product line cycle.
+            AclmHome.SetValue(@"SOFTWARE\MellaDor\HPActiveSupport\HPSF\Progress", "AnalysisStep", "10");
+            _progress.Clear();
+            Detect();
+            Assert.Equal(new[] { 0, 0, 33, 33, 66, 66, 100, 100 }, _progress);
+            Assert.True(File.Exists(AclmHome.PathOf("ProductLine.xml")));
+        }
+
+        [Fact]
+        public void CancelBeforeTheRunKeepsEarlierResults()
+        {
+            File.WriteAllText(AclmHome.PathOf("IssueResult.xml"), "<ISSUERESULT Detected=\"1\"><ISSUE ID=\"OLD\"/></ISSUERESULT>");
+            AclmHome.SetValue(@"SOFTWARE\MellaDor\CPSS8\ActiveCheck", "Cancel", "True");
+
+            Detect();
+
+            Assert.True(_completed.Cancelled);
+            Assert.Null(_completed.Error);
+            Assert.Empty(_progress);
+            Assert.Equal(new[] { "OLD" }, Issues());
+        }
+
+        [Fact]
+        public void UnsignedDetectionToolIsRefused()
+        {
+            File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "TraceProgram.exe"), AclmHome.PathOf("hpdobject.exe"), true);
+
+            Detect();
+
+            Assert.IsType<HPDObjectFailedException>(_completed.Error);
+            Assert.False(File.Exists(AclmHome.PathOf("IssueResult.xml")));
+        }
+
+        [Fact]
+        public void RunLockKeepsOutSecondCallerWithoutReleasingIt()
+        {
+            Assert.True(SemHelper.Lock(ACLMConstants.ACLMRunningSemFileConstant));
+            try
+            {
+                Detect();
+                Assert.Null(_completed);
+                Assert.Empty(_progress);
+                Assert.False(SemHelper.Lock(ACLMConstants.ACLMRunningSemFileConstant));
+            }
+            finally
+            {
+                SemHelper.UnLock(ACLMConstants.ACLMRunningSemFileConstant);
+            }
+            Assert.True(SemHelper.Lock(ACLMConstants.ACLMRunningSemFileConstant));
+            SemHelper.UnLock(ACLMConstants.ACLMRunningSemFileConstant);
+        }
+    }
+}
