@@ -20,6 +20,28 @@ namespace IXVEVO.SSF.Controllers.ProductDetection
             return Param.GetKey();
         }
 
+        public override void Run()
+        {
+            bool inProgress = IsScanInProgress();
+            if (inProgress && !Param.Force)
+            {
+                return;
+            }
+
+            if (inProgress && DebugLog.IsDebug)
+            {
+                DebugLog.LogDebugMessage(String.Format("Forcing new device detection that is already running for key: {0}\n You should only do this if you are sure that the scan has stopped scanning.", Key));
+            }
+
+            _deviceDetector = DeviceDetectionUtility.InstantiateDeviceDetection(Param);
+            _deviceDetector.DetectionProgress += new Detection.DeviceDetectionProgressEventHandler(DeviceDetectionProgress);
+            _deviceDetector.DetectionCompleted += new Detection.DeviceDetectionCompletedEventHandler(DeviceDetectionCompleted);
+            _deviceDetector.DetectionError += new Detection.DeviceDetectionErrorEventHandler(DeviceDetectionError);
+
+            ResetResults(DateTime.UtcNow, "Starting Scan...");
+            _deviceDetector.StartDetection();
+        }
+
         private void DeviceDetectionCompleted(object results)
         {
             try

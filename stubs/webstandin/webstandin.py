@@ -112,6 +112,9 @@ class Server(socketserver.ThreadingTCPServer):
     daemon_threads = True
     allow_reuse_address = True
 
+    def handle_error(self, request, client_address):
+        pass  # a client that drops a connection (e.g. refusing the certificate) is not an error here
+
 
 def main():
     global ARGS

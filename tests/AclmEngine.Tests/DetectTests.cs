@@ -6,7 +6,10 @@ using IXVEVO.ActiveCheckLocalMode.Ccl;
 using IXVEVO.ActiveCheckLocalMode.DetectEngine;
 using IXVEVO.ActiveCheckLocalMode.ServiceFacade;
 using Microsoft.Win32;
+using Tests.Shared;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AclmEngine.Tests
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using IXVEVO.ActiveCheckLocalMode.Ccl;
 using IXVEVO.ActiveCheckLocalMode.ServiceFacade;
 using IXVEVO.ActiveCheckLocalMode.SharedObjects;
+using Tests.Shared;
 using Xunit;
 
 namespace AclmEngine.Tests

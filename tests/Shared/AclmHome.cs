@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using Microsoft.Win32;
 
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
-namespace AclmEngine.Tests
+namespace Tests.Shared
 {
     /// <summary>
     /// One ACLM home for this test run: a copy of 003's sample home with the signed stand-in tools,
