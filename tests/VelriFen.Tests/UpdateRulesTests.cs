@@ -16,6 +16,16 @@ namespace VelriFen.Tests
     /// </summary>
     public class UpdateRulesTests
     {
+        static UpdateRulesTests()
+        {
+            // The report reads the registry in this process: keep Mono's registry in a folder of
+            // this run when the test command did not choose one.
+            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
+            {
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid().ToString("N")));
+            }
+        }
+
         private sealed class Probe : UpdateBase
         {
             public Probe(string rootFolder)
