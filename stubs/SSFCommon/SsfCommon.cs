@@ -164,14 +164,18 @@ namespace IXVEVO.SSF.Common
 
         protected void SetResults(int percent, DateTime time, object result)
         {
-            ScanResult scan = _cache.Get(Key);
-            _cache.Set(Key, new ScanResult { Percent = percent, StartTime = scan == null ? time : scan.StartTime, LastUpdateTime = time, Result = result });
+            Store(percent, time, result, null);
         }
 
         protected void SetResults(int percent, DateTime time, Exception error)
         {
+            Store(percent, time, null, error);
+        }
+
+        private void Store(int percent, DateTime time, object result, Exception error)
+        {
             ScanResult scan = _cache.Get(Key);
-            _cache.Set(Key, new ScanResult { Percent = percent, StartTime = scan == null ? time : scan.StartTime, LastUpdateTime = time, Error = error });
+            _cache.Set(Key, new ScanResult { Percent = percent, StartTime = scan == null ? time : scan.StartTime, LastUpdateTime = time, Result = result, Error = error });
         }
 
         private static T Bind(string prodParams)

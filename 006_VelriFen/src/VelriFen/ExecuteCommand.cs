@@ -53,12 +53,13 @@ namespace VelriFen
                         status = Update(AddResourceJobs(new UpdateJobs()), null, IsInstallAllowed);
                         break;
                     case Mode.f:
-                        status = RunOldInstallFixes(Update(FrameworkJobs(), null, IsInstallAllowed), IsInstallAllowed);
+                        status = FrameworkUpdate(IsInstallAllowed);
                         break;
                     default:
+                        bool installAllowed = IsInstallAllowed;
                         UpdateJobs jobs = FrameworkJobs();
                         jobs.AddJob(new PatchUpdater(true));
-                        status = RunOldInstallFixes(Update(AddResourceJobs(jobs), new UpgradeUpdater(), IsInstallAllowed), IsInstallAllowed);
+                        status = RunOldInstallFixes(Update(AddResourceJobs(jobs), new UpgradeUpdater(), installAllowed), installAllowed);
                         break;
                 }
             }
@@ -80,8 +81,13 @@ namespace VelriFen
         /// </summary>
         internal bool UpdateFramework()
         {
-            StatusCodeEnum status = RunOldInstallFixes(Update(FrameworkJobs(), null, true), true);
+            StatusCodeEnum status = FrameworkUpdate(true);
             return status == StatusCodeEnum.Success || status == StatusCodeEnum.NoUpdates;
+        }
+
+        private static StatusCodeEnum FrameworkUpdate(bool installAllowed)
+        {
+            return RunOldInstallFixes(Update(FrameworkJobs(), null, installAllowed), installAllowed);
         }
 
         /// <summary>

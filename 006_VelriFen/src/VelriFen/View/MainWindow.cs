@@ -80,7 +80,6 @@ namespace VelriFen.View
 
         private void CheckCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            _worker.RunWorkerCompleted -= CheckCompleted;
             if (_finished)
             {
                 return;
