@@ -29,14 +29,8 @@ namespace Tests.Shared
             Log = Path.Combine(dir, "requests.log");
             CA = Path.Combine(dir, "state", "ca.pem");
             Directory.CreateDirectory(Root);
-            ProcessStartInfo start = new ProcessStartInfo("python3", string.Format("\"{0}\" --root \"{1}\" --state \"{2}\" --log \"{3}\"",
-                Path.Combine(RepositoryRoot, "stubs", "webstandin", "webstandin.py"), Root, Path.Combine(dir, "state"), Log))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            Process server = Process.Start(start);
-            Proxy = "http://127.0.0.1:" + server.StandardOutput.ReadLine();
+            Process server = StartStandIn("webstandin/webstandin.py", string.Format("--root \"{0}\" --state \"{1}\" --log \"{2}\"",
+                Root, Path.Combine(dir, "state"), Log), out Proxy);
             EventHandler end = (s, e) =>
             {
                 if (!server.HasExited) server.Kill();
@@ -44,6 +38,21 @@ namespace Tests.Shared
             };
             AppDomain.CurrentDomain.DomainUnload += end;
             AppDomain.CurrentDomain.ProcessExit += end;
+        }
+
+        /// <summary>
+        /// Starts the Python stand-in stubs/script with the arguments; url is the loopback address
+        /// of the port it prints first.
+        /// </summary>
+        public static Process StartStandIn(string script, string arguments, out string url)
+        {
+            Process server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(RepositoryRoot, "stubs", script) + "\" " + arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            url = "http://127.0.0.1:" + server.StandardOutput.ReadLine();
+            return server;
         }
 
         public static string RepositoryRoot

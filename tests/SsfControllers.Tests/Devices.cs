@@ -25,13 +25,9 @@ namespace SsfControllers.Tests
             Write("sys/bus/usb/devices/1-2", "idVendor=046d", "idProduct=c52b", "product=Unifying Receiver", "serial=0A1B2C");
             Environment.SetEnvironmentVariable("DETECTION_ROOT", Root);
 
-            Process pids = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --log \"{1}\"",
-                Path.Combine(WebStandIn.RepositoryRoot, "stubs/pidsstandin/pids_standin.py"), PidsLog))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            });
-            Environment.SetEnvironmentVariable("ProductIdentificationServiceBaseUri", "http://127.0.0.1:" + pids.StandardOutput.ReadLine() + "/pids");
+            string url;
+            Process pids = WebStandIn.StartStandIn("pidsstandin/pids_standin.py", "--log \"" + PidsLog + "\"", out url);
+            Environment.SetEnvironmentVariable("ProductIdentificationServiceBaseUri", url + "/pids");
             EventHandler end = (s, e) => { if (!pids.HasExited) pids.Kill(); };
             AppDomain.CurrentDomain.DomainUnload += end;
             AppDomain.CurrentDomain.ProcessExit += end;

@@ -22,13 +22,8 @@ namespace TransferInterface.Tests
         {
             Directory.CreateDirectory(Path.Combine(Data, "hdfs/smarttce/reports"));
             Directory.CreateDirectory(Path.Combine(Data, "swift/reports"));
-            _server = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --data \"{1}\" --log \"{2}\" --token-minutes {3}",
-                Path.Combine(WebStandIn.RepositoryRoot, "stubs/storagestandin/storage_standin.py"), Data, Log, tokenMinutes))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            });
-            Url = "http://127.0.0.1:" + _server.StandardOutput.ReadLine();
+            _server = WebStandIn.StartStandIn("storagestandin/storage_standin.py",
+                string.Format("--data \"{0}\" --log \"{1}\" --token-minutes {2}", Data, Log, tokenMinutes), out Url);
         }
 
         public string Data { get { return Path.Combine(Root, "data"); } }
