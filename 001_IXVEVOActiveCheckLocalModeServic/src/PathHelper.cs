@@ -42,10 +42,12 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                                 && string.Compare(s, "/") != 0
                                 && !string.IsNullOrEmpty(s))
                             {
-                                // A separator is added only between kept pieces, so leading and
-                                // trailing slashes vanish. C:\Tools\ and x.exe give
-                                // C:/Tools/x.exe, a UNC path \\server\share gives server/share,
-                                // and a null list or only empty parts give an empty string.
+                                // A separator is added only between kept pieces, so trailing
+                                // slashes vanish, and leading ones too but for the "/" a Unix
+                                // path keeps. C:\Tools\ and x.exe give C:/Tools/x.exe, a UNC
+                                // path \\server\share gives server/share, /opt/ and x.exe give
+                                // /opt/x.exe, and a null list or only empty parts give an empty
+                                // string.
                                 if (first)
                                 {
                                     result += s;

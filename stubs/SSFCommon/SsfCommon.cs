@@ -122,14 +122,11 @@ namespace IXVEVO.SSF.Common
         protected Controller(string prodParams, ICache<ScanResult> cache, HttpListenerRequest request)
         {
             _cache = cache;
-            Request = request;
             Param = Bind(prodParams);
             MaxTimeBetweenResults = TimeSpan.FromMinutes(5);
         }
 
         public T Param { get; private set; }
-
-        public HttpListenerRequest Request { get; private set; }
 
         /// <summary>
         /// A scan that has not reported for longer than this counts as dead.

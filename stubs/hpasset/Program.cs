@@ -7,9 +7,10 @@
  *                                    <HPAssetLite><Class><Property>value</Property>...</Class>...,
  *                                    then records the time under
  *                                    HKLM\SOFTWARE\Velvito-Calmelix\CPSS8\HPAsset "timestamp".
- * The facts come from the DMI folder HPASSET_DMI_ROOT names (default /sys/class/dmi/id) and the
- * processor. An ini file's [Classes] section lists the classes a cycle collects; without one,
- * all are collected. Backslashes in paths are read as folder separators.
+ * The facts the facade reads come from the DMI folder HPASSET_DMI_ROOT names (default
+ * /sys/class/dmi/id) and the processor's architecture. An ini file's [Classes] section lists the
+ * classes a cycle collects; without one, all are collected. Backslashes in paths are read as
+ * folder separators.
  */
 using System;
 using System.Collections.Generic;
@@ -74,15 +75,11 @@ internal static class Program
     {
         string dmi = Environment.GetEnvironmentVariable("HPASSET_DMI_ROOT") ?? "/sys/class/dmi/id";
         Func<string, string> read = name => File.Exists(Path.Combine(dmi, name)) ? File.ReadAllText(Path.Combine(dmi, name)).Trim() : string.Empty;
-        string cpu = File.Exists("/proc/cpuinfo") ? File.ReadAllLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("model name")) : null;
         yield return Tuple.Create("Win32_ComputerSystem", "Manufacturer", read("sys_vendor"));
-        yield return Tuple.Create("Win32_ComputerSystem", "Model", read("product_name"));
         yield return Tuple.Create("HP_ComputerSystem", "Family", read("product_family"));
         yield return Tuple.Create("HP_ComputerSystem", "SystemID", read("product_sku"));
         yield return Tuple.Create("Win32_BaseBoard", "Product", read("board_name"));
-        yield return Tuple.Create("Win32_BIOS", "Version", read("bios_version"));
         yield return Tuple.Create("Win32_SystemEnclosure", "ChassisTypes", read("chassis_type"));
         yield return Tuple.Create("Win32_Processor", "Architecture", Environment.Is64BitOperatingSystem ? "x64" : "x86");
-        yield return Tuple.Create("Win32_Processor", "Name", cpu == null ? string.Empty : cpu.Substring(cpu.IndexOf(':') + 1).Trim());
     }
 }

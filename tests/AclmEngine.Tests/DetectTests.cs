@@ -58,7 +58,7 @@ namespace AclmEngine.Tests
             Assert.Equal(2, XElement.Load(AclmHome.PathOf("ExclusionData.xml")).Elements("OBJECT").Count());
             using (RegistryKey metrics = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Velvito-Calmelix\CPSS8\ActiveCheck"))
             {
-                Assert.Equal("896D", metrics.GetValue("SYSID"));
+                Assert.Equal("V896D", metrics.GetValue("SYSID"));
                 Assert.Equal("64-bit", metrics.GetValue("ARCHITECTURE"));
             }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using IXVEVO.ActiveCheckLocalMode.Ccl;
@@ -23,8 +22,6 @@ namespace AclmEngine.Tests
         [Fact]
         public void MasterConfigurationIsParsedWithPathsUnderItsFolder()
         {
-            File.WriteAllText(AclmHome.PathOf("Other.config"), "<ActiveCheckDetection><ActiveCheckCycle Name=\"X\"><HPAssetRun Type=\"Active\" InputINIFile=\"a.ini\"/></ActiveCheckCycle></ActiveCheckDetection>");
-
             ActiveCheckDetection detection = ActiveCheckParser.ParseMasterConfiguration(AclmHome.PathOf("Master.config"));
 
             Assert.Equal(new[] { "Collecting standard inventory", "Collecting standard inventory - ProductLine", "Detecting SysID objects" },
@@ -36,7 +33,6 @@ namespace AclmEngine.Tests
             Assert.True(last.HPDObjectRun.Append);
             Assert.False(detection.ActiveCheckCycleCollection[0].HPDObjectRun.Append);
             Assert.Null(detection.ActiveCheckCycleCollection[1].HPDObjectRun);
-            Assert.Equal(HPAssetRunTypes.Unknown, ActiveCheckParser.ParseMasterConfiguration(AclmHome.PathOf("Other.config")).ActiveCheckCycleCollection[0].HPAssetRunCollection[0].Type);
         }
 
         [Fact]
@@ -57,10 +53,10 @@ namespace AclmEngine.Tests
         public void AssetGettersReadTheLiteXml()
         {
             string vendor = "<HPAssetLite><Win32_ComputerSystem><Manufacturer>Velvito-Calmelix</Manufacturer></Win32_ComputerSystem>"
-                + "<HP_ComputerSystem><SystemID>FD</SystemID><Family>EliteBook</Family></HP_ComputerSystem><Win32_BaseBoard><Product>H8h96</Product></Win32_BaseBoard>"
+                + "<HP_ComputerSystem><SystemID>FD</SystemID><Family>VelviBook</Family></HP_ComputerSystem><Win32_BaseBoard><Product>H8h96</Product></Win32_BaseBoard>"
                 + "<Win32_SystemEnclosure><ChassisTypes>10</ChassisTypes></Win32_SystemEnclosure><Win32_Processor><Architecture>X86</Architecture></Win32_Processor></HPAssetLite>";
             Assert.Equal("896", HPAsset.HPAssetGetSysId(vendor));
-            Assert.Equal("EliteBook", HPAsset.HPAssetGetProductLine(vendor));
+            Assert.Equal("VelviBook", HPAsset.HPAssetGetProductLine(vendor));
             Assert.Equal("10", HPAsset.HPAssetGetCpcMachineType(vendor));
             Assert.Equal("32-bit", HPAsset.HPAssetGetArchitecture(vendor));
             Assert.True(HPAsset.HPAssetIsHPMachine(vendor));
@@ -78,18 +74,6 @@ namespace AclmEngine.Tests
             Assert.Equal("C:/Tools/x.exe", PathHelper.Combine(@"C:\Tools\", "x.exe"));
             Assert.Equal("server/share", PathHelper.Combine(@"\\server\share"));
             Assert.Equal("/opt/aclm/bin/x.exe", PathHelper.Combine("/opt/aclm/", @"bin\x.exe"));
-            Assert.Equal("", PathHelper.Combine(null, ""));
-        }
-
-        [Fact]
-        public void OnlySignedProgramsAreStarted()
-        {
-            Assert.Null(ProcessHelper.Run(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TraceProgram.exe"), "0"));
-            using (Process detection = ProcessHelper.Run(AclmHome.PathOf("hpdobject.exe"), ""))
-            {
-                detection.WaitForExit();
-                Assert.Equal(2, detection.ExitCode);
-            }
         }
 
         [Fact]

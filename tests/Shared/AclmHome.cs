@@ -22,7 +22,7 @@ namespace Tests.Shared
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("HPASSET_DMI_ROOT", Path.Combine(Root, "dmi"));
             Directory.CreateDirectory(Path.Combine(Root, "dmi"));
-            foreach (var fact in new[] { "sys_vendor=Velvito-Calmelix", "product_family=103C_5336AN EliteBook", "product_sku=fd", "board_name=H896D", "chassis_type=10" })
+            foreach (var fact in new[] { "sys_vendor=Velvito-Calmelix", "product_family=VelviBook", "product_sku=fd", "board_name=V896D", "chassis_type=10" })
             {
                 File.WriteAllText(Path.Combine(Root, "dmi", fact.Split('=')[0]), fact.Split('=')[1] + "\n");
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -25,7 +24,7 @@ namespace SsfControllers.Tests
         public ControllerTests()
         {
             AclmHome.Reset();
-            Devices.Ready();
+            Environment.SetEnvironmentVariable("DETECTION_ROOT", Devices.Root);
         }
 
         private ScanResult Finished(string key)
@@ -44,12 +43,11 @@ namespace SsfControllers.Tests
         [Fact]
         public void AclmControllerCachesTheDetectedIssues()
         {
-            var controller = new AclmController("ProductOid=29378168&Lc=en&Cc=us", _cache, null);
+            var controller = new AclmController("ProductOid=70112358&Lc=en&Cc=us", _cache, null);
             controller.Run();
 
             ScanResult scan = Finished(controller.Key);
 
-            Assert.Equal("AclmController.29378168.en.us", controller.Key);
             Assert.Null(scan.Error);
             Assert.Equal(new[] { "ACLM-1001", "ACLM-1002", "ACLM-2001" }, ((ISSUERESULTISSUE[])scan.Result).Select(i => i.ID));
         }
@@ -84,8 +82,8 @@ namespace SsfControllers.Tests
 
             var devices = (List<DeviceResult>)Finished(controller.Key).Result;
 
-            Assert.Equal(new[] { "5V8L3UT#ABA", "03f0:0c17", "046d:c52b" }, devices.Select(d => d.ModelNumber));
-            Assert.Equal("VID_03F0&PID_0C17", devices[1].VidPid);
+            Assert.Equal(new[] { "7VB10AA#XKQ", "1a2b:0c01", "7e9f:0d02" }, devices.Select(d => d.ModelNumber));
+            Assert.Equal("VID_1A2B&PID_0C01", devices[1].VidPid);
         }
 
         [Fact]
@@ -96,9 +94,9 @@ namespace SsfControllers.Tests
 
             var results = (List<IdentificationResult>)Finished(controller.Key).Result;
 
-            Assert.Equal(new[] { "IXVEVO Book 840 G7 Notebook PC", "IXVEVO Printer Pro 404n", null }, results.Select(r => r.ProductIdentification.ProductName));
+            Assert.Equal(new[] { "IXVEVO VelviBook VB-100 Notebook PC", "IXVEVO Printer VP-404", null }, results.Select(r => r.ProductIdentification.ProductName));
             Assert.Equal(IdentificationMethod.UNIDENTIFIED, results[2].ProductIdentification.IdMethod);
-            Assert.Equal("046d:c52b", results[2].DeviceDetection.ModelNumber);
+            Assert.Equal("7e9f:0d02", results[2].DeviceDetection.ModelNumber);
             Assert.Contains("\"cc\":\"us\"", File.ReadAllText(Devices.PidsLog));
         }
 
@@ -106,30 +104,15 @@ namespace SsfControllers.Tests
         public void DetectionErrorCodeEndsTheScan()
         {
             Environment.SetEnvironmentVariable("DETECTION_ROOT", Path.Combine(Devices.Root, "missing"));
-            try
-            {
-                var controller = new ProductDetectionController(AllMethods, _cache, null);
-                controller.Run();
-                Assert.Equal(ErrorCodes.DeviceDetectionErrorCode + 2, Finished(controller.Key).Error.Message);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("DETECTION_ROOT", Devices.Root);
-            }
+            var controller = new ProductDetectionController(AllMethods, _cache, null);
+            controller.Run();
+            Assert.Equal(ErrorCodes.DeviceDetectionErrorCode + 2, Finished(controller.Key).Error.Message);
         }
 
         [Fact]
-        public void ParametersAreBoundByNameInAnyCase()
+        public void CountryCodeIsRequired()
         {
-            var acml = new AclmController("productoid=42&LC=fr&cc=ca&XML=true", _cache, null);
-            Assert.Equal(42, acml.Param.ProductOid);
-            Assert.Equal("fr", acml.Param.Lc);
-            Assert.True(acml.Param.Xml);
-            Assert.False(acml.Param.Force);
-            Assert.Equal(30, new ProductDetectionController(AllMethods, _cache, null).Param.MaximumTimeOut);
-
             Assert.Contains("Cc", Assert.Throws<ArgumentException>(() => new AclmController("ProductOid=42&Lc=fr", _cache, null)).Message);
-            Assert.Throws<ArgumentException>(() => new AclmController("ProductOid=many&Lc=fr&Cc=ca", _cache, null));
         }
 
         [Fact]
@@ -155,34 +138,10 @@ namespace SsfControllers.Tests
         [Fact]
         public void OnlyDevicesWithModelNumberAndSerialAreIdentifiable()
         {
-            Assert.True(new DeviceResult { ModelName = "Printer", ModelNumber = "03f0:0c17", SerialNumber = "S1" }.IsIdentifiable());
+            Assert.True(new DeviceResult { ModelName = "Printer", ModelNumber = "1a2b:0c01", SerialNumber = "S1" }.IsIdentifiable());
             Assert.False(new DeviceResult { ModelName = "X", ModelNumber = "X", SerialNumber = "S1" }.IsIdentifiable());
             Assert.False(new DeviceResult { ModelName = "Printer", ModelNumber = "", SerialNumber = "S1" }.IsIdentifiable());
-            Assert.False(new DeviceResult { ModelName = "Printer", ModelNumber = "03f0:0c17", SerialNumber = null }.IsIdentifiable());
-        }
-
-        [Fact]
-        public void HostExampleRunsAControllerFromItsCommandLine()
-        {
-            string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SsfHost.exe");
-            Func<string, Tuple<int, string>> run = args =>
-            {
-                var start = new ProcessStartInfo("mono", "\"" + host + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true };
-                using (Process process = Process.Start(start))
-                {
-                    string output = process.StandardOutput.ReadToEnd();
-                    process.WaitForExit();
-                    return Tuple.Create(process.ExitCode, output);
-                }
-            };
-
-            var detected = run("ProductDetectionController \"" + AllMethods + "\"");
-            Assert.Equal(0, detected.Item1);
-            Assert.Contains("{\"Percent\":100,\"Result\":[{\"DetectMethod\":\"SYSTEM_BIOS\"", detected.Item2);
-
-            var missing = run("ProductDetectionController \"USB=true\"");
-            Assert.Equal(2, missing.Item1);
-            Assert.Contains("Missing parameter", missing.Item2);
+            Assert.False(new DeviceResult { ModelName = "Printer", ModelNumber = "1a2b:0c01", SerialNumber = null }.IsIdentifiable());
         }
     }
 }

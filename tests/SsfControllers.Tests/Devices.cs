@@ -9,8 +9,9 @@ namespace SsfControllers.Tests
 {
     /// <summary>
     /// A device folder for the detection stand-in (DETECTION_ROOT): a computer known to the
-    /// product table, a known USB printer, an unknown USB receiver and a hub; and the PIDS
-    /// stand-in the identification controller is pointed at, for this test run.
+    /// product table, a known USB printer, an unknown USB dongle and a hub; and the PIDS
+    /// stand-in the identification controller is pointed at, for this test run. Each test points
+    /// DETECTION_ROOT at Root, which also makes both.
     /// </summary>
     internal static class Devices
     {
@@ -19,11 +20,10 @@ namespace SsfControllers.Tests
 
         static Devices()
         {
-            Write("sys/class/dmi/id", "product_name=IXVEVO Book 840 G7", "product_sku=5V8L3UT#ABA", "product_serial=5CG1234XYZ");
-            Write("sys/bus/usb/devices/usb1", "idVendor=1d6b", "idProduct=0002", "bDeviceClass=09");
-            Write("sys/bus/usb/devices/1-1", "idVendor=03f0", "idProduct=0c17", "product=Printer Pro 404n", "serial=VNB3R12345");
-            Write("sys/bus/usb/devices/1-2", "idVendor=046d", "idProduct=c52b", "product=Unifying Receiver", "serial=0A1B2C");
-            Environment.SetEnvironmentVariable("DETECTION_ROOT", Root);
+            Write("sys/class/dmi/id", "product_name=IXVEVO VelviBook VB-100", "product_sku=7VB10AA#XKQ", "product_serial=VX9Q07ZK21");
+            Write("sys/bus/usb/devices/usb1", "idVendor=1a2b", "idProduct=0001", "bDeviceClass=09");
+            Write("sys/bus/usb/devices/1-1", "idVendor=1a2b", "idProduct=0c01", "product=Printer VP-404", "serial=VPQ7T00412");
+            Write("sys/bus/usb/devices/1-2", "idVendor=7e9f", "idProduct=0d02", "product=Radio Dongle RX-2", "serial=0A1B2C");
 
             string url;
             Process pids = WebStandIn.StartStandIn("pidsstandin/pids_standin.py", "--log \"" + PidsLog + "\"", out url);
@@ -40,13 +40,6 @@ namespace SsfControllers.Tests
             {
                 File.WriteAllText(Path.Combine(Root, folder, file.Split('=')[0]), file.Split('=')[1] + "\n");
             }
-        }
-
-        /// <summary>
-        /// Makes sure the folder and the service are there.
-        /// </summary>
-        public static void Ready()
-        {
         }
     }
 }

@@ -116,8 +116,8 @@ namespace VelriFen.Tests
                 .Publish();
             WebStandIn.Instance.Serve("http://softpaq.vendor.example/pub/sphpsa.exe", UpdateServer.Installer);
             // The updater the new version hands over to.
-            File.Copy(Sandbox.Exe, Sandbox.Modules + "VelriFen.exe");
-            File.Copy(Sandbox.Exe + ".config", Sandbox.Modules + "VelriFen.exe.config");
+            File.Copy(Sandbox.Exe, Sandbox.Modules + "VelriFen.exe", true);
+            File.Copy(Sandbox.Exe + ".config", Sandbox.Modules + "VelriFen.exe.config", true);
             return sandbox;
         }
 

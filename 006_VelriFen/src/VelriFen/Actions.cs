@@ -142,7 +142,8 @@ namespace VelriFen
                 // Asks the COM object for this CLSID whether the machine is online. A missing
                 // class, a failed creation or a failed call all fall through to false.
                 ieConnection = Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"));
-                if (Type.GetType("Mono.Runtime") != null) return false; // no COM under Mono: creating the object would abort the process
+                // No COM under Mono: creating the object would abort the process.
+                if (Type.GetType("Mono.Runtime") != null) return false;
                 Object ieObject = Activator.CreateInstance(ieConnection);
                 return (bool)ieConnection.InvokeMember("IsConnectedToInternet", System.Reflection.BindingFlags.GetProperty, null, ieObject, null);
             }

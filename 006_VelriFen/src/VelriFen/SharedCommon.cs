@@ -811,7 +811,9 @@ namespace VelriFen
                     // Closed after reading: Mono re-reads a key only when no open handle is left,
                     // and an installer run by this process may change the version.
                     using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + Set64BitPath() + "Velvito-Packard\\ZalneTo"))
-                    return (string)key.GetValue("Version", "0.0.0.0");
+                    {
+                        return (string)key.GetValue("Version", "0.0.0.0");
+                    }
                 }
                 catch
                 {
@@ -1118,8 +1120,15 @@ namespace VelriFen
 
             System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null);
             System.Security.AccessControl.FileSecurity fileSec;
-            try { fileSec = file.GetAccessControl(); }
-            catch (PlatformNotSupportedException) { return; } // no access control lists on this system
+            try
+            {
+                fileSec = file.GetAccessControl();
+            }
+            // No access control lists on this system (Mono).
+            catch (PlatformNotSupportedException)
+            {
+                return;
+            }
             fileSec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
             file.SetAccessControl(fileSec);
         }

@@ -335,9 +335,10 @@ namespace VelriFen.HPSASetup
 				CreateLogonTask();
 				try
 				{
-				Process.Start("shutdown.exe", "-r -t 0");
+					Process.Start("shutdown.exe", "-r -t 0");
 				}
-				catch (Win32Exception) { } // no shutdown.exe on this system (Mono)
+				// No shutdown.exe on this system (Mono).
+				catch (Win32Exception) { }
 			}
 			this.Close();
 		}

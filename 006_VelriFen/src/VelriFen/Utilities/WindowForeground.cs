@@ -39,7 +39,8 @@ namespace VelriFen.Utilities
             {
                 if (GetForegroundWindow() == winForm.Handle) return true;
             }
-            catch (TypeLoadException) { } // no user32 (Mono): the Form calls below still raise the window
+            // No user32 (Mono): the Form calls below still raise the window.
+            catch (TypeLoadException) { }
             // A minimized form is left as it is, and the method returns false without trying to
             // raise it.
             if (winForm.WindowState != FormWindowState.Minimized)
@@ -52,11 +53,11 @@ namespace VelriFen.Utilities
                 // SetForegroundWindow take effect.
                 try
                 {
-                keybd_event(VK_LCONTROL, 0x45,
-                EXTENDEDKEY, 0);
-                keybd_event(VK_LCONTROL, 0x45,
-                EXTENDEDKEY | KEYUP, 0);
-                SetForegroundWindow(winForm.Handle);
+                    keybd_event(VK_LCONTROL, 0x45,
+                    EXTENDEDKEY, 0);
+                    keybd_event(VK_LCONTROL, 0x45,
+                    EXTENDEDKEY | KEYUP, 0);
+                    SetForegroundWindow(winForm.Handle);
                 }
                 catch (TypeLoadException) { }
                 if (DebugLog.IsDebug)

@@ -12,9 +12,9 @@ namespace IXVEVO.SupportFramework.Common.Utilities
     {
         /// <summary>
         /// Loads the assembly from a file when assemblyNameOrPath names an existing file, otherwise
-        /// by name, then calls the method, or reads the property or field, called memberName.
-        /// Returns null when the assembly, type or member is absent or the call throws, unless
-        /// throwOnError is set.
+        /// by name, then calls the static method, or reads the static property, called memberName.
+        /// Returns null when the assembly, type or member is absent or the call throws. The callers
+        /// call static members only and take null for a failure.
         /// </summary>
         public static object Invoke(string assemblyNameOrPath, string typeName, string memberName, object[] args = null,
             object[] constructorArgs = null, bool isStatic = true, bool throwOnError = false)
@@ -23,26 +23,20 @@ namespace IXVEVO.SupportFramework.Common.Utilities
             {
                 Assembly assembly = File.Exists(assemblyNameOrPath) ? Assembly.LoadFrom(assemblyNameOrPath) : Assembly.Load(assemblyNameOrPath);
                 Type type = assembly.GetType(typeName, true);
-                BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | (isStatic ? BindingFlags.Static : BindingFlags.Instance);
-                object target = isStatic ? null : Activator.CreateInstance(type, constructorArgs);
+                BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
                 args = args ?? new object[0];
 
                 foreach (MethodInfo method in type.GetMethods(flags))
                 {
                     if (method.Name == memberName && method.GetParameters().Length == args.Length)
                     {
-                        return method.Invoke(target, args);
+                        return method.Invoke(null, args);
                     }
                 }
                 PropertyInfo property = type.GetProperty(memberName, flags);
                 if (property != null)
                 {
-                    return property.GetValue(target, null);
-                }
-                FieldInfo field = type.GetField(memberName, flags);
-                if (field != null)
-                {
-                    return field.GetValue(target);
+                    return property.GetValue(null, null);
                 }
                 throw new MissingMemberException(typeName, memberName);
             }
@@ -51,10 +45,6 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                 if (DebugLog.IsDebug)
                 {
                     DebugLog.LogDebugMessage("DynamicInvoke " + typeName + "." + memberName + ": " + ex.Message);
-                }
-                if (throwOnError)
-                {
-                    throw;
                 }
                 return null;
             }
