@@ -1,7 +1,8 @@
 // Test installer packed into the stand-in server's packages: appends "<its path> <arguments>" to
 // the file TRACE_LOG names, sets the registry value TRACE_REG_<its file name> gives as
-// "key|name|value" (as an installer would record its version), then exits with its first
-// argument when that is a number, else with TRACE_EXIT_<its file name>, else 0.
+// "key|name|value" (as an installer would record its version), waits TRACE_SLEEP_<its file name>
+// milliseconds, then exits with its first argument when that is a number, else with
+// TRACE_EXIT_<its file name>, else 0.
 using System;
 using System.IO;
 using Microsoft.Win32;
@@ -26,6 +27,7 @@ internal static class Program
             }
         }
         int code;
+        if (int.TryParse(Environment.GetEnvironmentVariable("TRACE_SLEEP_" + name), out code)) System.Threading.Thread.Sleep(code);
         if (args.Length > 0 && int.TryParse(args[0], out code)) return code;
         return int.TryParse(Environment.GetEnvironmentVariable("TRACE_EXIT_" + name), out code) ? code : 0;
     }

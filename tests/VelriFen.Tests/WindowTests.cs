@@ -122,11 +122,12 @@ namespace VelriFen.Tests
         }
 
         [Fact]
-        public void UpgradeWindowInstallsNewVersionOnClick()
+        public void UpgradeWindowInstallsNewVersionOnClickAndIsNotCancelledWhileInstalling()
         {
             using (var sandbox = OldInstall())
             {
-                Assert.Equal(0, sandbox.RunWindow(new[] { "Upgrade now" }, "/m"));
+                sandbox.Environment["TRACE_SLEEP_sphpsa"] = "3000";
+                Assert.Equal(0, sandbox.RunWindow(new[] { "Upgrade now", "wait:Installing the new version...", "close" }, "/m"));
 
                 Assert.Contains(sandbox.Traces, t => t.EndsWith("/sphpsa.exe -s -a -s"));
                 Assert.Contains("<Status>Pass</Status>", File.ReadAllText(UpgradeFile));

@@ -1,9 +1,9 @@
 // Test driver for VelriFen's windows: `WindowDriver.exe [step ...] -- <VelriFen arguments>` runs
 // VelriFen's own Main on this thread and, from a timer on the same thread, takes the steps in
 // order: "Text" clicks (PerformClick) a visible, enabled button with that text as soon as one is on
-// an open form, "wait:Text" only waits for it, and "call:Handler:N" calls the form's own
-// background-worker completion handler with the result N (for installer exit codes above 255,
-// which Linux cuts to 8 bits). Exits with Main's result, or 98 when a step never came within two
+// an open form, "wait:Text" only waits for a visible control with that text, "close" closes the
+// form, and "call:Handler:N" calls the form's own background-worker completion handler with the
+// result N (for installer exit codes above 255, which Linux cuts to 8 bits). Exits with Main's result, or 98 when a step never came within two
 // minutes.
 using System;
 using System.Collections.Generic;
@@ -34,11 +34,17 @@ internal static class Program
                         .Invoke(form, new object[] { null, new System.ComponentModel.RunWorkerCompletedEventArgs(int.Parse(step[2]), null, false) });
                     return;
                 }
-                Button button = Find(form, step[step.Length - 1]);
-                if (button != null)
+                if (step[0] == "close")
                 {
                     clicks.Dequeue();
-                    if (step[0] != "wait") button.PerformClick();
+                    form.Close();
+                    return;
+                }
+                Control control = Find(form, step[step.Length - 1], step[0] == "wait");
+                if (control != null)
+                {
+                    clicks.Dequeue();
+                    if (step[0] != "wait") ((Button)control).PerformClick();
                     return;
                 }
             }
@@ -48,13 +54,12 @@ internal static class Program
         return (int)main.Invoke(null, new object[] { args.Skip(split + 1).ToArray() });
     }
 
-    private static Button Find(Control parent, string text)
+    private static Control Find(Control parent, string text, bool anyControl)
     {
         foreach (Control control in parent.Controls)
         {
-            Button button = control as Button;
-            if (button != null && button.Text == text && button.Visible && button.Enabled) return button;
-            Button inner = Find(control, text);
+            if ((anyControl || control is Button) && control.Text == text && control.Visible && control.Enabled) return control;
+            Control inner = Find(control, text, anyControl);
             if (inner != null) return inner;
         }
         return null;

@@ -31,6 +31,7 @@ namespace VelriFen.View
         private readonly HPButton _cancelButton = new HPButton();
         private readonly BackgroundWorker _worker = new BackgroundWorker();
         private bool _finished;
+        private bool _installing;
 
         public MainWindow(bool isSilent)
         {
@@ -114,16 +115,19 @@ namespace VelriFen.View
             _progressText.Text = Localization.Instance.GetTranslationFromKey("UPGDownloading");
             BackgroundWorker upgrade = new BackgroundWorker();
             upgrade.DoWork += Upgrade_DoWork;
-            upgrade.RunWorkerCompleted += (sender, e) => Finish(e.Error != null ? StatusCodeEnum.UnKnownException : (StatusCodeEnum)e.Result);
+            upgrade.RunWorkerCompleted += (sender, e) =>
+            {
+                _installing = false;
+                Finish(e.Error != null ? StatusCodeEnum.UnKnownException : (StatusCodeEnum)e.Result);
+            };
             upgrade.RunWorkerAsync();
         }
 
         private void Upgrade_DoWork(object sender, DoWorkEventArgs e)
         {
             StatusCodeEnum status = _upgrader.Download();
-            if (status == StatusCodeEnum.Success && !_finished)
+            if (status == StatusCodeEnum.Success && (bool)Invoke(new Func<bool>(StartInstall)))
             {
-                BeginInvoke(new Action(() => _progressText.Text = Localization.Instance.GetTranslationFromKey("UPGInstalling")));
                 InstallStatus installed = _upgrader.Install();
                 status = ExecuteCommand.InstallResult(installed);
                 if (installed == InstallStatus.Reboot)
@@ -140,17 +144,39 @@ namespace VelriFen.View
             e.Result = status;
         }
 
+        /// <summary>
+        /// As in the setup window, the install step cannot be cancelled: Cancel is disabled and a
+        /// close is refused until it ends. False when the run was cancelled before it.
+        /// </summary>
+        private bool StartInstall()
+        {
+            if (_finished)
+            {
+                return false;
+            }
+            _installing = true;
+            _cancelButton.Enabled = false;
+            _progressText.Text = Localization.Instance.GetTranslationFromKey("UPGInstalling");
+            return true;
+        }
+
         private void CancelButton_Click(object sender, EventArgs e)
         {
             Close();
         }
 
         /// <summary>
-        /// Closing the window before the run finished cancels it.
+        /// Closing the window before the run finished cancels it, but for a close during the
+        /// install, which only minimizes the window.
         /// </summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (!_finished)
+            if (_installing && e.CloseReason != CloseReason.WindowsShutDown)
+            {
+                WindowState = FormWindowState.Minimized;
+                e.Cancel = true;
+            }
+            else if (!_finished)
             {
                 _finished = true;
                 if (WebUtil.downloader != null)
