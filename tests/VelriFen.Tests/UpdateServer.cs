@@ -2,19 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
-using System.Reflection;
-using System.Reflection.Emit;
-using System.Resources;
-using System.Text;
+using System.Diagnostics;
 
 using Tests.Shared;
 
 namespace VelriFen.Tests
 {
     /// <summary>
-    /// Content of the update server on the web stand-in: the signed catalog package
-    /// HPSSFConfig.cab (IXVEVO.SSF.Config.dll holding each catalog raw as a manifest resource) and
-    /// the .cab packages, which are zip files.
+    /// Content of the update server on the web stand-in: the catalog package HPSSFConfig.cab, made
+    /// by the stand-in tool ssfconfig.exe, and the .cab packages, which are zip files.
     /// </summary>
     internal sealed class UpdateServer
     {
@@ -48,25 +44,23 @@ namespace VelriFen.Tests
         }
 
         /// <summary>
-        /// Builds IXVEVO.SSF.Config.dll from the catalogs and serves it zipped as HPSSFConfig.cab.
+        /// Makes HPSSFConfig.cab from the catalogs with ssfconfig.exe and serves it.
         /// </summary>
         public UpdateServer Publish()
         {
             string dir = Path.Combine(Path.GetTempPath(), "ssfconfig-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            AssemblyBuilder assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("IXVEVO.SSF.Config"), AssemblyBuilderAccess.Save, dir);
-            ModuleBuilder module = assembly.DefineDynamicModule("IXVEVO.SSF.Config", "IXVEVO.SSF.Config.dll");
+            string arguments = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ssfconfig.exe") + "\" \"" + Path.Combine(dir, "HPSSFConfig.cab") + "\"";
             foreach (KeyValuePair<string, string> catalog in _catalogs)
             {
-                string name = "IXVEVO.SupportAssistant." + catalog.Key;
-                MemoryStream resources = new MemoryStream();
-                ResourceWriter writer = new ResourceWriter(resources);
-                writer.AddResourceData(name, "text/xml", Encoding.UTF8.GetBytes(catalog.Value));
-                writer.Generate();
-                module.DefineManifestResource(name, new MemoryStream(resources.ToArray()), ResourceAttributes.Public);
+                File.WriteAllText(Path.Combine(dir, catalog.Key + ".xml"), catalog.Value);
+                arguments += " \"" + Path.Combine(dir, catalog.Key + ".xml") + "\"";
             }
-            assembly.Save("IXVEVO.SSF.Config.dll");
-            Package("HPSSFConfig", "IXVEVO.SSF.Config.dll", File.ReadAllBytes(Path.Combine(dir, "IXVEVO.SSF.Config.dll")));
+            using (Process tool = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false }))
+            {
+                tool.WaitForExit();
+            }
+            WebStandIn.Instance.Serve(_baseUrl + "/HPSSFConfig.cab", File.ReadAllBytes(Path.Combine(dir, "HPSSFConfig.cab")));
             Directory.Delete(dir, true);
             return this;
         }
