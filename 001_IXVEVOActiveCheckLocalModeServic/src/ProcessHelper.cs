@@ -159,12 +159,16 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
             foreach (Process pro in threadArray)
             {
                 // Unlike ProcessRunning, this prefix test is case-sensitive, so a process reported
-                // as HPAsset does not match hpasset. Errors from enumerating processes are not
-                // caught here.
-                if (pro.ProcessName.StartsWith(name, StringComparison.CurrentCulture))
+                // as HPAsset does not match hpasset. A process that ended after the list was
+                // taken has no name left to read and is skipped.
+                try
                 {
-                    killProcess(pro.Id);
+                    if (pro.ProcessName.StartsWith(name, StringComparison.CurrentCulture))
+                    {
+                        killProcess(pro.Id);
+                    }
                 }
+                catch (InvalidOperationException) { }
             }
         }
 

@@ -214,6 +214,11 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
                         ReportProgressChanged(GetHPSAScriptPhase(cycle.Name) + string.Format("End Detecting - activeCheckCycle name: {0}.", cycle.Name), progressPercentage);
                     }
                 }
+                // A cancel first seen by the loop's own check ends it without the restore above.
+                if (Cancelled)
+                {
+                    RestoreDetectionFiles();
+                }
                 MetricsHelper.SendMetricsRequest();
                 LogHelper.LogMsg(string.Format("[Completed] Detect with masterConfig = {0}.", masterConfig));
             }

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using IXVEVO.ActiveCheckLocalMode.Ccl;
 using IXVEVO.ActiveCheckLocalMode.DetectEngine;
@@ -76,11 +78,46 @@ namespace AclmEngine.Tests
             File.WriteAllText(AclmHome.PathOf("IssueResult.xml"), "<ISSUERESULT Detected=\"1\"><ISSUE ID=\"OLD\"/></ISSUERESULT>");
             AclmHome.SetValue(@"SOFTWARE\MellaDor\CPSS8\ActiveCheck", "Cancel", "True");
 
-            Detect();
+            // Short-lived processes about: one that ends while the cancel looks for the tools to
+            // end must not fail the run.
+            bool done = false;
+            Thread churn = new Thread(() => { while (!done) Process.Start("/bin/true").WaitForExit(); });
+            churn.Start();
+            try
+            {
+                for (int run = 0; run < 10; run++)
+                {
+                    _completed = null;
+                    Detect();
+
+                    Assert.True(_completed.Cancelled);
+                    Assert.Null(_completed.Error);
+                }
+            }
+            finally
+            {
+                done = true;
+                churn.Join();
+            }
+            Assert.Empty(_progress);
+            Assert.Equal(new[] { "OLD" }, Issues());
+        }
+
+        [Fact]
+        public void CancelSeenAtACycleStartKeepsEarlierResults()
+        {
+            File.WriteAllText(AclmHome.PathOf("IssueResult.xml"), "<ISSUERESULT Detected=\"1\"><ISSUE ID=\"OLD\"/></ISSUERESULT>");
+            DetectManager manager = new DetectManager();
+            // Set when the first cycle's issue detection has written its result.
+            manager.DetectProgressChanged += (s, e) =>
+            {
+                if (e.ProgressPercentage == 50) AclmHome.SetValue(@"SOFTWARE\MellaDor\CPSS8\ActiveCheck", "Cancel", "True");
+            };
+            manager.DetectCompleted += (s, e) => _completed = e;
+
+            manager.Detect();
 
             Assert.True(_completed.Cancelled);
-            Assert.Null(_completed.Error);
-            Assert.Empty(_progress);
             Assert.Equal(new[] { "OLD" }, Issues());
         }
 
