@@ -277,7 +277,12 @@ namespace IXVEVO.Smarttce.TransferInterface
         /// <param name="filePath"></param>
         public void AddToRetryLaterFolder(string filePath)
         {
-            FolderManager.CopyToRetryLater(filePath, false);
+            // A file that already lies in the retry-later folder, as in a failed flush, stays as
+            // it is.
+            if (!FolderManager.BacklogFiles.Contains(new FileInfo(filePath).FullName))
+            {
+                FolderManager.CopyToRetryLater(filePath, false);
+            }
         }
 
         /// <summary>

@@ -143,6 +143,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
             data = self.body()
             if os.path.exists(full) and query.get("overwrite", "false") != "true":
                 return self.reply(403, {"RemoteException": {"exception": "FileAlreadyExistsException", "message": path}})
+            if os.path.isfile(os.path.dirname(full)):
+                return self.reply(403, {"RemoteException": {"exception": "ParentNotDirectoryException", "message": path}})
             os.makedirs(os.path.dirname(full), exist_ok=True)
             with open(full, "wb") as f:
                 f.write(data)

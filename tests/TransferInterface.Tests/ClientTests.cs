@@ -106,6 +106,10 @@ namespace TransferInterface.Tests
 
                     client.MoveMultipleFilesToBacklog(new List<string> { File("kept.csv", 3), Path.Combine(_folder, "missing.csv") });
                     Assert.Equal(new[] { "kept.csv" }, client.FolderManager.BacklogFiles.Select(Path.GetFileName));
+                    // A failed flush (a file where the folder should be) leaves the backlog as it was.
+                    System.IO.File.WriteAllText(Path.Combine(storage.Data, "hdfs/smarttce/blocked"), "");
+                    Assert.False(client.FlushFailedFiles("blocked"));
+                    Assert.Equal(new[] { "kept.csv" }, client.FolderManager.BacklogFiles.Select(Path.GetFileName));
                     Assert.True(client.FlushFailedFiles("reports"));
                     Assert.Equal(new List<string> { "kept.csv" }, client.ListFiles("reports"));
                 }
