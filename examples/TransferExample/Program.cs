@@ -3,7 +3,8 @@
 // usage: TransferExample <settings file> <APOLLO|HADOOP|HADOOP_THEN_HP_CLOUD|HP_CLOUD> <container> [file ...]
 // The settings file holds Name=Value lines naming properties of ApolloProperties,
 // HadoopProperties and HPCloudProperties, e.g. CpsBaseFolder=/tmp/cps or HdfsEndpoint=http://...
-// Exit code: 0 all sent, 1 something was kept for a later run, 2 refused by the CPS configuration.
+// Exit code: 0 all sent, 1 something was kept for a later run, 2 refused by the CPS configuration,
+// 3 no connection (service unreachable, login refused, or no CPS configuration to be had).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,25 +22,37 @@ internal static class Program
             .SetApolloProperties(Load(new ApolloProperties(), settings))
             .SetHadoopProperties(Load(new HadoopProperties(), settings))
             .SetHPCloudProperties(Load(new HPCloudProperties(), settings));
+        StorageClient connection;
         try
         {
-            using (StorageClient client = builder.Build((ConnectionPolicy)Enum.Parse(typeof(ConnectionPolicy), args[1])))
-            {
-                Console.WriteLine("Connection: " + ConnectionBuilder.GetConnectionType(client));
-                bool flushed = client.FlushFailedFiles(args[2]);
-                bool sent = client.UploadMultipleFiles(args[2], args.Skip(3).ToList());
-                Console.WriteLine("Backlog sent: " + flushed + ", files sent: " + sent);
-                foreach (string file in client.ListFiles(args[2]))
-                {
-                    Console.WriteLine("  " + file);
-                }
-                return flushed && sent ? 0 : 1;
-            }
+            connection = builder.Build((ConnectionPolicy)Enum.Parse(typeof(ConnectionPolicy), args[1]));
         }
         catch (AuthControlException ex)
         {
             Console.WriteLine("Refused (" + ex.InterventionLevel + "): " + ex.Message);
             return 2;
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("No connection: " + ex.Message);
+            return 3;
+        }
+        if (connection == null)
+        {
+            Console.WriteLine("No connection: the storage service cannot be reached.");
+            return 3;
+        }
+        using (StorageClient client = connection)
+        {
+            Console.WriteLine("Connection: " + ConnectionBuilder.GetConnectionType(client));
+            bool flushed = client.FlushFailedFiles(args[2]);
+            bool sent = client.UploadMultipleFiles(args[2], args.Skip(3).ToList());
+            Console.WriteLine("Backlog sent: " + flushed + ", files sent: " + sent);
+            foreach (string file in client.ListFiles(args[2]))
+            {
+                Console.WriteLine("  " + file);
+            }
+            return flushed && sent ? 0 : 1;
         }
     }
 

@@ -108,6 +108,10 @@ namespace TransferInterface.Tests
             File.WriteAllBytes(Path.Combine(_folder, "big.bin"), big);
             string settings = _storage.Settings(_folder).Replace("HdfsEndpoint=" + _storage.Url, "HdfsEndpoint=http://127.0.0.1:9");
 
+            // Without the fallback no connection is made.
+            Assert.Equal(3, Example(settings, "HADOOP", "reports", "report2.csv"));
+            Assert.Contains("No connection", _output);
+
             Assert.Equal(0, Example(settings, "HADOOP_THEN_HP_CLOUD", "reports", "report2.csv", "big.bin"));
 
             Assert.Contains("Connection: HP_CLOUD", _output);
