@@ -126,7 +126,7 @@ namespace VelriFen.View
         private void Upgrade_DoWork(object sender, DoWorkEventArgs e)
         {
             StatusCodeEnum status = _upgrader.Download();
-            if (status == StatusCodeEnum.Success && (bool)Invoke(new Func<bool>(StartInstall)))
+            if (status == StatusCodeEnum.Success && !_finished && (bool)Invoke(new Func<bool>(StartInstall)))
             {
                 InstallStatus installed = _upgrader.Install();
                 status = ExecuteCommand.InstallResult(installed);
