@@ -199,12 +199,6 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
                             HPDObject.HPDObjectRun(xmlIn, xmlOut, cycle.HPDObjectRun.Append);
                         }
                     }
-                    else
-                    {
-                        // Once cancellation is seen, backed up files are copied back over their
-                        // originals, so a cancelled run leaves the earlier results in place.
-                        RestoreDetectionFiles();
-                    }
                     count++; //Done for one Cycle
                     // Progress is not reported after a cancel, so listeners never see 100 for a
                     // run that was stopped.
@@ -214,7 +208,9 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
                         ReportProgressChanged(GetHPSAScriptPhase(cycle.Name) + string.Format("End Detecting - activeCheckCycle name: {0}.", cycle.Name), progressPercentage);
                     }
                 }
-                // A cancel first seen by the loop's own check ends it without the restore above.
+                // Once cancellation is seen, backed up files are copied back over their
+                // originals, so a cancelled run leaves the earlier results in place. This holds
+                // whether a cycle or the loop's own check saw it first.
                 if (Cancelled)
                 {
                     RestoreDetectionFiles();
@@ -230,8 +226,7 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
             finally
             {
                 HPAsset.HPAssetRelease();
-                // Backup copies are removed only after any restore in the loop has already used
-                // them.
+                // Backup copies are removed only after any restore has already used them.
                 DeleteTempDetectionFiles();
             }
         }
