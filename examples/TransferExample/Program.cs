@@ -48,9 +48,13 @@ internal static class Program
             bool flushed = client.FlushFailedFiles(args[2]);
             bool sent = client.UploadMultipleFiles(args[2], args.Skip(3).ToList());
             Console.WriteLine("Backlog sent: " + flushed + ", files sent: " + sent);
-            foreach (string file in client.ListFiles(args[2]))
+            // A missing container, which the library has refused above, is not listed.
+            if (client.ListContainers().Contains(args[2]))
             {
-                Console.WriteLine("  " + file);
+                foreach (string file in client.ListFiles(args[2]))
+                {
+                    Console.WriteLine("  " + file);
+                }
             }
             return flushed && sent ? 0 : 1;
         }
