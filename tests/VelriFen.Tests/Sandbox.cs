@@ -82,7 +82,7 @@ namespace VelriFen.Tests
 
         private string KeyFile(string hive, string keyPath)
         {
-            return Path.Combine(Root, "reg", hive, keyPath.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+            return Path.Combine(Root, hive == "CurrentUser" ? "home/.mono/registry" : "reg", hive, keyPath.ToLowerInvariant().Replace('\\', '/'), "values.xml");
         }
 
         /// <summary>
@@ -119,7 +119,6 @@ namespace VelriFen.Tests
         {
             SetValue(@"Software\Velvito-Packard\ZalneTo", "Version", version);
             SetValue(@"Software\Velvito-Packard\ZalneTo\HPSF", "SPFtp", "softpaq.vendor.example");
-            SetValue(@"Software\MellaDor\HPActiveSupport\HPHC", "Frequency", "Daily");
             SetValue(@"Software\MellaDor\HPActiveSupport\HPSF", "ConfigVersion", "8.0");
             Directory.CreateDirectory(Framework);
             File.WriteAllText(Framework + "HPSF.exe", "framework");

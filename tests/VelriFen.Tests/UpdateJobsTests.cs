@@ -189,6 +189,27 @@ namespace VelriFen.Tests
                 int before = WebStandIn.Instance.Requests.Length;
                 Assert.Equal(0, sandbox.Run("/r", "/a"));
                 Assert.DoesNotContain(WebStandIn.Instance.Requests.Skip(before), r => r.Contains(".cab") && !r.Contains("HPSSFConfig.cab"));
+
+                // The configuration comes with its translations: without them the resources fail
+                // and their version is not stored, so the next run tries again.
+                Resources(Framework()).Catalog("HPSF_Resources", "<HPSF_Resources><ResourceVersion>2.2.0.0</ResourceVersion>" + Item("HPSF_Config", "1.0.0.0") + "</HPSF_Resources>")
+                    .Publish().Package("HPSF_Config", "config.xml", Module);
+                Assert.Equal((int)StatusCodeEnum.DownloadFailure, sandbox.Run("/r", "/a"));
+                Assert.Equal("2.1.0.0", sandbox.GetValue(@"Software\MellaDor\HPActiveSupport\HPSF", "ResourceVersion"));
+            }
+        }
+
+        [Fact]
+        public void FullUpdateWithoutInstallFetchesUpgradeFromDefaultHost()
+        {
+            using (var sandbox = new Sandbox().Online())
+            {
+                Resources(Framework()).Publish();
+
+                // No framework key names the package host: the default one serves the upgrade.
+                sandbox.Run("/u", "/a");
+
+                Assert.Contains(sandbox.Traces, t => t.EndsWith("/sphpsa.exe -s -a -s"));
             }
         }
 

@@ -127,7 +127,11 @@ namespace VelriFen.Tests
             using (var sandbox = OldInstall())
             {
                 sandbox.Environment["TRACE_SLEEP_sphpsa"] = "3000";
+                sandbox.SetValue(@"Control Panel\International\Geo", "Nation", "11", "CurrentUser"); // Argentina
                 Assert.Equal(0, sandbox.RunWindow(new[] { "Upgrade now", "wait:Installing the new version...", "close" }, "/m"));
+
+                // The checksum service is asked by the country and its language.
+                Assert.Contains("GET https://support-services.example/core-services/checksum/ar/es/ob-146222-1", WebStandIn.Instance.Requests);
 
                 Assert.Contains(sandbox.Traces, t => t.EndsWith("/sphpsa.exe -s -a -s"));
                 Assert.Contains("<Status>Pass</Status>", File.ReadAllText(UpgradeFile));

@@ -329,22 +329,12 @@ namespace VelriFen
                     break;
                
                
-                case "ar":
                 case "aw": 
                 case "bs":
-                case "cl":
-                case "ec":
                 case "bb":
-                case "bo":
-                case "co": 
                 case "gd":
                 case "jm":     
-                case "pe":
-                case "pr":
-                case "py":
                 case "tt":
-                case "uy":
-                case "ve":
                     result = "lamerica_nsc_carib";
                     break;
 

@@ -8,11 +8,11 @@ namespace VelriFen
         {
             get
             {
-                // OpenSubKey returns null when the key is missing, and then GetValue throws.
+                // OpenSubKey returns null when the key is missing; the value then reads as null.
                 var rk = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() +"MellaDor\\HPActiveSupport\\HPHC");
-                // A missing value defaults to "Daily", and an empty one is replaced with "Daily"
-                // as well.
-                string AnalysisFrequency = (string)rk.GetValue("Frequency", "Daily");
+                // A missing key or value defaults to "Daily", and an empty one is replaced with
+                // "Daily" as well.
+                string AnalysisFrequency = (string)rk?.GetValue("Frequency", "Daily");
                 if (string.IsNullOrEmpty(AnalysisFrequency))
                 {
                     AnalysisFrequency = "Daily";
@@ -26,8 +26,8 @@ namespace VelriFen
             get
             {
                 var rk = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPHC");
-                // The run time defaults to "1" when the value is missing or empty.
-                string AnalysisRunTime = (string)rk.GetValue("RunTime", "1");
+                // The run time defaults to "1" when the key or value is missing or empty.
+                string AnalysisRunTime = (string)rk?.GetValue("RunTime", "1");
                 if (string.IsNullOrEmpty(AnalysisRunTime))
                 {
                     AnalysisRunTime = "1";

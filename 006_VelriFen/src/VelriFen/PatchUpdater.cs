@@ -253,6 +253,8 @@ namespace VelriFen
             catch (Exception ex)
             {
                 SharedCommon.ErrorText = "<PatchUpdater_InstallAll>:" + ex.Message;
+                // The list stops at the failed patch: the install as a whole failed.
+                allInstalled.Add(InstallStatus.Fail);
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("Install Patch: exception: " + ex.Message, DebugLog.IndentType.None);
             }

@@ -621,7 +621,8 @@ namespace VelriFen
                 Process[] processes = Process.GetProcessesByName("VelriFen");
                 foreach(Process proc in processes)
                 {
-                    if (proc.HasExited)               
+                    // Only another running instance can be hung; the list also holds this run.
+                    if (!proc.HasExited && proc.Id != Process.GetCurrentProcess().Id)
                     {
                         foreach (ProcessThread thread in proc.Threads)
                         {

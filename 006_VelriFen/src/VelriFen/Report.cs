@@ -422,7 +422,8 @@ namespace VelriFen
         static void OnlineReport(string url)
         {
             _sendReportEvent = new ManualResetEvent(false);
-            Thread onlineThread = new Thread(new ParameterizedThreadStart(OnlineReportThread));
+            ManualResetEvent sendReportEvent = _sendReportEvent;
+            Thread onlineThread = new Thread(new ParameterizedThreadStart(u => OnlineReportThread(u, sendReportEvent)));
             onlineThread.IsBackground = true;
             onlineThread.Start(url);
             if (!_sendReportEvent.WaitOne(11000))
@@ -439,7 +440,7 @@ namespace VelriFen
                 DebugLog.LogDebugMessage("End of OnlineReport function");
             }
         }
-        static void OnlineReportThread(object url)
+        static void OnlineReportThread(object url, ManualResetEvent sendReportEvent)
         {
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url.ToString());
@@ -461,12 +462,13 @@ namespace VelriFen
                 {
                     response.Close();
                 }
-                // Guarded because the caller may already have closed the event and set it to null
-                // after its wait ran out.
-                if (_sendReportEvent != null)
+                // The event of this report only; the caller may already have closed it after its
+                // wait ran out.
+                try
                 {
-                    _sendReportEvent.Set();
+                    sendReportEvent.Set();
                 }
+                catch (ObjectDisposedException) { }
             }
         }
 

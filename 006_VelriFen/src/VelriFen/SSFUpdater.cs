@@ -369,6 +369,8 @@ namespace VelriFen
             catch (Exception ex)
             {
                 SharedCommon.ErrorText = "<SSFUpdater_InstallAll>:" + ex.Message;
+                // The list stops at the failed module: the install as a whole failed.
+                retList.Add(InstallStatus.Fail);
                 if (DebugLog.IsDebug)
                 {
                     DebugLog.LogDebugMessage(

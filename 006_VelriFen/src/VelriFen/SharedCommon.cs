@@ -33,7 +33,7 @@ namespace VelriFen
             get
             {
                 return (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + Set64BitPath() + "Velvito-Packard\\ZalneTo\\HPSF")
-                    .GetValue("SPFtp", "softpaq.vendor.example");
+                    ?.GetValue("SPFtp", "softpaq.vendor.example") ?? "softpaq.vendor.example";
             }
         }
 
@@ -1036,7 +1036,9 @@ namespace VelriFen
                 string backupFile = string.Empty;
                 if (System.IO.File.Exists(desFile))
                 {
-                    backupFile = desFile.Replace(System.IO.Path.GetFileNameWithoutExtension(desFile), System.IO.Path.GetFileNameWithoutExtension(desFile) + "_backup");
+                    // Only the file's own name gets the suffix, not a folder of the same name.
+                    string name = System.IO.Path.GetFileNameWithoutExtension(desFile);
+                    backupFile = desFile.Insert(desFile.LastIndexOf(name) + name.Length, "_backup");
                     try
                     {
                         System.IO.File.Move(desFile, backupFile);
@@ -1129,7 +1131,8 @@ namespace VelriFen
             {
                 return;
             }
-            fileSec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            // Users may read and write the file, but not delete or re-permission it.
+            fileSec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.Read | System.Security.AccessControl.FileSystemRights.Write, System.Security.AccessControl.AccessControlType.Allow));
             file.SetAccessControl(fileSec);
         }
 

@@ -122,7 +122,8 @@ namespace VelriFen
                         return false;
 
                     XmlDocument tmpDoc = new XmlDocument();
-                    tmpDoc.Load(configStream);
+                    using (configStream)
+                        tmpDoc.Load(configStream);
 
                     if (!ThrottleDwnload(tmpDoc.DocumentElement))
                         return false;
@@ -326,8 +327,10 @@ namespace VelriFen
 
             if (2 == choice || downloadNetSucceed)
             {
-                int net45RetValue = SharedCommon.RunProcess(net45Setup, true,
-                    "/q /norestart", 0, false, true);
+                // The installer is signed by its own maker, not the vendor: its embedded
+                // signature must chain to a trusted root before it runs.
+                int net45RetValue = WinTrust.VerifyEmbeddedSignature(net45Setup) ? SharedCommon.RunProcess(net45Setup, true,
+                    "/q /norestart", 0, false, true) : (int)StatusCodeEnum.FAIL_VALIDATE_FILE_SIGN;
 
                 if (3010 == net45RetValue)
                 {

@@ -358,12 +358,13 @@ namespace VelriFen
 
             if (DebugLog.IsDebug)
                 DebugLog.LogDebugMessage("TransferType = " + TransferType.ToString());
-            if (TransferType == 1)
-                DownloadUsingWebClient();
-
             jobTimer = new System.Timers.Timer(500);
             jobTimer.Elapsed += new System.Timers.ElapsedEventHandler(jobTimer_Elapsed);
             jobTimer.Start();
+
+            // After the timer exists, so that a WebClient that fails to start stops it.
+            if (TransferType == 1)
+                DownloadUsingWebClient();
 
             if (OnDownloadStart != null)
                 OnDownloadStart(this, null);
@@ -396,6 +397,7 @@ namespace VelriFen
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("Exception initiating download: " + wx.Message);
                 DownloadStatus = DownloadStatusType.Failed;
+                RaiseCompletionEvent();
             }
             catch (Exception ex)
             {
@@ -403,6 +405,7 @@ namespace VelriFen
                     DebugLog.LogDebugMessage("Exception when using WebClient: " + ex.Message);
                 DownloadStatus = DownloadStatusType.Failed;
                 ErrorCode = "-10";
+                RaiseCompletionEvent();
 
             }
         }
@@ -513,7 +516,7 @@ namespace VelriFen
                     if(!SharedCommon.IsNetworkAvailable)
                     {
                         DownloadStatus = DownloadStatusType.Failed;
-                        OnDownloadComplete(this, null);
+                        RaiseCompletionEvent();
                         if (webclient != null) webclient.Dispose();
                     }
                 }
@@ -672,7 +675,8 @@ namespace VelriFen
                     resourceRequest.Credentials = CredentialCache.DefaultCredentials;
 
                     HttpWebResponse resourceResponse = (HttpWebResponse)resourceRequest.GetResponse();
-                    fileSize = (ulong)resourceResponse.ContentLength;
+                    // -1 when the server sends no length: the size stays unknown (0).
+                    if (resourceResponse.ContentLength > 0) fileSize = (ulong)resourceResponse.ContentLength;
                     resourceResponse.Close();
                 }
                 catch { }

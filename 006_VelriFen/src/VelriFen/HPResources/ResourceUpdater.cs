@@ -527,8 +527,8 @@ namespace VelriFen.HPResources
                 DebugLog.LogDebugMessage("downloadTranslations: Begin", DebugLog.IndentType.Indent);
             }
             SharedCommon.NeededUpdates |= UpdateType.Translations;
-            // Starts true, so an empty language list, or one where every download returns false,
-            // still counts as success. Only an unzip failure or an exception clears it.
+            // Starts true, so an empty language list counts as success. A failed download, an
+            // unzip failure or an exception clears it.
             bool allDownloaded = true;
             try
             {
@@ -548,6 +548,10 @@ namespace VelriFen.HPResources
                             {
                                 allDownloaded = false;
                             }
+                        }
+                        else
+                        {
+                            allDownloaded = false;
                         }
                     }
                     catch (System.Exception)

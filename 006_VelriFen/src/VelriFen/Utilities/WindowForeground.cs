@@ -8,7 +8,7 @@ namespace VelriFen.Utilities
 {
     class WindowForeground
     {
-        const int VK_LCONTROL = 0x63;
+        const int VK_LCONTROL = 0xA2;
 
         const int EXTENDEDKEY = 0x0001;
         const int KEYUP = 0x0002;       //Release the key

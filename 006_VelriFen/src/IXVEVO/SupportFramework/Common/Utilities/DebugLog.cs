@@ -188,13 +188,21 @@ namespace IXVEVO.SupportFramework.Common.Utilities
         public static void Init(string debugFlagRegKeyPath, string logFolder, string logFileName, bool clearLog = false)
         {
 
-            if (m_DebugFlagRegKeyPath == string.Empty)
+            if (!string.IsNullOrEmpty(debugFlagRegKeyPath))
+            {
+                m_DebugFlagRegKeyPath = debugFlagRegKeyPath;
+            }
+            else if (m_DebugFlagRegKeyPath == string.Empty)
             {
                 m_DebugFlagRegKeyPath = "Software\\" + (File.Exists(Path.GetPathRoot(Environment.SystemDirectory + "\\") + "windows\\syswow64\\notepad.exe") ? "Wow6432Node\\" : string.Empty) + "MellaDor\\HPSATest";
             }
             debugFlagRegKeyPath = m_DebugFlagRegKeyPath;
 
-            if (m_LogFolder == string.Empty)
+            if (!string.IsNullOrEmpty(logFolder))
+            {
+                m_LogFolder = logFolder;
+            }
+            else if (m_LogFolder == string.Empty)
             {
                 m_LogFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\MellaDor\\IXVEVO Support Framework\\Debug";
             }
@@ -366,7 +374,9 @@ namespace IXVEVO.SupportFramework.Common.Utilities
             try
             {
 
-                FileSystemAccessRule accRule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.FullControl, AccessControlType.Allow);
+                // Users may read and write the logs, but not delete, re-permission or take over
+                // what a privileged process writes here.
+                FileSystemAccessRule accRule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.Read | FileSystemRights.Write, AccessControlType.Allow);
                 if (File.Exists(FileOrFolderName))
                 {
 

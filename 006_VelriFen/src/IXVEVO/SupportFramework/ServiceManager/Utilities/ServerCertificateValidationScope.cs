@@ -17,6 +17,8 @@ namespace IXVEVO.SupportFramework.ServiceManager.Utilities
 
         private int _ErrorType;
 
+        private bool _ignoreCertSubjectCheck;
+
         /// <summary>
         /// What error has been encountered on this validation:
         /// 0:  No error,succesfully validated
@@ -48,6 +50,7 @@ namespace IXVEVO.SupportFramework.ServiceManager.Utilities
         public ServerCertificateValidationScope(object request, bool ignoreCertSubjectCheck = false)
             : this(request)
         {
+            _ignoreCertSubjectCheck = ignoreCertSubjectCheck;
         }
 
         /// <summary>
@@ -134,7 +137,7 @@ namespace IXVEVO.SupportFramework.ServiceManager.Utilities
                 if (DebugLog.IsDebug) { DebugLog.LogDebugMessage("check certificate subject", DebugLog.IndentType.None); }
                 X509Certificate2 c2 = new X509Certificate2(certificate);
                 var subject = c2.Subject;
-                if (subject.ToLowerInvariant().Contains("mellador") || subject.ToLowerInvariant().Contains("hp inc") ||
+                if (_ignoreCertSubjectCheck || subject.ToLowerInvariant().Contains("mellador") || subject.ToLowerInvariant().Contains("hp inc") ||
                     subject.ToLowerInvariant().Contains(".hpicorp.net") || subject.ToLowerInvariant().Contains(".hp.com") || subject.ToLowerInvariant().Contains(".hpcloud.hp.net"))
                 {
                     if (req != null)
