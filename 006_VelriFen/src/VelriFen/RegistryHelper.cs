@@ -34,10 +34,10 @@ namespace VelriFen
 
                 if (Key != null)
                 {
-                    // The cast expects a string. For example, with defaultValue 5 and the value
-                    // absent, GetValue returns the boxed 5 and the cast throws. The catch logs it,
-                    // and the method still returns "5" from the fallback below.
-                    return defaultValue == null ? (String)Key.GetValue(regName, String.Empty) : (String)Key.GetValue(regName, defaultValue);
+                    // A number (or a numeric default) is returned as its text, a multi-string as
+                    // its lines.
+                    Object value = defaultValue == null ? Key.GetValue(regName, String.Empty) : Key.GetValue(regName, defaultValue);
+                    return value is String[] ? String.Join(Environment.NewLine, (String[])value) : Convert.ToString(value);
                 }
             }
             catch (Exception ex)

@@ -193,6 +193,10 @@ namespace VelriFen
         {
             try
             {
+                if (!tasks.Connected)
+                {
+                    connectSched();
+                }
                 //get the folder that the updater task is in
                 ITaskFolder folder = tasks.GetFolder(@"\MellaDor\IXVEVO Support Assistant");
                 if (folder != null)

@@ -188,7 +188,10 @@ namespace VelriFen
             if (isNetWorkAvailable)
             {
                 //Check remote file URL
-                string serverStr = downloader.RemoteFileUrl.ToLowerInvariant().Substring(8, downloader.RemoteFileUrl.IndexOf("/", 8) - 8);
+                // A URL without a path has its host up to its end; a shorter one has none.
+                string remoteUrl = downloader.RemoteFileUrl.ToLowerInvariant().PadRight(8);
+                int hostEnd = remoteUrl.IndexOf("/", 8);
+                string serverStr = remoteUrl.Substring(8, (hostEnd < 0 ? remoteUrl.Length : hostEnd) - 8);
                 // Host check: with isHPURL set, the host must end in one of the two vendor domains
                 // or the download fails with NotHPURL before any request is made. The check is a
                 // plain suffix match on the lower-cased host text.

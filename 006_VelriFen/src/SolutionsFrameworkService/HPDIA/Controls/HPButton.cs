@@ -72,6 +72,8 @@ namespace SolutionsFrameworkService.HPDIA.Controls
             SolidBrush textBrush = new SolidBrush(Color.White);
             SizeF textSize = g.MeasureString(this.Text, Font);
             g.DrawString(this.Text, Font, textBrush, this.Width / 2 - textSize.Width / 2, this.Height / 2 - textSize.Height / 2);
+            brush.Dispose();
+            textBrush.Dispose();
         }
 
         private void HPButton_MouseEnter(object sender, EventArgs e)

@@ -129,7 +129,6 @@ namespace SolutionsFrameworkService.HPDIA.Controls
             }
             g.FillRectangle(backBrush, barBounds);
             backBrush.Dispose();
-            g.Dispose();
         }
     }
 }
