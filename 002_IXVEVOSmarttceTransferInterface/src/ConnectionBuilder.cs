@@ -64,7 +64,7 @@ namespace IXVEVO.Smarttce.TransferInterface
         public StorageClient Build(ConnectionPolicy policy)
         {
             // Each branch authenticates before constructing its client; a missing property set
-            // throws rather than returning null.
+            // throws rather than returning null, but for the Hadoop set of the fallback policy.
             switch (policy)
             {
                 case ConnectionPolicy.APOLLO:
@@ -72,11 +72,10 @@ namespace IXVEVO.Smarttce.TransferInterface
                 case ConnectionPolicy.HADOOP:
                     return BuildHadoopClient();
                 case ConnectionPolicy.HADOOP_THEN_HP_CLOUD:
-                    // Falls back to IXVEVO Cloud when the Hadoop build returns null, which it does
-                    // when HDFS cannot be reached; an exception from the Hadoop path, such as
-                    // unset Hadoop properties or a refusal by the CPS configuration, propagates
-                    // and skips the fallback.
-                    return BuildHadoopClient() ?? BuildHPCloudClient();
+                    // Falls back to IXVEVO Cloud when no Hadoop properties are set or the Hadoop
+                    // build returns null, which it does when HDFS cannot be reached; a refusal by
+                    // the CPS configuration propagates and skips the fallback.
+                    return (_hadoopProperties != null ? BuildHadoopClient() : null) ?? BuildHPCloudClient();
                 case ConnectionPolicy.HP_CLOUD:
                     return BuildHPCloudClient();
             }

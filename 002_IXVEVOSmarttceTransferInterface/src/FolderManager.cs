@@ -153,10 +153,7 @@ namespace IXVEVO.Smarttce.TransferInterface
             try
             {
                 _uploadedSizeManager.MakeRoomFor(fileToCopy);
-                // The bool returned by CopyFile is ignored, so this returns true even when the
-                // copy itself failed.
-                CopyFile(_uploadedFolder, fileToCopy, moveInstead);
-                return true;
+                return CopyFile(_uploadedFolder, fileToCopy, moveInstead);
             }
             catch (Exception)
             {
@@ -171,8 +168,7 @@ namespace IXVEVO.Smarttce.TransferInterface
             try
             {
                 _backlogSizeManager.MakeRoomFor(fileToCopy);
-                CopyFile(_retryLaterFolder, fileToCopy, moveInstead);
-                return true;
+                return CopyFile(_retryLaterFolder, fileToCopy, moveInstead);
             }
             catch (Exception)
             {
@@ -187,8 +183,7 @@ namespace IXVEVO.Smarttce.TransferInterface
         {
             try
             {
-                CopyFile(_malformedFolder, new FileInfo(filePath), moveInstead);
-                return true;
+                return CopyFile(_malformedFolder, new FileInfo(filePath), moveInstead);
             }
             catch (Exception)
             {
@@ -200,8 +195,7 @@ namespace IXVEVO.Smarttce.TransferInterface
         {
             try
             {
-                CopyFile(_sizeExceededFolder, new FileInfo(filePath), moveInstead);
-                return true;
+                return CopyFile(_sizeExceededFolder, new FileInfo(filePath), moveInstead);
             }
             catch (Exception)
             {

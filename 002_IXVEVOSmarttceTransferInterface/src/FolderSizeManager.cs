@@ -77,9 +77,8 @@ namespace IXVEVO.Smarttce.TransferInterface
 
             // Check how much we need to make room
             long missingSpace = file.Length - (_maxSize - currentSize);
-            // A file that exactly fills the remaining space (missingSpace 0) still triggers
-            // deletion.
-            if (missingSpace < 0)
+            // A file that exactly fills the remaining space (missingSpace 0) fits.
+            if (missingSpace <= 0)
             {
                 // We have room for this file
                 return;
@@ -95,7 +94,7 @@ namespace IXVEVO.Smarttce.TransferInterface
                 f.Delete();
 
                 // Check if the space is enough
-                if (missingSpace < 0)
+                if (missingSpace <= 0)
                 {
                     // We have room :D
                     return;
@@ -148,8 +147,8 @@ namespace IXVEVO.Smarttce.TransferInterface
         {
             // First of check the current size
             long excess = CalculateCurrentSize() - _maxSize;
-            // A folder exactly at the limit (excess 0) still goes through deletion for one file.
-            if (excess < 0)
+            // A folder exactly at the limit (excess 0) is within it.
+            if (excess <= 0)
             {
                 return;
             }
@@ -162,7 +161,7 @@ namespace IXVEVO.Smarttce.TransferInterface
                 // Logged before the check below, so the last logged file may not actually be
                 // deleted.
                 LOG.InfoFormat("Deleting a {0}kb file from {1:dd/MM/yy H:mm:ss} to be under the limit of {2}kb", file.Length/1024, file.CreationTime, _maxSize/1024);
-                if (excess < 0)
+                if (excess <= 0)
                 {
                     return;
                 }

@@ -191,7 +191,7 @@ namespace IXVEVO.Smarttce.TransferInterface
                 else
                 {
                     LOG.Info("Attempting to send [" + filePath + "]");
-                    if (SendFile(filePath, container))
+                    if (SendFile(filePath, container, tries, moveInsteadOfCopying))
                     {
                         LOG.Info("[" + filePath + "] successfully sent.");
                         continue;
@@ -213,7 +213,7 @@ namespace IXVEVO.Smarttce.TransferInterface
         /// Resolves the path before uploading; an unresolvable path counts as a failed send and
         /// UploadFile is not called.
         /// </summary>
-        private bool SendFile(string fileName, string targetContainer)
+        private bool SendFile(string fileName, string targetContainer, int tries, bool moveInsteadOfCopying)
         {
             try
             {
@@ -224,7 +224,7 @@ namespace IXVEVO.Smarttce.TransferInterface
                 LOG.Error("Exception when resolving remote file name for [" + fileName + "]", ex);
                 return false;
             }
-            return UploadFile(targetContainer, new FileInfo(fileName));
+            return UploadFile(targetContainer, new FileInfo(fileName), tries, moveInsteadOfCopying);
         }
 
         /// <summary>

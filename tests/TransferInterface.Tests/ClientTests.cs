@@ -86,6 +86,11 @@ namespace TransferInterface.Tests
             Assert.Equal(new[] { "second.bin", "third.bin" }, folders.BacklogFiles.Select(Path.GetFileName).OrderBy(f => f));
             Assert.True(folders.CopyToRetryLater(third));
             Assert.Contains(folders.BacklogFiles, f => Path.GetFileName(f).StartsWith("third_"));
+
+            // Copies within one hundredth of a second get the same name: only those made say so.
+            string small = File("small.csv", 1);
+            int copied = Enumerable.Range(0, 5).Count(i => folders.CopyToRetryLater(small));
+            Assert.Equal(folders.BacklogFiles.Count(f => Path.GetFileName(f).StartsWith("small")), copied);
         }
 
         [Fact]
@@ -112,6 +117,11 @@ namespace TransferInterface.Tests
                     Assert.Equal(new[] { "kept.csv" }, client.FolderManager.BacklogFiles.Select(Path.GetFileName));
                     Assert.True(client.FlushFailedFiles("reports"));
                     Assert.Equal(new List<string> { "kept.csv" }, client.ListFiles("reports"));
+
+                    // Moved, not copied, when asked.
+                    string moved = File("moved.csv", 3);
+                    Assert.True(client.UploadMultipleFiles("reports", new List<string> { moved }, 1, true));
+                    Assert.False(System.IO.File.Exists(moved));
                 }
             }
         }
@@ -126,7 +136,8 @@ namespace TransferInterface.Tests
                     HpCloudIdentityEndpoint = storage.Url, HpCloudObjectStorageEndpoint = storage.Url + "/swift",
                     HpCloudTenantId = "tenant", HpCloudAccessKey = "access", HpCloudSecretKey = "secret",
                 }, Config());
-                using (StorageClient client = new ConnectionBuilder().SetHPCloudProperties(properties).Build(ConnectionPolicy.HP_CLOUD))
+                // No Hadoop properties: the fallback policy goes straight to the cloud.
+                using (StorageClient client = new ConnectionBuilder().SetHPCloudProperties(properties).Build(ConnectionPolicy.HADOOP_THEN_HP_CLOUD))
                 {
                     client.ListContainers();
                     client.ListFiles("reports");

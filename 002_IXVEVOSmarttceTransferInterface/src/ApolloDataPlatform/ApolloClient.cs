@@ -80,18 +80,19 @@ namespace IXVEVO.Smarttce.TransferInterface.ApolloDataPlatform
 
                 HttpWebRequest request = CreateRequest(container, HttpMethod.POST, utc);
                 SecurityUtils.AddCheckpointForNextConnection();
-                Stream requestStream = request.GetRequestStream();
 
                 // The file is re-read line by line and joined with "\n", so CRLF endings become
                 // LF, the final newline is dropped, and the body is ASCII-encoded; the signature
                 // is computed over these exact bytes.
                 byte[] boundary = AdpUtils.GetBytesFromEncodedString(string.Join("\n", File.ReadAllLines(fileToUpload.FullName)), Encoding.ASCII);
+
+                // The signature header goes in before the request stream is opened, as headers
+                // may be sent with it.
+                DoAuthenticationForRequest(_secretKey, request, boundary, utcFormattedTime);
+
+                Stream requestStream = request.GetRequestStream();
                 requestStream.Write(boundary, 0, boundary.Length);
                 requestStream.Close();
-
-                // The header is added after the body was written; changing the order means
-                // checking how HttpWebRequest handles headers once the request stream is open.
-                DoAuthenticationForRequest(_secretKey, request, boundary, utcFormattedTime);
 
                 WebResponse postResponse = request.GetResponse();
                 HttpStatusCode response = ((HttpWebResponse)postResponse).StatusCode;
@@ -107,6 +108,8 @@ namespace IXVEVO.Smarttce.TransferInterface.ApolloDataPlatform
             catch (Exception ex)
             {
                 LOG.ErrorFormat("Error while uploading file {0} \n {1}", fileToUpload, ex.ToString());
+                // An error status comes with a response that still holds the connection.
+                (ex as WebException)?.Response?.Close();
                 return false;
             }
             return true;

@@ -167,6 +167,7 @@ namespace IXVEVO.Smarttce.TransferInterface.CpsConfig
                     // Non-OK responses are logged and the method returns false, so the caller
                     // falls back to the cached file.
                     LOG.WarnFormat("Non-OK return from CPS server: {0} - {1}", response.StatusCode, response.StatusDescription);
+                    response.Close();
                 }
             }
             catch (Exception ex)

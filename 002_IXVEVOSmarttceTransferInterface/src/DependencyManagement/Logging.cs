@@ -21,7 +21,7 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement
             // Only assemblies already loaded when this type first initializes are searched;
             // log4net loaded later is not picked up.
             _log4netManager = AppDomain.CurrentDomain.GetAssemblies()
-                                       .SelectMany((Assembly assembly) => assembly.GetTypes(),
+                                       .SelectMany((Assembly assembly) => LoadableTypes(assembly),
                                                    (Assembly assembly, Type type) => new {assembly, type})
                                        .Where((b) => b.type.FullName == "log4net.LogManager")
                                        .Select((b) => b.type)
@@ -29,7 +29,7 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement
 
             // The ILog interface type is needed to find the wrapper constructor that accepts it.
             _log4netILogInterface = AppDomain.CurrentDomain.GetAssemblies()
-                                             .SelectMany((Assembly assembly) => assembly.GetTypes(),
+                                             .SelectMany((Assembly assembly) => LoadableTypes(assembly),
                                                          (Assembly assembly, Type type) => new {assembly, type})
                                              .Where((b) => b.type.FullName == "log4net.ILog")
                                              .Select((b) => b.type)
@@ -38,6 +38,21 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement
             // Resolved by name within this assembly; GetType returns null if the name does not
             // match.
             _log4netWrapper = Type.GetType("IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl.Log4NetWrapper");
+        }
+
+        /// <summary>
+        /// The types of an assembly that load; one with a missing dependency gives the rest.
+        /// </summary>
+        private static Type[] LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(type => type != null).ToArray();
+            }
         }
 
         public static ILog GetLogger(Type forClass)

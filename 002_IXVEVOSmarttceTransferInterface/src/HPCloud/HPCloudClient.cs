@@ -37,9 +37,10 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 		private const string PIECE_PARTS_CONTAINER = "pieces"; //the container where the parts will be uploaded
 		/// <summary>
 		/// Pieces are named "pieces/&lt;name&gt;.001", "pieces/&lt;name&gt;.002" and so on; the
-		/// three-digit zero padding keeps their name order the same as their byte order.
+		/// zero padding, three digits or as many as the piece count has, keeps their name order
+		/// the same as their byte order.
 		/// </summary>
-		private const string FILE_PARTS_FORMAT = PIECE_PARTS_CONTAINER + "/{0}.{1:000}";
+		private const string FILE_PARTS_FORMAT = PIECE_PARTS_CONTAINER + "/{0}.{1}";
 
 		private string _authToken;
 		private DateTime _tokenExpiration;
@@ -85,7 +86,7 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 					select container.Name);
 			}
 
-			// The response is not closed on this path.
+			resp.Close();
 			throw new Exception(
 				string.Format("Couldn't list containers. Server returned code {0} with message:\n{1}",
 					resp.StatusCode,
@@ -134,6 +135,7 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 					select file.Name);
 			}
 
+			resp.Close();
 			throw new Exception(
 				string.Format("Couldn't list files. Server returned code {0} with message:\n{1}",
 					resp.StatusCode,
@@ -243,11 +245,12 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 				byte[] buffer2 = new byte[PIECE_SIZE];
 				// Rounds up, e.g. 2.5 MiB over 1 MiB gives 3 pieces.
 				int pieces = (int)Math.Ceiling((double)sr.Length / (double)PIECE_SIZE);
+				string pieceDigits = new string('0', Math.Max(3, pieces.ToString().Length));
 				LOG.DebugFormat("File will be split in {0} pieces", pieces);
 
 				for (int i = 1; i <= pieces; i++)
 				{
-					string pieceName = string.Format(FILE_PARTS_FORMAT, destinationFileName, i);
+					string pieceName = string.Format(FILE_PARTS_FORMAT, destinationFileName, i.ToString(pieceDigits));
 
 					//add the uploaded piece to currently uploading
 					AddToCurrentUploads(container, pieceName);
@@ -273,6 +276,7 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 						Stream uploadStream = req.GetRequestStream();
 						LOG.DebugFormat("Piece {0}/{1}, tries remaining: {2}", i, pieces, retCount);
 						uploadStream.Write(buffer2, 0, bytesToRead);
+						uploadStream.Close();
 						try
 						{
 							req.GetResponse().Close();
@@ -291,7 +295,7 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 						//remove all parts that may already have been uploaded.
 						for (int j = 1; j <= i; j++)
 						{
-							string parthName = string.Format(FILE_PARTS_FORMAT, destinationFileName, j);
+							string parthName = string.Format(FILE_PARTS_FORMAT, destinationFileName, j.ToString(pieceDigits));
 							DeleteFile(container, parthName, true);
 
 							//remove all the parts from currently uploaded
@@ -316,7 +320,7 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 				//remove all the parts from currently uploaded
 				for (int i = 1; i <= pieces; i++)
 				{
-					string pieceName = string.Format(FILE_PARTS_FORMAT, destinationFileName, i);
+					string pieceName = string.Format(FILE_PARTS_FORMAT, destinationFileName, i.ToString(pieceDigits));
 					RemoveFromCurrentUploads(container, pieceName);
 				}
 

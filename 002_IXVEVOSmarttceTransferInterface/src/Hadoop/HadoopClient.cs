@@ -247,12 +247,12 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop
 
 				// do the upload in 8MB chunks
 				Stream transmissionStream = req.GetRequestStream();
-				int bytesSent = 0;
+				long bytesSent = 0;
 				// Caps memory use at one buffer of 8 MB, whatever the file size.
 				int chunkSize = 8 * 1024 * 1024; // 8MB
 				byte[] buffer = new byte[chunkSize];
 
-				// bytesSent is an int, so this loop only covers files up to about 2 GB.
+				// bytesSent is a long, as a file can be larger than 2 GB.
 				while (bytesSent < sr.Length) 
 				{
 					int bytesToRead = (int)Math.Min(chunkSize, sr.Length - bytesSent);

@@ -25,11 +25,7 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop.HdfsObjects
 	[DataContract]
 	class FileStatus
 	{
-		/// <summary>
-		/// The member name is spelled "acessTime", so it does not bind to a JSON key spelled
-		/// "accessTime" and this property stays null.
-		/// </summary>
-		[DataMember(Name = "acessTime")]
+		[DataMember(Name = "accessTime")]
 		public String AccessTime { get; set; }
 		[DataMember(Name = "blockSize")]
 		public String BlockSize { get; set; }
