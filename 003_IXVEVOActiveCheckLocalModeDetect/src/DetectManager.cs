@@ -326,16 +326,16 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
             return phase;
         }
         /// <summary>
-        /// Backups go into the temp folder under the file name alone, so two sources with the same
-        /// name share one backup file. Copy errors are ignored and nothing is recorded for the
-        /// file.
+        /// Backups go into the temp folder under their number in the list and the file name, so two
+        /// sources with the same name keep apart. Copy errors are ignored and nothing is recorded
+        /// for the file.
         /// </summary>
         private void BackupFileToTempDir(string srcFullFileName)
         {
             if (File.Exists(srcFullFileName))
             {
                 string fileName = System.IO.Path.GetFileName(srcFullFileName);
-                string destFile = PathHelper.Combine(DetectBackupFilePath, fileName);
+                string destFile = PathHelper.Combine(DetectBackupFilePath, RestoreFileList.Count + "_" + fileName);
                 try
                 {
                     File.Copy(srcFullFileName, destFile, true);
