@@ -197,11 +197,11 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     tempFileName.Remove(tempFileName.Length - 1, 1);
                 }
             }
-            // When all ten candidates exist, the builder is back to the bare stem and the index-0
-            // name is returned.
+            // When all ten candidates exist, a unique suffix takes the index's place, so no
+            // existing file is used.
             if (fileExists)
             {
-                tempFileName.Append(0);
+                tempFileName.Append(Guid.NewGuid().ToString("N"));
             }
             return tempFileName.ToString();
         }

@@ -173,15 +173,19 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     throw new FileNotFoundException("HPAsset.exe doesn't exist:" + hpasset);
                 }
 
-                // The launched process is not waited for and the returned object is discarded. A
-                // null return from Run raises no exception, so the completed message is logged
-                // even when nothing was started.
+                // The launched process is not waited for, and its handle is closed. A null return
+                // from Run, after a signature or start failure, fails the launch.
                 String cmdLine = " /silent /persist /utf8 ";
                 try
                 {
                     LogUtil.LogMsg("inside HPAssetInit: run HPAsset.exe with" + cmdLine);
 
-                    ProcessHelper.Run(hpasset, cmdLine);
+                    var process = ProcessHelper.Run(hpasset, cmdLine);
+                    if (process == null)
+                    {
+                        throw new InvalidOperationException("HPAsset.exe was not started: " + hpasset);
+                    }
+                    process.Close();
 
                     LogUtil.LogMsg("sleep 2 seconds in HPAssetInit");
 

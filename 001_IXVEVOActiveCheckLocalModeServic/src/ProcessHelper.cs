@@ -22,8 +22,8 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
     public static class ProcessHelper
     {
         /// <summary>
-        /// WasStopRequested replaces this handle every time it finds the event; nothing else reads
-        /// it.
+        /// WasStopRequested closes this handle and keeps the new one every time it finds the event;
+        /// nothing else reads it.
         /// </summary>
         private static EventWaitHandle stopEvent;
 
@@ -186,6 +186,11 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                 // WaitHandleCannotBeOpenedException and DirectoryNotFoundException both yield
                 // false; other errors, such as UnauthorizedAccessException, propagate to the
                 // caller.
+                // The handle of the previous poll is closed before the next one is opened.
+                if (stopEvent != null)
+                {
+                    stopEvent.Close();
+                }
                 stopEvent = EventWaitHandle.OpenExisting(name,
                     EventWaitHandleRights.Synchronize |
                     EventWaitHandleRights.ReadPermissions);

@@ -116,7 +116,11 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     // A missing key anywhere along the chain causes a null dereference that is
                     // caught, and a non-string value fails the cast the same way; either leaves
                     // strValue empty.
-                    strValue = (String)targetRoot.OpenSubKey(software).OpenSubKey(subKeyName).GetValue(keyName);
+                    using (RegistryKey softwareKey = targetRoot.OpenSubKey(software))
+                    using (RegistryKey valueKey = softwareKey.OpenSubKey(subKeyName))
+                    {
+                        strValue = (String)valueKey.GetValue(keyName);
+                    }
                 }
                 catch { }
 
@@ -207,7 +211,11 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     {
                         // The value name is upper-cased, so timestamp is stored as TIMESTAMP;
                         // registry value names are case-insensitive, so ReadReg still finds it.
-                        targetRoot.OpenSubKey("SOFTWARE", true).CreateSubKey(subKeyName).SetValue(keyName.ToUpper(), value);
+                        using (RegistryKey softwareKey = targetRoot.OpenSubKey("SOFTWARE", true))
+                        using (RegistryKey valueKey = softwareKey.CreateSubKey(subKeyName))
+                        {
+                            valueKey.SetValue(keyName.ToUpper(), value);
+                        }
                         result = true;
                     }
                 }
@@ -273,8 +281,8 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     throw new System.ComponentModel.Win32Exception("Exception encountered opening registry key.");
                 }
 
-                // Construct the RegistryKey from key handle.
-                result = PointerToRegistryKey(intPtr, writable, false);
+                // Construct the RegistryKey from key handle; it owns the handle and closes it.
+                result = PointerToRegistryKey(intPtr, writable, true);
             }
             return result;
         }
@@ -323,8 +331,8 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                 // absorb.
                 safeRHandleConstructor = safeRegistryHandleType.GetConstructor(publicConstructors, null, safeRHandleTypeArray, null);
             }
-            // ownsHandle is false at every call here, so the SafeRegistryHandle does not close the
-            // native handle when it is released.
+            // ownsHandle is true at every call here, so the SafeRegistryHandle closes the native
+            // handle when it is released.
             object safeHandle = safeRHandleConstructor.Invoke(new object[] { hKey, ownsHandle });
 
             RegistryKey result = null;

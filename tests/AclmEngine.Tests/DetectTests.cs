@@ -46,6 +46,8 @@ namespace AclmEngine.Tests
         {
             File.WriteAllText(AclmHome.PathOf("FilteredObjects.xml"), "<EXCLUSIONLIST><OBJECT ID=\"A\"/></EXCLUSIONLIST>");
             File.WriteAllText(AclmHome.PathOf("ExclusionList.xml"), "<EXCLUSIONLIST><OBJECT ID=\"B\"/></EXCLUSIONLIST>");
+            // Files that have the names of the inventory's write check are not its scratch files.
+            for (int i = 0; i < 10; i++) File.WriteAllText(AclmHome.PathOf("Inventory.xm" + i), "kept");
 
             Detect();
 
@@ -58,6 +60,7 @@ namespace AclmEngine.Tests
             Assert.Equal("Velvito-Calmelix", XmlHelper.GetValue(AclmHome.PathOf("Inventory.xml"), "Win32_ComputerSystem", "Manufacturer"));
             Assert.False(File.Exists(AclmHome.PathOf("ProductLine.xml")));
             Assert.Equal(2, XElement.Load(AclmHome.PathOf("ExclusionData.xml")).Elements("OBJECT").Count());
+            Assert.Equal("kept", File.ReadAllText(AclmHome.PathOf("Inventory.xm0")));
             using (RegistryKey metrics = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Velvito-Calmelix\CPSS8\ActiveCheck"))
             {
                 Assert.Equal("V896D", metrics.GetValue("SYSID"));
