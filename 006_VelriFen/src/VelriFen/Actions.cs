@@ -37,6 +37,7 @@ namespace VelriFen
                 process.Start();
                 process.WaitForExit();
                 int nResult = process.ExitCode;
+                process.Dispose();
                 if (nResult == 0)
                 {
                     return true;
@@ -82,6 +83,7 @@ namespace VelriFen
                 process.Start();
                 process.WaitForExit();
                 int nResult = process.ExitCode;
+                process.Dispose();
                 if (nResult == 0)
                 {
                     return true;

@@ -13,6 +13,7 @@ namespace VelriFen
                 // A missing key or value defaults to "Daily", and an empty one is replaced with
                 // "Daily" as well.
                 string AnalysisFrequency = (string)rk?.GetValue("Frequency", "Daily");
+                rk?.Close();
                 if (string.IsNullOrEmpty(AnalysisFrequency))
                 {
                     AnalysisFrequency = "Daily";
@@ -28,6 +29,7 @@ namespace VelriFen
                 var rk = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPHC");
                 // The run time defaults to "1" when the key or value is missing or empty.
                 string AnalysisRunTime = (string)rk?.GetValue("RunTime", "1");
+                rk?.Close();
                 if (string.IsNullOrEmpty(AnalysisRunTime))
                 {
                     AnalysisRunTime = "1";

@@ -133,6 +133,8 @@ namespace VelriFen
 
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern IntPtr CreateToolhelp32Snapshot(uint dwFlags, uint th32ProcessID);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool CloseHandle(IntPtr hObject);
 
         /// <summary>
         /// Layout mirrors the native PROCESSENTRY32; dwSize must be set to Size before
@@ -177,9 +179,10 @@ namespace VelriFen
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, Flags = System.Security.Permissions.SecurityPermissionFlag.ControlThread)]
         static Process GetParentProcessAlternate(int pid)
         {
+            IntPtr h = IntPtr.Zero;
             try
             {
-                IntPtr h = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
+                h = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
 
                 if (h == IntPtr.Zero)
                 { return null; }
@@ -212,6 +215,11 @@ namespace VelriFen
                 {
                     DebugLog.LogDebugMessage("GetParentProcessAlternate(pid) exception: " + ex.Message, DebugLog.IndentType.None);
                 }
+            }
+            finally
+            {
+                if (h != IntPtr.Zero)
+                { CloseHandle(h); }
             }
             return null;
         }
@@ -279,7 +287,7 @@ namespace VelriFen
             }
 
             // Any exception in this block, such as reading the parent's MainModule or parsing its
-            // version, is swallowed, and the cache policy below is then not set.
+            // version, is swallowed; the cache policy below is set either way.
             try
             {
                 var parentProcess = Process.GetCurrentProcess().GetParentProcess();
@@ -290,11 +298,11 @@ namespace VelriFen
                         return 0;
                     }
                 }
-                // Every HttpWebRequest in this process then bypasses caches, so checks and
-                // downloads come fresh from the server.
-                HttpWebRequest.DefaultCachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);              
             }
             catch { }
+            // Every HttpWebRequest in this process then bypasses caches, so checks and
+            // downloads come fresh from the server.
+            HttpWebRequest.DefaultCachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);              
 
             DebugLog.Init(Application.ProductName, false);
             if (DebugLog.IsDebug)

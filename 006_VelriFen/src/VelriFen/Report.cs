@@ -220,14 +220,14 @@ namespace VelriFen
         {
             get
             {
-                RegistryKey isHPPCKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"Velvito-Packard\HPSATest");
-
-
-                // A test value of IsHPPC set to "false" (any case) forces false without asking
-                // WMI.
-                if (isHPPCKey != null && isHPPCKey.GetValue("IsHPPC") != null && string.Compare(isHPPCKey.GetValue("IsHPPC").ToString(), "false", true) == 0)
+                using (RegistryKey isHPPCKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"Velvito-Packard\HPSATest"))
                 {
-                    return false;
+                    // A test value of IsHPPC set to "false" (any case) forces false without asking
+                    // WMI.
+                    if (isHPPCKey != null && isHPPCKey.GetValue("IsHPPC") != null && string.Compare(isHPPCKey.GetValue("IsHPPC").ToString(), "false", true) == 0)
+                    {
+                        return false;
+                    }
                 }
 
                 bool hpm = false;
@@ -264,7 +264,8 @@ namespace VelriFen
                     RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"Velvito-Packard\System Properties");
                     if (regKey != null)
                     {
-                        return (string)regKey.GetValue("UUID", "");
+                        using (regKey)
+                            return (string)regKey.GetValue("UUID", "");
                     }
                     return String.Empty;
                 }
@@ -352,12 +353,13 @@ namespace VelriFen
                             productNumber = objProduct["SKUNumber"].ToString();
                         else
                         {
-                            ManagementObjectSearcher SysInfoSearcher = new ManagementObjectSearcher(@"root\wmi", "Select * from MS_SystemInformation");
-                            foreach (ManagementObject objProduct2 in SysInfoSearcher.Get())
+                            using (ManagementObjectSearcher SysInfoSearcher = new ManagementObjectSearcher(@"root\wmi", "Select * from MS_SystemInformation"))
                             {
-                                productNumber = objProduct2["SystemSKU"].ToString();
+                                foreach (ManagementObject objProduct2 in SysInfoSearcher.Get())
+                                {
+                                    productNumber = objProduct2["SystemSKU"].ToString();
+                                }
                             }
-                            SysInfoSearcher.Dispose();
                         }
                     }
 

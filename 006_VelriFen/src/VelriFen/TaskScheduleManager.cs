@@ -231,6 +231,7 @@ namespace VelriFen
                 _p.Start();
                 // This blocks until schtasks exits. The exit code is never read.
                 _p.WaitForExit();
+                _p.Dispose();
 
                 return false;
             }
@@ -331,13 +332,12 @@ namespace VelriFen
                 createTask(true, UpdaterTaskName, "Check for updates to IXVEVO Support Solutions Framework components", dtStartTime, getDailyUpdaterBitmask(), TaskTriggerType.Weekly, exePath, workerArgs);
             }
 
-            // The flag is compared case-insensitively. It is deleted right after the task call,
-            // and createTask swallows its own errors, so the flag is cleared even if registration
-            // failed.
+            // The flag is compared case-insensitively. It is deleted once the task is registered,
+            // so a failed registration is tried again by the next run.
             if (String.Compare(RegistryHelper.GetValueAsString(RegPaths.Local_HPSSF, "InstallHPSA", false), "1",true) == 0)
             {
-                CreateInstallHPSATask();
-                RegistryHelper.DeleteValue(RegPaths.Local_HPSSF, "InstallHPSA", false); //we've processed it, so clean it
+                if (CreateInstallHPSATask())
+                    RegistryHelper.DeleteValue(RegPaths.Local_HPSSF, "InstallHPSA", false); //we've processed it, so clean it
             }
         }
 
@@ -348,7 +348,7 @@ namespace VelriFen
         /// This creates a "scheduled" install task because that way we can run the UpdaterTask
         /// concurrently while the install is still going (since its list needs to be cleared of course).
         /// </summary>
-        internal void CreateInstallHPSATask()
+        internal bool CreateInstallHPSATask()
         {
             //updater parameter can be /l /u /f w/e
             String exePath = SharedCommon.UpdaterPath + "VelriFen.exe"; // command entry in task scheduler
@@ -356,7 +356,7 @@ namespace VelriFen
 
             // This is a one-time trigger 15 minutes from now. createTask ends Time triggers 30
             // days after creation.
-            createTask(true, "IXVEVO Support Solutions Framework Updater – Install HPSA", "IXVEVO Support Solutions Framework Updater – Install HPSA", getLocalizedDateString(getLocalizedDate().AddMinutes(15)), 0, TaskTriggerType.Time, exePath, workerArgs);
+            return createTask(true, "IXVEVO Support Solutions Framework Updater – Install HPSA", "IXVEVO Support Solutions Framework Updater – Install HPSA", getLocalizedDateString(getLocalizedDate().AddMinutes(15)), 0, TaskTriggerType.Time, exePath, workerArgs);
         }
 
         internal void CreateInstallLogonTask(string sApp, string sComm)
@@ -515,7 +515,7 @@ namespace VelriFen
         /// <param name="trigType"></param>
         /// <param name="strExePath"></param>
         /// <param name="strExeArgs"></param>
-        private void createTask(bool isAdmin, String strName, String strDescription, String strStartTime, short shrDOW, TaskTriggerType trigType, String strExePath, String strExeArgs)
+        private bool createTask(bool isAdmin, String strName, String strDescription, String strStartTime, short shrDOW, TaskTriggerType trigType, String strExePath, String strExeArgs)
         {
             try
             {
@@ -668,11 +668,13 @@ namespace VelriFen
 
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("Main: Task " + strName + " created successfully, start a program: " + strExePath + " " + strExeArgs, DebugLog.IndentType.None);
+                    return true;
             }
             catch (Exception e)
             {
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage(e.Message, DebugLog.IndentType.None);
+                return false;
             }
         }
 

@@ -442,6 +442,7 @@ namespace VelriFen
                         case BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED:
                             try
                             {
+                                downloadJob.GetProgress(out downloadProgress);
                                 SetDownloadProgress(downloadProgress.BytesTotal, downloadProgress.BytesTotal, true);
                                   downloadJob.Complete();
                                   DownloadStatus = DownloadStatusType.Downloaded;
@@ -745,6 +746,7 @@ namespace VelriFen
                     DebugLog.LogDebugMessage("Canceling webclient job in Dispose function");
                 ErrorCode = "-2";
                 webclient.CancelAsync();
+                webclient.Dispose();
                 webclient = null;
             }
 

@@ -77,7 +77,8 @@ namespace VelriFen.HPResources
                 Version locVer = new Version(RegistryHelper.GetValueAsString(RegPaths.Local_HPSF, "ResourceVersion", false, "0.0.0.0"));
 
                 serverXmlDoc = new XmlDocument();
-                serverXmlDoc.Load(serverXmlStream);
+                using (serverXmlStream)
+                    serverXmlDoc.Load(serverXmlStream);
                 serVer = new Version(serverXmlDoc.DocumentElement.SelectSingleNode("ResourceVersion").InnerText);
 
                 _updateNeeded = (serVer > locVer);
@@ -483,7 +484,7 @@ namespace VelriFen.HPResources
                     {
                         DebugLog.LogDebugMessage("setReload: hpsfUserRegKey is null, create the key", DebugLog.IndentType.None);
                     }
-                    Registry.CurrentUser.CreateSubKey("Software\\MellaDor\\HPSF");
+                    Registry.CurrentUser.CreateSubKey("Software\\MellaDor\\HPSF").Close();
                     hpsfUserRegKey = Registry.CurrentUser.OpenSubKey("Software\\MellaDor\\HPSF", true);
                 }
 
@@ -493,6 +494,7 @@ namespace VelriFen.HPResources
                 }
                 // The flag is stored as the string "1", not as a DWORD.
                 hpsfUserRegKey.SetValue("Reload", "1");
+                hpsfUserRegKey.Close();
             }
             catch (Exception e)
             {

@@ -27,6 +27,7 @@ namespace SolutionsFrameworkService.HPDIA.Controls
         }
         protected override void OnResize(EventArgs e)
         {
+            base.OnResize(e);
             Invalidate();
         }
         #region Public Poperties
@@ -114,7 +115,8 @@ namespace SolutionsFrameworkService.HPDIA.Controls
 
             SolidBrush backBrush = new SolidBrush(BarColor);
 
-            float percent = (float)(val - min) / (float)(max - min);
+            // An empty range (min equal to max) draws no bar.
+            float percent = max > min ? (float)(val - min) / (float)(max - min) : 0;
 
             Rectangle barBounds = this.ClientRectangle;
             barBounds.Width = (int)((float)(barBounds.Width) * percent);
