@@ -183,14 +183,14 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
 
             try
             {
-                // WaitHandleCannotBeOpenedException and DirectoryNotFoundException both yield
-                // false; other errors, such as UnauthorizedAccessException, propagate to the
-                // caller.
                 // The handle of the previous poll is closed before the next one is opened.
                 if (stopEvent != null)
                 {
                     stopEvent.Close();
                 }
+                // WaitHandleCannotBeOpenedException and DirectoryNotFoundException both yield
+                // false; other errors, such as UnauthorizedAccessException, propagate to the
+                // caller.
                 stopEvent = EventWaitHandle.OpenExisting(name,
                     EventWaitHandleRights.Synchronize |
                     EventWaitHandleRights.ReadPermissions);

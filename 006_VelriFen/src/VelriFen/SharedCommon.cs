@@ -33,7 +33,7 @@ namespace VelriFen
             get
             {
                 return (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + Set64BitPath() + "Velvito-Packard\\ZalneTo\\HPSF")
-                    ?.GetValue("SPFtp", "softpaq.vendor.example") ?? "softpaq.vendor.example";
+                    ?.GetValue("SPFtp") ?? "softpaq.vendor.example";
             }
         }
 
