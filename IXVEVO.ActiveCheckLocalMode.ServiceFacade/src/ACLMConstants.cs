@@ -33,13 +33,13 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
         /// The path of CPSS.
         /// </summary>
         public readonly static String CPSSHomeConstant =
-            PathHelper.Combine(RegistryHelper.ReadReg(@"Velvito-Calmelix\CPSS8", "PATH"));
+            PathHelper.Combine(RegistryHelper.ReadReg(CPSSSubKeyConstant, "PATH"));
 
         /// <summary>
         /// The Path of ACLM.
         /// </summary>
         public readonly static String ACLMHomeConstant =
-            PathHelper.Combine(RegistryHelper.ReadReg(@"Velvito-Calmelix\CPSS8\ActiveCheck", "PATH"));
+            PathHelper.Combine(RegistryHelper.ReadReg(ACLMSubKeyConstant, "PATH"));
 
         /// <summary>
         /// The configuration file of ACLM.
@@ -57,7 +57,7 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
         /// The path of HPAsset.
         /// </summary>
         public readonly static String AssetHomeConstant =
-            PathHelper.Combine(RegistryHelper.ReadReg(@"Velvito-Calmelix\CPSS8\HPAsset", "PATH"));
+            PathHelper.Combine(RegistryHelper.ReadReg(HPAssetSubKeyConstant, "PATH"));
 
         /// <summary>
         /// The value in HKEY_LOCAL_MACHINE\SOFTWARE\Velvito-Calmelix\CPSS8\ActiveCheck, 

@@ -93,7 +93,7 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     {
                         // The scratch file is removed whether or not the write succeeded; a failed
                         // delete is ignored so that it cannot hide the original outcome.
-                        System.IO.File.Delete(tempFileName);
+                        File.Delete(tempFileName);
                     }
                 }
                 catch (Exception)
@@ -218,10 +218,10 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                 LogUtil.LogMsg("Begin VerifyHPSignature for " + fileName);
                 // A false result from the embedded-signature check ends the method before the
                 // certificate is examined.
-                var wintrust = WinTrust.VerifyEmbeddedSignature(fileName);
-                if (wintrust == false)
+                bool signatureValid = WinTrust.VerifyEmbeddedSignature(fileName);
+                if (!signatureValid)
                 {
-                    LogUtil.LogMsg("VerifyEmbeddedSignature=" + wintrust.ToString());
+                    LogUtil.LogMsg("VerifyEmbeddedSignature=" + signatureValid.ToString());
                     LogUtil.LogMsg("VerifyHPSignature return false");
                     return false;
                 }

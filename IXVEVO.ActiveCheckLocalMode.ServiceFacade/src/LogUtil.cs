@@ -101,12 +101,11 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
         {
             // Passing true asks for file and line information, which appears when debug symbols
             // are available; the text begins with this method's own frame and then LogErr's.
-            StackTrace t = new StackTrace(true);
-            StackFrame frame = t.GetFrame(1);            
+            StackTrace stackTrace = new StackTrace(true);
             StringBuilder builder = new StringBuilder(message);
             builder.Append(System.Environment.NewLine);
             builder.Append("  StackTrace is: ");
-            builder.Append(t.ToString());
+            builder.Append(stackTrace.ToString());
             return builder.ToString();       
         }
         

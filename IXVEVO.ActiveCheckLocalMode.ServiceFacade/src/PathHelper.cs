@@ -30,13 +30,13 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
 
             if (list != null)
             {
-                for (int storeIndex = 0; storeIndex < list.Length; storeIndex++)
+                for (int index = 0; index < list.Length; index++)
                 {
-                    String str = list[storeIndex];
-                    if (!string.IsNullOrEmpty(str))
+                    String part = list[index];
+                    if (!string.IsNullOrEmpty(part))
                     {
-                        String[] strs = regex.Split(str);
-                        foreach (string s in strs)
+                        String[] pieces = regex.Split(part);
+                        foreach (string s in pieces)
                         {
                             if (string.Compare(s, @"\") != 0
                                 && string.Compare(s, "/") != 0

@@ -101,7 +101,7 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
             Boolean result = false;
             try
             {
-                Int32 iCnt = 0;
+                Int32 count = 0;
                 Process[] ps = Process.GetProcesses();
                 foreach (Process p in ps)
                 {
@@ -109,11 +109,11 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     // a failure while enumerating processes gives false.
                     if (p.ProcessName.StartsWith("hpasset", true, CultureInfo.CurrentCulture))
                     {
-                        iCnt++;
+                        count++;
                     }
                 }
 
-                result = (iCnt > 1) ? true : false;
+                result = count > 1;
             }
             catch (Exception)
             {
@@ -155,17 +155,17 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
         public static void FindAndKillProcess(String name)
         {
             LogUtil.LogMsg(String.Format("\t\tKill all threads whose name start with \"{0}\"", name));
-            Process[] threadArray = Process.GetProcesses();
-            foreach (Process pro in threadArray)
+            Process[] processes = Process.GetProcesses();
+            foreach (Process process in processes)
             {
                 // Unlike ProcessRunning, this prefix test is case-sensitive, so a process reported
                 // as HPAsset does not match hpasset. A process that ended after the list was
                 // taken has no name left to read and is skipped.
                 try
                 {
-                    if (pro.ProcessName.StartsWith(name, StringComparison.CurrentCulture))
+                    if (process.ProcessName.StartsWith(name, StringComparison.CurrentCulture))
                     {
-                        killProcess(pro.Id);
+                        killProcess(process.Id);
                     }
                 }
                 catch (InvalidOperationException) { }
@@ -211,15 +211,15 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
         /// <param name="pid">the pid of the father process.</param>
         private static void killProcess(int pid)
         {
-            Process[] threadArray = Process.GetProcesses();
-            for (int i = 0; i < threadArray.Length; i++)
+            Process[] processes = Process.GetProcesses();
+            for (int i = 0; i < processes.Length; i++)
             {
                 // Children are found by asking WMI for each process's parent and are killed
                 // depth-first before the parent, so a tree is removed bottom-up; this costs one
                 // WMI query per running process at every level.
-                if (getParentProcess(threadArray[i].Id) == pid)
+                if (getParentProcess(processes[i].Id) == pid)
                 {
-                    killProcess(threadArray[i].Id);
+                    killProcess(processes[i].Id);
                 }
             }
             try

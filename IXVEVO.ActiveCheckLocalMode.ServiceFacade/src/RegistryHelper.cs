@@ -131,21 +131,21 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     // Try the wow64 options
                     try
                     {
-                        RegistryKey key1 = null;
-                        RegistryKey key0 = OpenSubKey(targetRoot, software, false, RegWow64Options.KEY_WOW64_32KEY);
+                        RegistryKey childKey = null;
+                        RegistryKey parentKey = OpenSubKey(targetRoot, software, false, RegWow64Options.KEY_WOW64_32KEY);
 
-                        String[] subKeys1 = Regex.Split(subKeyName, @"\\");
-                        for (int i = 0; i < subKeys1.Length; i++)
+                        String[] subKeyNames = Regex.Split(subKeyName, @"\\");
+                        for (int i = 0; i < subKeyNames.Length; i++)
                         {
                             // Each segment is opened under the previous one, so the chain stops
                             // with a Win32Exception at the first missing key, and the catch leaves
                             // the value as it was.
-                            key1 = OpenSubKey(key0, subKeys1[i], false, RegWow64Options.KEY_WOW64_32KEY);
-                            key0 = key1;
+                            childKey = OpenSubKey(parentKey, subKeyNames[i], false, RegWow64Options.KEY_WOW64_32KEY);
+                            parentKey = childKey;
                         }
                         // A missing value here yields null, so callers can receive null as well as
                         // an empty string.
-                        strValue = (String)key1.GetValue(keyName);
+                        strValue = (String)childKey.GetValue(keyName);
                     }
                     catch { }
                 }
@@ -226,19 +226,19 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     // Try the wow64 options
                     try
                     {
-                        RegistryKey key1 = null;
+                        RegistryKey childKey = null;
                         // Unlike CreateSubKey, RegOpenKeyEx only opens existing keys, so on this
                         // path every segment must already exist or the write fails and false is
                         // returned.
-                        RegistryKey key0 = OpenSubKey(targetRoot, software, true, RegWow64Options.KEY_WOW64_32KEY);
+                        RegistryKey parentKey = OpenSubKey(targetRoot, software, true, RegWow64Options.KEY_WOW64_32KEY);
 
-                        String[] subKeys1 = Regex.Split(subKeyName, @"\\");
-                        for (int i = 0; i < subKeys1.Length; i++)
+                        String[] subKeyNames = Regex.Split(subKeyName, @"\\");
+                        for (int i = 0; i < subKeyNames.Length; i++)
                         {
-                            key1 = OpenSubKey(key0, subKeys1[i], true, RegWow64Options.KEY_WOW64_32KEY);
-                            key0 = key1;
+                            childKey = OpenSubKey(parentKey, subKeyNames[i], true, RegWow64Options.KEY_WOW64_32KEY);
+                            parentKey = childKey;
                         }
-                        key1.SetValue(keyName.ToUpper(), value);
+                        childKey.SetValue(keyName.ToUpper(), value);
                         result = true;
                     }
                     catch { }
@@ -268,10 +268,10 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                 // A writable open asks for the write mask and a read open for the read mask, each
                 // combined with the view flag.
                 Int32 rights = (Int32)(writable ? RegistryRights.WriteKey : RegistryRights.ReadKey);
-                IntPtr intPtr = IntPtr.Zero;
+                IntPtr subKeyHandle = IntPtr.Zero;
 
                 // Open the key handle
-                Int32 retValue = RegOpenKeyEx(GetRegistryKeyHandle(parentKey), subKeyName, 0, rights | (Int32)options, out intPtr);
+                Int32 retValue = RegOpenKeyEx(GetRegistryKeyHandle(parentKey), subKeyName, 0, rights | (Int32)options, out subKeyHandle);
 
                 // Any nonzero status from RegOpenKeyEx, such as a missing key or denied access,
                 // becomes a Win32Exception with a fixed message, and the status code itself is not
@@ -282,7 +282,7 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                 }
 
                 // Construct the RegistryKey from key handle; it owns the handle and closes it.
-                result = PointerToRegistryKey(intPtr, writable, true);
+                result = PointerToRegistryKey(subKeyHandle, writable, true);
             }
             return result;
         }
