@@ -128,17 +128,17 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     }
 
                     String directory = Path.GetDirectoryName(strFileName);
-                    String finalPart = Path.GetFileNameWithoutExtension(strFileName);
+                    String baseName = Path.GetFileNameWithoutExtension(strFileName);
                     String extension = Path.GetExtension(strFileName);
 
                     // The wildcard also returns AclmLog.log itself and other names with that
                     // prefix; the regex below keeps only names of the form AclmLog_N.log.
-                    String[] fileNames = Directory.GetFiles(directory, finalPart + "*");
+                    String[] fileNames = Directory.GetFiles(directory, baseName + "*");
 
                     // The pattern is unanchored and matched against full paths. Because \d* can
                     // match nothing, such a name fails TryParse and is skipped. With AclmLog_1.log
                     // and AclmLog_3.log present, the result is 3.
-                    Regex expression = new Regex(Regex.Escape(finalPart) + @"_(\d*)" + Regex.Escape(extension), RegexOptions.Compiled | RegexOptions.IgnoreCase);
+                    Regex expression = new Regex(Regex.Escape(baseName) + @"_(\d*)" + Regex.Escape(extension), RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
                     foreach (String name in fileNames)
                     {
@@ -173,7 +173,7 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                 // none of the old numbered file is greater than the acceptable amount.
                 Int32 fileNumber = GetLogFileNumber();
                 String directory = Path.GetDirectoryName(strFileName);
-                String finalPart = Path.GetFileNameWithoutExtension(strFileName);
+                String baseName = Path.GetFileNameWithoutExtension(strFileName);
                 String extension = Path.GetExtension(strFileName);
 
                 // Rename the old file from 0 - (n-1), only if the n'th log file exists
@@ -183,9 +183,9 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     // free for the shift below.
                     if (fileNumber >= 9)
                     {
-                        if (File.Exists(Path.Combine(directory, finalPart + "_" + fileNumber + extension)))
+                        if (File.Exists(Path.Combine(directory, baseName + "_" + fileNumber + extension)))
                         {
-                            File.Delete(Path.Combine(directory, finalPart + "_" + fileNumber + extension));
+                            File.Delete(Path.Combine(directory, baseName + "_" + fileNumber + extension));
                         }
                     }
 
@@ -194,10 +194,10 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                     // _1 becomes _2, and the base then becomes _1.
                     for (int i = 8; i > 0; i--)
                     {
-                        String oldFile = Path.Combine(directory, finalPart + "_" + i + extension);
+                        String oldFile = Path.Combine(directory, baseName + "_" + i + extension);
                         if (File.Exists(oldFile))
                         {
-                            File.Move(oldFile, Path.Combine(directory, finalPart + "_" + (i + 1) + extension));
+                            File.Move(oldFile, Path.Combine(directory, baseName + "_" + (i + 1) + extension));
                         }
                     }
                 }
@@ -205,7 +205,7 @@ namespace IXVEVO.ActiveCheckLocalMode.ServiceFacade
                 {
                     // This runs even when no backups exist, so the first rotation simply renames
                     // the current log to AclmLog_1.log.
-                    File.Move(strFileName, Path.Combine(directory, finalPart + "_" + 1 + extension));
+                    File.Move(strFileName, Path.Combine(directory, baseName + "_" + 1 + extension));
                 }
             }
             catch { }
