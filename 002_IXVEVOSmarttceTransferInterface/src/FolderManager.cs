@@ -274,8 +274,8 @@ namespace IXVEVO.Smarttce.TransferInterface
         {
             // For example, data.csv becomes data_2024-01-02-03-04-05-67.csv; two conflicts within
             // the same hundredth of a second produce the same name.
-            string overwriteFlag = string.Format("_{0}{1}", DateTime.UtcNow.ToString(DATE_FORMAT), Path.GetExtension(fileBaseName));
-            return Path.GetFileNameWithoutExtension(fileBaseName) + overwriteFlag;
+            string timestampSuffix = string.Format("_{0}{1}", DateTime.UtcNow.ToString(DATE_FORMAT), Path.GetExtension(fileBaseName));
+            return Path.GetFileNameWithoutExtension(fileBaseName) + timestampSuffix;
         }
 
         #endregion

@@ -134,8 +134,7 @@ namespace IXVEVO.Smarttce.TransferInterface
             FileInfo[] files = _folder.GetFiles().OrderBy(p => p.CreationTime).ToArray();
             if (newerFirst)
             {
-                FileInfo[] inverted = files.Reverse().ToArray();
-                files = inverted;
+                files = files.Reverse().ToArray();
             }
             return files;
         }

@@ -132,13 +132,11 @@ namespace IXVEVO.Smarttce.TransferInterface
 
             if (success)
             {
-                string copyOrMove = "Copying";
-                string copiedOrMoved = "copied";
-                LOG.Debug(string.Format("{0} file [{1}] to uploaded files folder", copyOrMove, fileToUpload.FullName));
+                LOG.Debug(string.Format("Copying file [{0}] to uploaded files folder", fileToUpload.FullName));
                 // The local file is copied, or moved when moveInsteadOfCopying is set, only after
                 // a confirmed upload, so a failed upload never removes the source.
                 _folderManager.CopyToUploaded(fileToUpload.FullName, moveInsteadOfCopying);
-                LOG.Debug(string.Format("Success! File [{0}] {1} to uploaded files folder", fileToUpload.FullName, copiedOrMoved));
+                LOG.Debug(string.Format("Success! File [{0}] copied to uploaded files folder", fileToUpload.FullName));
             }
             else
             {
@@ -174,7 +172,7 @@ namespace IXVEVO.Smarttce.TransferInterface
                 return false;
             }
 
-            bool invalidFileFound = false;
+            bool sendFailed = false;
             foreach (string filePath in listToUpload)
             {
                 if (IsInvalidFile(filePath))
@@ -183,7 +181,7 @@ namespace IXVEVO.Smarttce.TransferInterface
                 }
                 // After one failure the rest are not attempted, which keeps a broken connection
                 // from costing one timeout per file.
-                if (invalidFileFound)
+                if (sendFailed)
                 {
                     LOG.WarnFormat("Collecting file [{0}] to resend later", filePath);
                     FolderManager.CopyToRetryLater(filePath, false);
@@ -197,7 +195,7 @@ namespace IXVEVO.Smarttce.TransferInterface
                         continue;
                     }
                     
-                    invalidFileFound = true;
+                    sendFailed = true;
                     LOG.Error("FAILED sending [" + filePath + "]");
 
                     // UploadFile has already queued the file for a later retry; the path resolved
@@ -206,7 +204,7 @@ namespace IXVEVO.Smarttce.TransferInterface
                     LOG.WarnFormat("WARNING: All remaining files will be handled for later retransmission");
                 }
             }
-            return !invalidFileFound;
+            return !sendFailed;
         }
 
         /// <summary>
@@ -476,7 +474,7 @@ namespace IXVEVO.Smarttce.TransferInterface
         /// <summary>
         /// Closes and clears the mutex; any later add or remove then fails.
         /// </summary>
-        protected virtual void Dispose(bool b)
+        protected virtual void Dispose(bool disposing)
         {
             _currentUploadsFileLock.Close();
             _currentUploadsFileLock = null;

@@ -84,24 +84,24 @@ namespace IXVEVO.Smarttce.TransferInterface.ApolloDataPlatform
                 // The file is re-read line by line and joined with "\n", so CRLF endings become
                 // LF, the final newline is dropped, and the body is ASCII-encoded; the signature
                 // is computed over these exact bytes.
-                byte[] boundary = AdpUtils.GetBytesFromEncodedString(string.Join("\n", File.ReadAllLines(fileToUpload.FullName)), Encoding.ASCII);
+                byte[] body = AdpUtils.GetBytesFromEncodedString(string.Join("\n", File.ReadAllLines(fileToUpload.FullName)), Encoding.ASCII);
 
                 // The signature header goes in before the request stream is opened, as headers
                 // may be sent with it.
-                DoAuthenticationForRequest(_secretKey, request, boundary, utcFormattedTime);
+                DoAuthenticationForRequest(_secretKey, request, body, utcFormattedTime);
 
                 Stream requestStream = request.GetRequestStream();
-                requestStream.Write(boundary, 0, boundary.Length);
+                requestStream.Write(body, 0, body.Length);
                 requestStream.Close();
 
                 WebResponse postResponse = request.GetResponse();
-                HttpStatusCode response = ((HttpWebResponse)postResponse).StatusCode;
+                HttpStatusCode statusCode = ((HttpWebResponse)postResponse).StatusCode;
                 postResponse.Close();
 
                 // Only 200 counts as success; other 2xx codes are treated as failures and retried.
-                if (response != HttpStatusCode.OK)
+                if (statusCode != HttpStatusCode.OK)
                 {
-                    LOG.WarnFormat("WARNING: Attempt to send [{0}] returned HttpStatusCode {1}. Better try to send the file again. ", fileToUpload.Name, response);
+                    LOG.WarnFormat("WARNING: Attempt to send [{0}] returned HttpStatusCode {1}. Better try to send the file again. ", fileToUpload.Name, statusCode);
                     return false;
                 }
             }

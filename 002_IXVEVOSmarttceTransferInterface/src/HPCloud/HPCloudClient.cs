@@ -123,7 +123,7 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 		/// </returns>
 		public override List<string> ListFiles(string container)
 		{
-			HttpWebRequest req = CreateRequest(string.Format("{0}", container), HttpMethod.GET);
+			HttpWebRequest req = CreateRequest(container, HttpMethod.GET);
 			HttpWebResponse resp = GetResponseFromRequest(req);
 			if (resp.StatusCode == HttpStatusCode.OK)
 			{
@@ -215,10 +215,10 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 				throw new Exception(string.Format("File {0} already exists in container {1}, cannot upload!",
 					destinationFileName, container));
 
-			FileStream sr = null;
+			FileStream fileStream = null;
 			try
 			{
-				sr = fileToUpload.OpenRead();
+				fileStream = fileToUpload.OpenRead();
 				// Files up to one piece size are sent in a single PUT with no manifest.
 				if (fileToUpload.Length <= PIECE_SIZE)
 				{
@@ -232,7 +232,7 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 					Stream uploadStream = req.GetRequestStream();
 					// The whole file is buffered in memory, which is bounded here by PIECE_SIZE.
 					byte[] buffer = new byte[fileToUpload.Length];
-					sr.Read(buffer, 0, (int)fileToUpload.Length);
+					fileStream.Read(buffer, 0, (int)fileToUpload.Length);
 					uploadStream.Write(buffer, 0, (int)fileToUpload.Length);
 					uploadStream.Close();
 
@@ -242,9 +242,9 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 				}
 
 				
-				byte[] buffer2 = new byte[PIECE_SIZE];
+				byte[] pieceBuffer = new byte[PIECE_SIZE];
 				// Rounds up, e.g. 2.5 MiB over 1 MiB gives 3 pieces.
-				int pieces = (int)Math.Ceiling((double)sr.Length / (double)PIECE_SIZE);
+				int pieces = (int)Math.Ceiling((double)fileStream.Length / PIECE_SIZE);
 				string pieceDigits = new string('0', Math.Max(3, pieces.ToString().Length));
 				LOG.DebugFormat("File will be split in {0} pieces", pieces);
 
@@ -257,14 +257,14 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 
 					// Counts from the stream position, so it relies on each earlier Read having
 					// used up exactly bytesToRead bytes.
-					int bytesToRead = (int)Math.Min(PIECE_SIZE, sr.Length - sr.Position);
+					int bytesToRead = (int)Math.Min(PIECE_SIZE, fileStream.Length - fileStream.Position);
 					if (bytesToRead < PIECE_SIZE)
 					{
-						buffer2 = new byte[bytesToRead];
+						pieceBuffer = new byte[bytesToRead];
 					}
 
 					// read piece
-					sr.Read(buffer2, 0, bytesToRead);
+					fileStream.Read(pieceBuffer, 0, bytesToRead);
 					int retCount = 5; //re-try count
 					// Up to five tries in all; after they are used up, retCount ends at -1.
 					while (--retCount >= 0)
@@ -275,7 +275,7 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 						// because a request body can only be written once.
 						Stream uploadStream = req.GetRequestStream();
 						LOG.DebugFormat("Piece {0}/{1}, tries remaining: {2}", i, pieces, retCount);
-						uploadStream.Write(buffer2, 0, bytesToRead);
+						uploadStream.Write(pieceBuffer, 0, bytesToRead);
 						uploadStream.Close();
 						try
 						{
@@ -295,26 +295,26 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 						//remove all parts that may already have been uploaded.
 						for (int j = 1; j <= i; j++)
 						{
-							string parthName = string.Format(FILE_PARTS_FORMAT, destinationFileName, j.ToString(pieceDigits));
-							DeleteFile(container, parthName, true);
+							string partName = string.Format(FILE_PARTS_FORMAT, destinationFileName, j.ToString(pieceDigits));
+							DeleteFile(container, partName, true);
 
 							//remove all the parts from currently uploaded
-							RemoveFromCurrentUploads(container, parthName);
+							RemoveFromCurrentUploads(container, partName);
 						}
 
 						return false;
 					}
 				}
 
-				HttpWebRequest tmpReq = CreateRequest(string.Format("{0}/{1}", container, destinationFileName), HttpMethod.PUT);
+				HttpWebRequest manifestRequest = CreateRequest(string.Format("{0}/{1}", container, destinationFileName), HttpMethod.PUT);
 				// Manifest: an empty object whose header names the piece prefix, so a GET returns
 				// all the pieces joined in name order. The trailing "." keeps other files' pieces
 				// out.
-				tmpReq.Headers.Add("X-Object-Manifest", string.Format("{0}/{1}/{2}.", container, PIECE_PARTS_CONTAINER, destinationFileName));
-				tmpReq.ContentLength = 0;
-				tmpReq.GetRequestStream().Close();
+				manifestRequest.Headers.Add("X-Object-Manifest", string.Format("{0}/{1}/{2}.", container, PIECE_PARTS_CONTAINER, destinationFileName));
+				manifestRequest.ContentLength = 0;
+				manifestRequest.GetRequestStream().Close();
 				// Pieces stay listed as current uploads until the manifest has been accepted.
-				tmpReq.GetResponse().Close();
+				manifestRequest.GetResponse().Close();
 				LOG.Debug("Manifest sent!");
 
 				//remove all the parts from currently uploaded
@@ -333,9 +333,9 @@ namespace IXVEVO.Smarttce.TransferInterface.HPCloud
 			}
 			finally
 			{
-				if(sr != null)
+				if(fileStream != null)
 				{
-					sr.Close();
+					fileStream.Close();
 				}
 			}
 		}

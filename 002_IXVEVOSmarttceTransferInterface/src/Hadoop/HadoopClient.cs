@@ -189,7 +189,7 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop
 		/// <returns>A boolean value indicating if the upload was successful or not.</returns>
 		protected override bool InternalUploadFile(string container, string destinationFileName, FileInfo fileToUpload) 
 		{
-			FileStream sr = null;
+			FileStream fileStream = null;
 			try 
 			{
 				// do not overwrite
@@ -243,7 +243,7 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop
 
 				// do the upload for realz
 				req = CreateRequest(hdfsRedirectUri, WebHdfsOperation.CREATE_FILE);
-				sr = fileToUpload.OpenRead();
+				fileStream = fileToUpload.OpenRead();
 
 				// do the upload in 8MB chunks
 				Stream transmissionStream = req.GetRequestStream();
@@ -253,9 +253,9 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop
 				byte[] buffer = new byte[chunkSize];
 
 				// bytesSent is a long, as a file can be larger than 2 GB.
-				while (bytesSent < sr.Length) 
+				while (bytesSent < fileStream.Length) 
 				{
-					int bytesToRead = (int)Math.Min(chunkSize, sr.Length - bytesSent);
+					int bytesToRead = (int)Math.Min(chunkSize, fileStream.Length - bytesSent);
 					if (bytesToRead < chunkSize)
 					{
 						// The last partial chunk gets a buffer of its exact size, e.g. a 20 MB
@@ -265,7 +265,7 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop
 
 					// The return value of Read is ignored; the code relies on it filling the whole
 					// request every time.
-					sr.Read(buffer, 0, bytesToRead);
+					fileStream.Read(buffer, 0, bytesToRead);
 					transmissionStream.Write(buffer, 0, bytesToRead);
 					bytesSent += bytesToRead;
 				}
@@ -292,7 +292,7 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop
 					string.Format("/{0}/{1}/{2}",container, ONGOING_FOLDER, destinationFileName),
 					string.Format("/{0}/{1}",container, destinationFileName));
 
-				sr.Close();
+				fileStream.Close();
 				return success;
 			}
 			catch(Exception e)
@@ -301,9 +301,9 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop
 				// upload.
 				RemoveFromCurrentUploads(container, destinationFileName);
 
-				if(sr != null)
+				if(fileStream != null)
 				{
-					sr.Close();
+					fileStream.Close();
 				}
 				//Delete the file, it might be corrupt
 				DeleteFile(container, destinationFileName, true);
@@ -322,10 +322,10 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop
 		/// <returns>A boolean indicating if the remote file was sucessfully deleted or not.</returns>
 		public override bool DeleteFile(string container, string fileName, bool wasOngoing = false)
 		{
-			string containerOrNot = wasOngoing ? string.Format("/{0}/{1}/{2}", container, ONGOING_FOLDER, fileName) : 
+			string remotePath = wasOngoing ? string.Format("/{0}/{1}/{2}", container, ONGOING_FOLDER, fileName) : 
 					string.Format("/{0}/{1}", container, fileName);
 
-			HttpWebRequest req = CreateRequest(containerOrNot, WebHdfsOperation.DELETE_FILE);
+			HttpWebRequest req = CreateRequest(remotePath, WebHdfsOperation.DELETE_FILE);
 			WebResponse response = null;
 
 			try
@@ -402,7 +402,7 @@ namespace IXVEVO.Smarttce.TransferInterface.Hadoop
 			if (!string.IsNullOrEmpty(_user))
 			{
 				// The user name is added only when configured, and always comes before "op".
-				uri += string.Format("{0}", string.Format(CultureInfo.InvariantCulture, "user.name={0}&", _user));
+				uri += string.Format(CultureInfo.InvariantCulture, "user.name={0}&", _user);
 			}
 
 			// signature

@@ -47,8 +47,7 @@ namespace IXVEVO.Smarttce.TransferInterface.Utils
 			DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
 			// Reads the text as UTF-8, the encoding the JSON serializer expects.
 			MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonString));
-			T obj = (T)ser.ReadObject(ms);
-            return (T)obj;
+			return (T)ser.ReadObject(ms);
 		}
 	}
 }
