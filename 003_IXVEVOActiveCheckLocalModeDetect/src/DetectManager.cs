@@ -13,7 +13,7 @@ using IXVEVO.ActiveCheckLocalMode.SharedObjects;
 
 namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
 {
-    public class DetectManager:IXVEVO.ActiveCheckLocalMode.ServiceFacade.IDetect
+    public class DetectManager:IDetect
     {
         public event EventHandler<ACLMProgressChangedEventArgs> DetectProgressChanged;
         public event EventHandler<ACLMCompletedEventArgs> DetectCompleted;
@@ -41,8 +41,8 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
                 locked = SemHelper.Lock(ACLMConstants.ACLMRunningSemFileConstant);
                 if (locked)
                 {
-                    DetectThread dt = new DetectThread(this);
-                    dt.ThreadProc();
+                    DetectThread detectThread = new DetectThread(this);
+                    detectThread.ThreadProc();
                 }
                 else
                 {
@@ -102,7 +102,7 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
         {
             if (dm == null)
             {
-                throw new ArgumentNullException(System.Reflection.MethodBase.GetCurrentMethod().GetParameters()[0].Name);
+                throw new ArgumentNullException(nameof(dm));
             }
             detectManager = dm;
         }
@@ -122,8 +122,8 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
             try
             {
                 MergeExclusionList();
-                ActiveCheckDetection masterConfiguration = ActiveCheckParser.ParseMasterConfiguration(IXVEVO.ActiveCheckLocalMode.ServiceFacade.PathHelper.Combine(ACLMConstants.ACLMHomeConstant, masterConfig));
-                int count = 0;
+                ActiveCheckDetection masterConfiguration = ActiveCheckParser.ParseMasterConfiguration(PathHelper.Combine(ACLMConstants.ACLMHomeConstant, masterConfig));
+                int completedCycles = 0;
                 ReportProgressChanged("[10] - [Collecting standard inventory] - Start detecting...", 0);
                 // The asset library is initialised before any cycle runs and always released in
                 // the finally block, even when parsing or a cycle throws.
@@ -145,7 +145,7 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
                     LogHelper.LogMsg(string.Format("[ Watching] Detect - ActiveCheckCycle Name: {0}.", cycle.Name));
                     // Progress uses completed cycles over the total, so with 4 cycles the start of
                     // the third cycle reports 2 * 100 / 4 = 50. Integer division rounds down.
-                    int progressPercentage = (count) * 100 / masterConfiguration.ActiveCheckCycleCollection.Count;
+                    int progressPercentage = completedCycles * 100 / masterConfiguration.ActiveCheckCycleCollection.Count;
                     ReportProgressChanged(GetHPSAScriptPhase(cycle.Name) + string.Format("Start Detecting - activeCheckCycle name: {0}.", cycle.Name), progressPercentage);
                     for (int j = 0; j < cycle.HPAssetRunCollection.Count && !Cancelled; j++)
                     {
@@ -199,12 +199,12 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
                             HPDObject.HPDObjectRun(xmlIn, xmlOut, cycle.HPDObjectRun.Append);
                         }
                     }
-                    count++; //Done for one Cycle
+                    completedCycles++; //Done for one Cycle
                     // Progress is not reported after a cancel, so listeners never see 100 for a
                     // run that was stopped.
                     if (!Cancelled)
                     {
-                        progressPercentage = (count) * 100 / masterConfiguration.ActiveCheckCycleCollection.Count;
+                        progressPercentage = completedCycles * 100 / masterConfiguration.ActiveCheckCycleCollection.Count;
                         ReportProgressChanged(GetHPSAScriptPhase(cycle.Name) + string.Format("End Detecting - activeCheckCycle name: {0}.", cycle.Name), progressPercentage);
                     }
                 }
@@ -257,45 +257,45 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
         /// </summary>
         private void MergeExclusionList()
         {
-            string fileA = PathHelper.Combine(ACLMConstants.ACLMHomeConstant, @"FilteredObjects.xml");
-            string fileB = PathHelper.Combine(ACLMConstants.ACLMHomeConstant, @"ExclusionList.xml");
-            string fileResult = PathHelper.Combine(ACLMConstants.ACLMHomeConstant, @"ExclusionData.xml");
+            string filteredObjectsFile = PathHelper.Combine(ACLMConstants.ACLMHomeConstant, @"FilteredObjects.xml");
+            string exclusionListFile = PathHelper.Combine(ACLMConstants.ACLMHomeConstant, @"ExclusionList.xml");
+            string exclusionDataFile = PathHelper.Combine(ACLMConstants.ACLMHomeConstant, @"ExclusionData.xml");
             bool modified = true;
             try
             {
                 // The existing result is backed up first so a cancelled run can restore it.
-                BackupFileToTempDir(fileResult);
-                XmlDocument doc1 = new XmlDocument();
-                doc1.XmlResolver = null;
-                if ((!File.Exists(fileA)) && (!File.Exists(fileB)))
+                BackupFileToTempDir(exclusionDataFile);
+                XmlDocument exclusionData = new XmlDocument();
+                exclusionData.XmlResolver = null;
+                if ((!File.Exists(filteredObjectsFile)) && (!File.Exists(exclusionListFile)))
                 {
                     modified = false;
                 }
-                else if (!File.Exists(fileB))
+                else if (!File.Exists(exclusionListFile))
                 {
-                    doc1.Load(fileA);
+                    exclusionData.Load(filteredObjectsFile);
                 }
-                else if (!File.Exists(fileA))
+                else if (!File.Exists(filteredObjectsFile))
                 {
-                    doc1.Load(fileB);
+                    exclusionData.Load(exclusionListFile);
                 }
                 else
                 {
-                    doc1.Load(fileA);
-                    XmlDocument doc2 = new XmlDocument();
-                    doc2.XmlResolver = null;
-                    doc2.Load(fileB);
-                    XmlElement root1 = doc1.DocumentElement;
-                    XmlNodeList nodelist = doc2.SelectNodes("/EXCLUSIONLIST/*");
-                    for (int i = 0; i < nodelist.Count; i++)
+                    exclusionData.Load(filteredObjectsFile);
+                    XmlDocument exclusionList = new XmlDocument();
+                    exclusionList.XmlResolver = null;
+                    exclusionList.Load(exclusionListFile);
+                    XmlElement root = exclusionData.DocumentElement;
+                    XmlNodeList exclusionNodes = exclusionList.SelectNodes("/EXCLUSIONLIST/*");
+                    for (int i = 0; i < exclusionNodes.Count; i++)
                     {
                         // A node of another document must be imported before it can be appended.
-                        root1.AppendChild(doc1.ImportNode(nodelist[i], true));
+                        root.AppendChild(exclusionData.ImportNode(exclusionNodes[i], true));
                     }
                 }
                 if (modified)
                 {
-                    doc1.Save(fileResult);
+                    exclusionData.Save(exclusionDataFile);
                 }
 
             }
@@ -334,7 +334,7 @@ namespace IXVEVO.ActiveCheckLocalMode.DetectEngine
         {
             if (File.Exists(srcFullFileName))
             {
-                string fileName = System.IO.Path.GetFileName(srcFullFileName);
+                string fileName = Path.GetFileName(srcFullFileName);
                 string destFile = PathHelper.Combine(DetectBackupFilePath, RestoreFileList.Count + "_" + fileName);
                 try
                 {
