@@ -161,22 +161,19 @@ namespace IXVEVO.SSF.Controllers.ProductDetection
 
         private IdentificationResult DeviceResultToDetectIdentifyResult(DeviceResult result, String errorMessage = "")
         {
-            var dr = new IdentificationResult()
+            return new IdentificationResult()
             {
                 ErrorMessage = errorMessage,
                 DeviceDetection = result,
                 ProductIdentification = null
             };
-
-            return dr;
         }
 
         private List<IdentificationResult> CallProductIdentification(List<DeviceResult> devices)
         {
             var pidsClient = new ProductIdentificationClient(new Uri(ProductIdentificationServiceUri));
             var postParams = new PidsPostParams { cc = Param.Cc, lc = Param.Lc, client = "SSF", pk = devices.ToArray() };
-            var result = pidsClient.IdentifyProducts(postParams);
-            return result;
+            return pidsClient.IdentifyProducts(postParams);
         }
 
         private bool ShouldBeScanned(DeviceResult deviceResult)

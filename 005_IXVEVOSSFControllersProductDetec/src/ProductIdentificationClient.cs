@@ -34,13 +34,13 @@ namespace IXVEVO.SSF.Controllers.ProductDetection
 
 
             // Execute Request
-            using (var response = request.GetResponse().GetResponseStream())
+            using (var responseStream = request.GetResponse().GetResponseStream())
             {
-                if (response == null)
+                if (responseStream == null)
                 {
                     return null;
                 }
-                using (var reader = new StreamReader(response))
+                using (var reader = new StreamReader(responseStream))
                 {
                     var detectedDevicesJson = reader.ReadToEnd();
 
