@@ -52,7 +52,7 @@ namespace VelriFen
             /// </summary>
             public int Size
             {
-                get { return (int)Marshal.SizeOf(typeof(ProcessBasicInformation)); }
+                get { return Marshal.SizeOf(typeof(ProcessBasicInformation)); }
             }
         }
 
@@ -179,18 +179,18 @@ namespace VelriFen
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, Flags = System.Security.Permissions.SecurityPermissionFlag.ControlThread)]
         static Process GetParentProcessAlternate(int pid)
         {
-            IntPtr h = IntPtr.Zero;
+            IntPtr snapshot = IntPtr.Zero;
             try
             {
-                h = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
+                snapshot = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
 
-                if (h == IntPtr.Zero)
+                if (snapshot == IntPtr.Zero)
                 { return null; }
 
                 PROCESSENTRY32 procEntry = new PROCESSENTRY32();
                 procEntry.dwSize = procEntry.Size;
 
-                if (Process32First(h, ref procEntry) == false)
+                if (Process32First(snapshot, ref procEntry) == false)
                 { return null; }
 
                 // parentPid stays 0 until the entry for pid is found, which also ends the loop. A
@@ -202,7 +202,7 @@ namespace VelriFen
                     if (pid == procEntry.th32ProcessID)
                     { parentPid = (int)procEntry.th32ParentProcessID; }
                 }
-                while (parentPid == 0 && Process32Next(h, ref procEntry));
+                while (parentPid == 0 && Process32Next(snapshot, ref procEntry));
 
                 // GetProcessById throws if the parent has already exited, and the catch turns that
                 // into null.
@@ -218,8 +218,8 @@ namespace VelriFen
             }
             finally
             {
-                if (h != IntPtr.Zero)
-                { CloseHandle(h); }
+                if (snapshot != IntPtr.Zero)
+                { CloseHandle(snapshot); }
             }
             return null;
         }
@@ -307,7 +307,7 @@ namespace VelriFen
             DebugLog.Init(Application.ProductName, false);
             if (DebugLog.IsDebug)
             {
-                DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion.ToString() + "============", DebugLog.IndentType.None);
+                DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion + "============", DebugLog.IndentType.None);
                 DebugLog.LogDebugMessage(Environment.CommandLine, DebugLog.IndentType.None);
             }
 
@@ -423,7 +423,7 @@ namespace VelriFen
                 {
                     if (String.Compare("/u", mode, true) == 0)
                     {
-                        return (int) new ExecuteCommand(Mode.u).Execute();
+                        return new ExecuteCommand(Mode.u).Execute();
                     }
                     else if ((String.Compare("/m", mode, true) == 0) || (String.Compare("/a", mode, true) == 0))
                     {
@@ -464,7 +464,7 @@ namespace VelriFen
                         UpgradeUtils.IsHPSA7 = true;
                         return UpgradeToNew.Execute();
                     }
-                    return (int)new ExecuteCommand(Mode.u).Execute();
+                    return new ExecuteCommand(Mode.u).Execute();
                 }
                 else if (NewUpdaterDownloaded())
                 {
@@ -473,7 +473,7 @@ namespace VelriFen
                     int returnval = PostNewUpdaterDownloaded();
                     if (DebugLog.IsDebug)
                     {
-                        DebugLog.LogDebugMessage("============End with exit code " + returnval + "; v" + Application.ProductVersion.ToString() + "============", DebugLog.IndentType.None);
+                        DebugLog.LogDebugMessage("============End with exit code " + returnval + "; v" + Application.ProductVersion + "============", DebugLog.IndentType.None);
                     }
                     if (DebugLog.IsDebug)
                     {
@@ -552,9 +552,9 @@ namespace VelriFen
 
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage("============End with exit code " + exitCode + "; v" + Application.ProductVersion.ToString() + "============", DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage("============End with exit code " + exitCode + "; v" + Application.ProductVersion + "============", DebugLog.IndentType.None);
                 }
-                return (int)exitCode;
+                return exitCode;
             }
 
             return (int)ExitCodes.Success;
@@ -606,7 +606,7 @@ namespace VelriFen
             SharedCommon.AppliedUpdates = UpdateType.SelfUpdate;
             // Needed and applied types are both SelfUpdate here, and ServerUpdaterVersion is the
             // version NewUpdaterDownloaded recorded.
-            Report.PostIISLog(StatusCodeEnum.Success, Convert.ToInt16(SharedCommon.NeededUpdates), Convert.ToInt16(SharedCommon.AppliedUpdates), SharedCommon.ErrorText, ServerUpdaterVersion, Application.ProductVersion.ToString());
+            Report.PostIISLog(StatusCodeEnum.Success, Convert.ToInt16(SharedCommon.NeededUpdates), Convert.ToInt16(SharedCommon.AppliedUpdates), SharedCommon.ErrorText, ServerUpdaterVersion, Application.ProductVersion);
 
             //To fix CQDOM00846104 remove /u option in /n
             int lastExitCode = SharedCommon.RunProcess(newUpdater, false, cmdParams + "/n", 0, true, true);
@@ -678,8 +678,8 @@ namespace VelriFen
                         {
                             if(SharedCommon.isTaskRunning("HPSF") || !sysFailToKill && SharedCommon.isTaskRunning("VelriFen"))
                             {
-                                TaskScheduleManager t = new TaskScheduleManager();
-                                t.PostponeTask("IXVEVO Support Solutions Framework Updater", new TimeSpan(1, 0, 0));
+                                TaskScheduleManager taskManager = new TaskScheduleManager();
+                                taskManager.PostponeTask("IXVEVO Support Solutions Framework Updater", new TimeSpan(1, 0, 0));
                                 return false;
                             }
                         }
@@ -697,8 +697,8 @@ namespace VelriFen
                             // hour when HPSF or HPSFUpdater is running.
                             if(SharedCommon.isTaskRunning("HPSF") || !sysFailToKill && SharedCommon.isTaskRunning("HPSFUpdater"))
                             {
-                                TaskScheduleManager t = new TaskScheduleManager();
-                                t.PostponeTask("Update Check", new TimeSpan(1, 0, 0));
+                                TaskScheduleManager taskManager = new TaskScheduleManager();
+                                taskManager.PostponeTask("Update Check", new TimeSpan(1, 0, 0));
                                 return false;
                             }
                         }
@@ -729,12 +729,12 @@ namespace VelriFen
         /// </summary>
         private static string GetCommandLinePara(string[] args)
         {
-            string Parameters = String.Empty;
+            string parameters = String.Empty;
             foreach (string s in args)
             {
-                Parameters += s + " ";
+                parameters += s + " ";
             }
-            return Parameters;
+            return parameters;
         }
 
         /// <summary>
@@ -788,9 +788,9 @@ namespace VelriFen
                 // GetTempFileName creates an empty unique file. That file is deleted and .bat is
                 // appended to get an unused script name: for example %TEMP%\tmpAB12.tmp becomes
                 // %TEMP%\tmpAB12.tmp.bat.
-                string oldfile = System.IO.Path.GetTempFileName();
-                SharedCommon.DeleteFile(oldfile, true);
-                oldfile = oldfile + ".bat";
+                string batchFile = System.IO.Path.GetTempFileName();
+                SharedCommon.DeleteFile(batchFile, true);
+                batchFile = batchFile + ".bat";
                 string cmd = waitCmd;
                 // The loop runs at most 60 times. While %1, the new copy, still exists, it renames
                 // %2, the current updater, to %3, moves %1 over %2, then pauses and checks again.
@@ -813,19 +813,19 @@ namespace VelriFen
                 if(!DebugLog.IsDebug)
                     cmd += "del %0\r\n";
 
-                File.WriteAllText(oldfile, cmd);
+                File.WriteAllText(batchFile, cmd);
 
                 Thread.Sleep(200);
 
                 // The script name without .bat, prefixed, names the renamed old updater:
                 // tmpAB12.tmp.bat gives velrifen_tmpAB12.tmp.
-                string oldFileName = "velrifen_" + System.IO.Path.GetFileNameWithoutExtension(oldfile);
+                string oldFileName = "velrifen_" + System.IO.Path.GetFileNameWithoutExtension(batchFile);
                 string newDirPath = System.IO.Path.GetTempPath() + oldFileName;
 
                 // This order fixes the script's %1 to %5: new copy, current updater, rename target
                 // as a bare name as ren requires, the renamed file's full path, and its temp
                 // destination.
-                String Argument =
+                String arguments =
                     "\"" + newUpdater + "\" " +
                     "\"" + SharedCommon.UpdaterPath + SharedCommon.UpdaterName + "\" " +
                     "\"" + oldFileName + "\" " +
@@ -833,9 +833,9 @@ namespace VelriFen
                     "\"" + newDirPath + "\"";
 
                 if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage("Just about to perform self update launching batch script " + oldfile + " " + Argument, DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage("Just about to perform self update launching batch script " + batchFile + " " + arguments, DebugLog.IndentType.None);
 
-                Process.Start(new ProcessStartInfo(oldfile) { Arguments = Argument, WindowStyle = ProcessWindowStyle.Hidden });
+                Process.Start(new ProcessStartInfo(batchFile) { Arguments = arguments, WindowStyle = ProcessWindowStyle.Hidden });
 
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("Batch script launched. Exiting program and resume with new version for log posting", DebugLog.IndentType.None);

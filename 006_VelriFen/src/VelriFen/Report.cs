@@ -65,7 +65,7 @@ namespace VelriFen
             {
                 if (String.IsNullOrEmpty(toVersion))
                 {
-                    toVersion = System.Windows.Forms.Application.ProductVersion.ToString();
+                    toVersion = System.Windows.Forms.Application.ProductVersion;
                 }
 
 
@@ -230,24 +230,24 @@ namespace VelriFen
                     }
                 }
 
-                bool hpm = false;
-                string manu = GetManufacturer();
-                if (!string.IsNullOrEmpty(manu))
+                bool isHPMachine = false;
+                string manufacturer = GetManufacturer();
+                if (!string.IsNullOrEmpty(manufacturer))
                 {
-                    manu = manu.ToLowerInvariant();
+                    manufacturer = manufacturer.ToLowerInvariant();
                     // This IndexOf needs "hp " after position 0; a manufacturer starting with "hp"
                     // is caught by StartsWith instead.
-                    if (manu.IndexOf("hp ", 0, manu.Length) > 0 ||
-                        manu.IndexOf("velvito-packard") > -1 ||
-                        manu.IndexOf("velvito packard") > -1 ||
-                        manu.StartsWith("hp") ||
-                        manu.IndexOf("compaq") > -1)
+                    if (manufacturer.IndexOf("hp ", 0, manufacturer.Length) > 0 ||
+                        manufacturer.IndexOf("velvito-packard") > -1 ||
+                        manufacturer.IndexOf("velvito packard") > -1 ||
+                        manufacturer.StartsWith("hp") ||
+                        manufacturer.IndexOf("compaq") > -1)
                     {
-                        hpm = true;
+                        isHPMachine = true;
                     }
                 }
 
-                return hpm;
+                return isHPMachine;
             }
         }
 

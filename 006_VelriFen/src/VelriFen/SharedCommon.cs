@@ -930,29 +930,29 @@ namespace VelriFen
                 try
                 {
 
-                    var proc = new System.Diagnostics.ProcessStartInfo();
-                    proc.FileName = path.Replace('\\', System.IO.Path.DirectorySeparatorChar);
-                    proc.Arguments = args;
-                    proc.UseShellExecute = useShellExecute;
+                    var startInfo = new System.Diagnostics.ProcessStartInfo();
+                    startInfo.FileName = path.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+                    startInfo.Arguments = args;
+                    startInfo.UseShellExecute = useShellExecute;
                     if (hideWindow)
                     {
-                        proc.CreateNoWindow = true;
-                        proc.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                        startInfo.CreateNoWindow = true;
+                        startInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     }
 
-                    var pro = System.Diagnostics.Process.Start(proc);
+                    var process = System.Diagnostics.Process.Start(startInfo);
                     if (timeout == 0)
                     {
-                        pro.WaitForExit();
-                        return pro.ExitCode;
+                        process.WaitForExit();
+                        return process.ExitCode;
                     }
                     else if (timeout > 0)
                     {
-                        if (!pro.WaitForExit(timeout))
+                        if (!process.WaitForExit(timeout))
                         {
                             return (int)StatusCodeEnum.DOWNLOAD_TIMEOUT;
                         }
-                        return pro.ExitCode;
+                        return process.ExitCode;
                     }
                     else
                     {
@@ -1102,14 +1102,14 @@ namespace VelriFen
 
         internal static bool isTaskRunning(string name)
         {
-            System.Diagnostics.Process[] pro = System.Diagnostics.Process.GetProcessesByName(name);
+            System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName(name);
             int processCount = 1;
             if (string.Compare(name, "VelriFen", true) == 0 ||
                 string.Compare(name, "DrariRix", true) == 0)
             {
                 processCount = 2;
             }
-            if (pro != null && pro.Length >= processCount)
+            if (processes != null && processes.Length >= processCount)
             {
                 return true;
             }
@@ -1142,17 +1142,17 @@ namespace VelriFen
             try
             {
                 string imageName = "\"" + (name ?? string.Empty).Replace("\"", string.Empty) + "\"";
-                System.Diagnostics.ProcessStartInfo proc = new System.Diagnostics.ProcessStartInfo()
+                System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo()
                 {
                     FileName = "taskkill",
                     Arguments = killProcessTree ? "/T /F /IM " + imageName : "/F /IM " + imageName,
                     CreateNoWindow = true,
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                 };
-                System.Diagnostics.Process pro = System.Diagnostics.Process.Start(proc);
+                System.Diagnostics.Process process = System.Diagnostics.Process.Start(startInfo);
                 if (waitForExit)
                 {
-                    pro.WaitForExit();
+                    process.WaitForExit();
                 }
                 return true;
             }

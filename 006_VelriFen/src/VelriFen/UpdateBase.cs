@@ -278,7 +278,7 @@ namespace VelriFen
                 // Stripping the prefix and ".dll" leaves the number, and the bare name counts as
                 // 0. Any other leftover file name makes Convert.ToInt32 throw, and the caller's
                 // catch then fails the whole download.
-                string tempStr = fileNames[i].ToString().Replace("IXVEVO.SSF.Config", "").Replace(".dll", "");
+                string tempStr = fileNames[i].Replace("IXVEVO.SSF.Config", "").Replace(".dll", "");
                 if (string.IsNullOrEmpty(tempStr))
                 {
                     tempStr = "0";
@@ -698,15 +698,15 @@ namespace VelriFen
 
                     if (nameattr != null)
                     {
-                        bool tree_kill = false;
+                        bool killTree = false;
                         if (tree != null)
                         {
                             if (string.Compare(tree.Value, "true", true) == 0)
                             {
-                                tree_kill = true;
+                                killTree = true;
                             }
                         }
-                        SharedCommon.KillTask(nameattr.Value, tree_kill, false); //kill the process
+                        SharedCommon.KillTask(nameattr.Value, killTree, false); //kill the process
                     }
                 }
                 return 0;
@@ -722,15 +722,15 @@ namespace VelriFen
                     XmlAttribute waitForExit = node.Attributes["WaitForExit"];
                     if (pathattr != null)
                     {
-                        var iargs = argsattr == null ? string.Empty : argsattr.Value;
+                        var arguments = argsattr == null ? string.Empty : argsattr.Value;
                         // Manual mode waits up to 30 minutes for each program, silent mode up to
                         // 60. A WaitForExit of "false" means no wait.
-                        int itime = SharedCommon.ManulMode ? 1800000 : 3600000;
+                        int timeout = SharedCommon.ManulMode ? 1800000 : 3600000;
                         if (waitForExit != null)
                         {
                             if (string.Compare(waitForExit.Value, "false", true) == 0)
                             {
-                                itime = -1;
+                                timeout = -1;
                             }
                         }
 
@@ -743,7 +743,7 @@ namespace VelriFen
                         }
                         // Each program run is recorded so that Close deletes it later.
                         setupFiles.Add(filePath + postFilePath);
-                        ret = SharedCommon.RunProcess(filePath + pathattr.Value, true, iargs, itime, true, true);
+                        ret = SharedCommon.RunProcess(filePath + pathattr.Value, true, arguments, timeout, true, true);
                     }
                 }
                 // Only the result of the last Run is returned.

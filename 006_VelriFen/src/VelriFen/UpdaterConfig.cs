@@ -120,9 +120,9 @@ namespace VelriFen
             get
             {
                 string strHPSALightServer = UpdaterBaseURL + "/HPSupportAssistant.cab";
-                string tmp = RegistryHelper.GetValueAsString(RegPaths.Local_TestKey, "HPSALightUrl");
-                if (!String.IsNullOrEmpty(tmp))
-                    strHPSALightServer = tmp;
+                string testUrl = RegistryHelper.GetValueAsString(RegPaths.Local_TestKey, "HPSALightUrl");
+                if (!String.IsNullOrEmpty(testUrl))
+                    strHPSALightServer = testUrl;
                 
                 if (DebugLog.IsDebug)
                 {
