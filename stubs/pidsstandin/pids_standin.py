@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the product identification service (PIDS) the identification controller (005)
+"""Stand-in for the product identification service (PIDS) the identification controller
 posts detected devices to: POST <base>/Solutions/ProductIdentification with
 {"client", "lc", "cc", "pk": [device, ...]} answers one product per posted device, in order,
 looked up by the device's ModelNumber in a small product table (--products, default

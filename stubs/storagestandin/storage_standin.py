@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the three storage services the transfer library (002) writes to, on 127.0.0.1:
+"""Stand-in for the three storage services the transfer library writes to, on 127.0.0.1:
 
 - WebHDFS: /webhdfs/v1/<path>?op=GETHOMEDIRECTORY|LISTSTATUS|GETFILESTATUS|CREATE|RENAME|DELETE.
   CREATE answers 307 with the data-node Location first, then stores the body (no overwrite).

@@ -5,10 +5,10 @@ using Microsoft.Win32;
 namespace Tests.Shared
 {
     /// <summary>
-    /// One ACLM home for this test run: a copy of 003's sample home with the signed stand-in tools,
-    /// a DMI folder for hpasset, and the registry values that point the facade at them, in a
-    /// registry of this run's own. The facade reads the paths once per process, so every test
-    /// shares this home; Reset puts it back as shipped.
+    /// One ACLM home for this test run: a copy of the detect engine's sample home with the signed
+    /// stand-in tools, a DMI folder for hpasset, and the registry values that point the facade at
+    /// them, in a registry of this run's own. The facade reads the paths once per process, so
+    /// every test shares this home; Reset puts it back as shipped.
     /// </summary>
     internal static class AclmHome
     {
